@@ -1,0 +1,653 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using System.Drawing;
+
+// This class controls what is sent to the controlled stations
+
+public class ControllingUI
+{
+
+    // Text displayed in Controling menu
+    public ToolStripMenuItem ControllingEditToolStripMenuItem { get; } = new ToolStripMenuItem();
+    private ToolStripMenuItem ControllingNewToolStripMenuItem = new ToolStripMenuItem();
+    private ToolStripMenuItem ControllingAddToolStripMenuItem = new ToolStripMenuItem();
+    private ToolStripMenuItem ControllingDeleteToolStripMenuItem = new ToolStripMenuItem();
+
+
+    // Controlling DataGriewView
+    private DataGridView ControllingStationDataGridView = new DataGridView();
+
+    // Number of requests a controlling station can send
+    public enum ControllingStations_e
+    {
+        /// <summary>
+        /// Must equal the number of entries in ControllingRequests, because both combo box fill
+        /// loops index that array up to this count.
+        /// </summary>
+        NumberOfRequests = 13,
+    }
+
+    // A controlling station can send (request) any of these
+    private struct ControllingRequests_t
+    {
+        /// <summary>
+        /// Shown in both request pull-downs and written into the grid's Request cell, so the combo
+        /// box column only accepts a value that is one of these names.
+        /// </summary>
+        public string Name;
+        public bool OKFor101;
+        public bool OKFor104;
+    }
+
+    // A controlling station can send (request) any of these
+    private ControllingRequests_t[] ControllingRequests = {
+                                 new ControllingRequests_t() {Name = "Test (Application)", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "General Interrogation", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Counter Interrogation", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Read", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Single Command", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Double Command", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Regulating Step Command", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Bitstring Command", OKFor101=true,OKFor104=true},
+                                 new ControllingRequests_t() {Name = "Class Poll", OKFor101=true,OKFor104=false},
+                                 new ControllingRequests_t() {Name = "Reset Link", OKFor101=true,OKFor104=false},
+                                 new ControllingRequests_t() {Name = "Reset User", OKFor101=true,OKFor104=false},
+                                 new ControllingRequests_t() {Name = "Request Link Status", OKFor101=true,OKFor104=false},
+                                 new ControllingRequests_t() {Name = "Test Link", OKFor101=true,OKFor104=false}
+    };
+
+
+    /// <summary>
+    /// The first ten values are grid column positions and must follow the order of
+    /// ControllingDataGridColumns. The width values are pixels and only MinimumColumnWidth is read
+    /// here.
+    /// </summary>
+    private enum ControllingStationDatagridComponents_e
+    {
+        EnabledColumnIndex = 0,
+        OKFor101ColumnIndex = 1,
+        OKFor104ColumnIndex = 2,
+        RequestTypeColumnIndex = 3,
+        StartTimeColumnIndex = 4,
+        RepeatTimeColumnIndex = 5,
+        CommonAddressColumnIndex = 6,
+        ObjectAddressColumnIndex = 7,
+        ValueColumnIndex = 8,
+        QualifierColumnIndex = 9,
+        /// <summary>
+        /// Loop bound for every per-column pass, so it must match the length of
+        /// ControllingDataGridColumns or those loops will index past the array.
+        /// </summary>
+        NumberOfColumns = 10,
+        MinimumColumnWidth = 95,
+        MaximumCheckBoxWidth = 95,
+        MaximumTimeWidth = 100,
+        MaximumAddressWidth = 150
+    };
+
+    // Types of column in the grid
+    public enum ControllingDataGridColumnTypes_e
+    {
+        ColumnTypeTextBox = 0,
+        ColumnTypePullDown = 1,
+        ColumnTypeCheckBox = 2
+    };
+
+    // Define characteristics for each controlling station column
+    public struct ControllingDataGridColumnsInfo_t
+    {
+        public string Name;
+        public ControllingDataGridColumnTypes_e ColumnType;
+        public int MinimumWidth;
+        public int MaximumWidth;
+        public bool ReadOnly;
+        /// <summary>
+        /// Marks columns that ValidateRowEntries forces to a whole number after each edit.
+        /// </summary>
+        public bool Integer;
+    }
+
+
+    // An array of these defines all controlling station columns
+    // A list of each controlling station item
+    ControllingDataGridColumnsInfo_t[] ControllingDataGridColumns;
+
+
+    /// <summary>
+    /// The column table is built before any grid or menu setup, since InitControllingDataGrid and
+    /// AdjustControllingColumns both read it.
+    /// </summary>
+    public ControllingUI (Font ControllingFont)
+    {
+
+        // Populate Controlling station data grid with various parameters
+
+        ControllingDataGridColumns = new ControllingDataGridColumnsInfo_t[]
+        {
+                                 new ControllingDataGridColumnsInfo_t() {Name="Enabled", ReadOnly=false, Integer=false, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeCheckBox, MinimumWidth=95, MaximumWidth=95 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Used in 101",ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeCheckBox, MinimumWidth=95, MaximumWidth=95, Integer=false, ReadOnly=true },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Used in 104",ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeCheckBox, MinimumWidth=95, MaximumWidth=95, Integer=false, ReadOnly=true },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Request", Integer=false, ReadOnly=false, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypePullDown, MinimumWidth=95 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="First Time", ReadOnly=false, Integer=true, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=95, MaximumWidth=100 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Repeat Time", ReadOnly=false, Integer=true, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=95, MaximumWidth=100 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Common Address", ReadOnly=false, Integer=true, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=95, MaximumWidth=150 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Object Address", ReadOnly=false, Integer=true, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=95, MaximumWidth=150 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Value", ReadOnly=false, Integer=true, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=95 },
+                                 new ControllingDataGridColumnsInfo_t() {Name="Qualifier", ReadOnly=false, Integer=false, ColumnType=ControllingDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=95}
+        };
+
+
+        //
+        // This window will hold a number of controlling station requests
+        //
+
+        ControllingStationDataGridView.Font = ControllingFont;
+
+        // Edit menu that holds all the new, add and delete commands
+        ControllingEditToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { ControllingAddToolStripMenuItem, ControllingDeleteToolStripMenuItem, ControllingNewToolStripMenuItem});
+        // The item Name matters beyond the designer: the context menu copies each Name and
+        // ControllingEditClick_handler looks the item up again by that Name.
+        this.ControllingEditToolStripMenuItem.Name = "ControllingEditToolStripMenuItem";
+        this.ControllingEditToolStripMenuItem.Size = new System.Drawing.Size(39, 20);
+        this.ControllingEditToolStripMenuItem.Text = "Edit";
+
+        // This Name is the key ControllingEditClick_handler uses to find Add, so it must stay
+        // unique inside the Edit drop-down.
+        this.ControllingAddToolStripMenuItem.Name = "ControllingAddToolStripMenuItem";
+        this.ControllingAddToolStripMenuItem.Size = new System.Drawing.Size(107, 22);
+        this.ControllingAddToolStripMenuItem.Text = "Add";
+        this.ControllingAddToolStripMenuItem.ToolTipText = "Add messages";
+
+        // Same as Add: the right-click copy looks up Delete by this Name.
+        this.ControllingDeleteToolStripMenuItem.Name = "ControllingDeleteToolStripMenuItem";
+        this.ControllingDeleteToolStripMenuItem.Size = new System.Drawing.Size(107, 22);
+        this.ControllingDeleteToolStripMenuItem.Text = "Delete";
+        this.ControllingDeleteToolStripMenuItem.ToolTipText = "Delete messages";
+
+        // Same as Add: the right-click copy looks up New by this Name.
+        this.ControllingNewToolStripMenuItem.Name = "ControllingNewToolStripMenuItem";
+        this.ControllingNewToolStripMenuItem.Size = new System.Drawing.Size(107, 22);
+        this.ControllingNewToolStripMenuItem.Text = "New";
+        this.ControllingNewToolStripMenuItem.ToolTipText = "Erase all messages";
+
+
+        // Events
+        ControllingAddToolStripMenuItem.Click += new System.EventHandler(this.ControllingAdd_Click);
+        ControllingNewToolStripMenuItem.Click += new EventHandler(this.ControllingNew_Click);
+        ControllingDeleteToolStripMenuItem.Click += new System.EventHandler(this.ControllingDelete_Click);
+    }
+
+
+    //
+    // Add the DataGridView Form
+    //
+
+    public void AddDataGridViewToForm(ref Form frm)
+    {
+        frm.Controls.Add(ControllingStationDataGridView);
+    }
+
+    //
+    // Check if focused
+    //
+
+    public bool IsControllingStationDataGridViewFocused()
+    {
+        return ControllingStationDataGridView.Focused;
+    }
+
+    //
+    // Reset the window
+    //
+
+    public void ControllingNew_Click(object sender, EventArgs e)
+    {
+        // Only an OK answer clears the grid; any other result leaves every row in place.
+        if (Utilities.LocalMessageBox("This will erase all entries", "Erase", "OK", "Cancel") == DialogResult.OK)
+        {
+            // Erase all controlling station entries
+            ControllingStationDataGridView.Rows.Clear();
+        }
+    }
+
+    //
+    // Allow delete of selected rows
+    //
+
+    public void ControllingDelete_Click(object sender, EventArgs e)
+    {
+        // Nothing selected to delete?
+        if (ControllingStationDataGridView.GetCellCount(DataGridViewElementStates.Selected) <= 0)
+        {
+            Utilities.LocalMessageBox("Nothing selected to delete");
+            return;
+        }
+
+        // Add row selects
+        foreach (DataGridViewCell S in ControllingStationDataGridView.SelectedCells)
+        {
+            // Selecting a whole row for every selected cell means a row with any one selected cell
+            // is deleted in full.
+            ControllingStationDataGridView.Rows[S.RowIndex].Selected = true;
+        }
+
+        // Confirm delete
+        if (Utilities.LocalMessageBox("Confirm Delete", " ", "OK", "Cancel") == DialogResult.OK)
+        {
+            // Now delete all the selected rows
+            foreach (DataGridViewRow row in ControllingStationDataGridView.SelectedRows)
+            {
+                // Rows are removed by their current index at the moment of removal, so an index
+                // shifted by an earlier removal is never reused.
+                ControllingStationDataGridView.Rows.RemoveAt(row.Index);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Clears the rows without asking, unlike ControllingNew_Click. The columns stay.
+    /// </summary>
+    public void Reset ()
+    {
+        ControllingStationDataGridView.Rows.Clear();
+    }
+
+    //
+    // Initialise the DataGridView table to store the formatted controlling station messages to transmit
+    //
+
+    public void InitControllingDataGrid()
+    {
+
+        // The number of columns is set when the grid is created, NOT when the rows are added
+        ControllingStationDataGridView.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+
+        // Each pass adds exactly one column, so column i of the grid matches entry i of
+        // ControllingDataGridColumns and the index enum.
+        for (int i = 0; i < (int)ControllingStationDatagridComponents_e.NumberOfColumns; i++)
+        {
+            int j;
+            DataGridViewComboBoxColumn ColumnCombo;
+
+            switch (ControllingDataGridColumns[i].ColumnType)
+            {
+                case ControllingDataGridColumnTypes_e.ColumnTypeCheckBox:
+                    {
+                        ControllingStationDataGridView.Columns.Add(new DataGridViewCheckBoxColumn());
+                        break;
+                    }
+                case ControllingDataGridColumnTypes_e.ColumnTypePullDown:
+                    {
+
+                        // Create combo box and add the features
+                        ColumnCombo = new DataGridViewComboBoxColumn();
+                        // The pull-down holds request names in array order. Rows store the name,
+                        // not the index.
+                        for (j = 0; j < (int)ControllingStations_e.NumberOfRequests; j++)
+                        {
+                            ColumnCombo.Items.Add(ControllingRequests[j].Name);
+                        }
+                        ControllingStationDataGridView.Columns.Add(ColumnCombo);
+                        break;
+                    }
+                default:
+                    ControllingStationDataGridView.Columns.Add(new DataGridViewTextBoxColumn());
+                    break;
+            }
+
+            // Fill the header
+            ControllingStationDataGridView.Columns[i].Name = ControllingStationDataGridView.Columns[i].HeaderText = ControllingDataGridColumns[i].Name;
+            // The two "Used in" columns are read-only, so they change only when
+            // ControllingAdd_Click writes them from the request table.
+            ControllingStationDataGridView.Columns[i].ReadOnly = ControllingDataGridColumns[i].ReadOnly;
+        }
+
+        // Rows come only through the Add and Delete menu items, so every row is filled with all
+        // its values.
+        ControllingStationDataGridView.AllowUserToAddRows = false;
+        ControllingStationDataGridView.RowHeadersVisible = false;
+        ControllingStationDataGridView.AllowUserToDeleteRows = false;
+
+        ControllingStationDataGridView.CellMouseUp += new System.Windows.Forms.DataGridViewCellMouseEventHandler(this.ControllingMouseUp);
+        ControllingStationDataGridView.CellEndEdit += new System.Windows.Forms.DataGridViewCellEventHandler(this.Controlling_CellEndEdit);
+        ControllingStationDataGridView.CurrentCellDirtyStateChanged += new System.EventHandler(this.ControllingDirtyEvent);
+
+        // Runs only after the columns exist, so any rows it adds would find them.
+        InitControllingStations();
+    }
+
+
+    // Change size depending on the size of the window
+
+    public void AdjustControllingColumns(int NewWidth, int NewHeight, int NewX)
+    {
+        int NotMaximumWidth;
+        int k;
+        int NotMaximumCount = 0;
+
+        // Overall width of the datagrid
+        NotMaximumWidth = ControllingStationDataGridView.Width = NewWidth;
+
+        // Position of the whole grid
+        ControllingStationDataGridView.Location = new Point(NewX, 0);
+
+        // A column with a MaximumWidth gets exactly that width. Every other column starts at its
+        // MinimumWidth and is counted so it can share the space left over.
+        for (k = 0; k < (int)ControllingStationDatagridComponents_e.NumberOfColumns; k++)
+        {
+            // There is a maximum width defined for this column
+            if (ControllingDataGridColumns[k].MaximumWidth != 0)
+            {
+                // NotMaximumWidth can go negative when the window is narrower than the fixed
+                // columns. The clamp below then keeps growing columns from shrinking.
+                NotMaximumWidth -= ControllingDataGridColumns[k].MaximumWidth;
+                ControllingStationDataGridView.Columns[k].Width = ControllingDataGridColumns[k].MaximumWidth;
+            }
+            else
+            {
+                ControllingStationDataGridView.Columns[k].Width = ControllingDataGridColumns[k].MinimumWidth;
+                NotMaximumWidth -= ControllingDataGridColumns[k].MinimumWidth;
+                NotMaximumCount++;
+            }
+        }
+
+        // Divide up the remaining real estate for each of the columns without a max. width
+        int ActualMaximum = NotMaximumWidth / NotMaximumCount;
+        // Floor on the extra width, so each growing column ends up at least MinimumWidth + 95
+        // wide.
+        if (ActualMaximum < (int)ControllingStationDatagridComponents_e.MinimumColumnWidth)
+        {
+            ActualMaximum = (int)ControllingStationDatagridComponents_e.MinimumColumnWidth;
+        }
+
+        // Set up the new view for the datagrid
+        for (k = 0; k < (int)ControllingStationDatagridComponents_e.NumberOfColumns; k++)
+        {
+            // Uses <= 0 to pick the same columns the first loop treated as having no maximum
+            // (MaximumWidth of 0).
+            if (ControllingDataGridColumns[k].MaximumWidth <= 0)
+            {
+                ControllingStationDataGridView.Columns[k].Width += ActualMaximum;
+            }
+        }
+
+        // Height of the grid
+        ControllingStationDataGridView.Height = NewHeight;
+    }
+
+    // Create a form to capture the controlling station request information
+    public DialogResult GetControlllingRowInformation
+        (
+        ref int RequestIndex,
+          ref string FirstTime,
+          ref string RepeatTime,
+          ref string CommonAddress,
+        ref string ObjectAddress,
+          ref string Value
+        )
+    {
+        // RequestIndex picks the starting entry of the pull-down and must lie in
+        // 0..NumberOfRequests-1.
+        int i;
+
+        //
+        // Roll the actual form
+        //
+
+        var frm = new Form();
+        // Copies the grid font so the dialog matches the table.
+        frm.Font = ControllingStationDataGridView.Font;      // Copy over from parent!
+        var LabelRequestType = new Label();
+        var LabelStartTime = new Label();
+        var LabelRepeatTime = new Label();
+        var LabelCommonAddress = new Label();
+        var LabelObjectAddress = new Label();
+        var LabelValue = new Label();
+
+        var TextBoxStartTime = new TextBox();
+        var TextBoxRepeatTime = new TextBox();
+        var TextBoxCommonAddress = new TextBox();
+        var TextBoxObjectAddress = new TextBox();
+        var TextBoxValue = new TextBox();
+
+        var btnOK = new Button();
+        var btnCancel = new Button();
+
+
+        var RequestTypeCombobox = new ComboBox();
+
+
+        // Create a pull down list based on existing requests allowed
+        for (i = 0; i < (int)ControllingStations_e.NumberOfRequests; i++)
+        {
+            RequestTypeCombobox.Items.Add(ControllingRequests[i].Name);
+        }
+
+        // Each row in the DataGridView
+        frm.Text = "Controlling Station Request";
+        LabelRequestType.Text = "Request";
+        LabelStartTime.Text = "First Time";
+        LabelRepeatTime.Text = "Repeat Time";
+        LabelCommonAddress.Text = "Common Address";
+        LabelObjectAddress.Text = "Object Address";
+        LabelValue.Text = "Value";
+
+        // SelectedItem is given the name string, which matches because the items were added from
+        // the same array.
+        RequestTypeCombobox.SelectedItem = ControllingRequests[RequestIndex].Name;
+        TextBoxStartTime.Text = FirstTime;
+        TextBoxRepeatTime.Text = RepeatTime;
+        TextBoxCommonAddress.Text = CommonAddress;
+        TextBoxObjectAddress.Text = ObjectAddress;
+        TextBoxValue.Text = Value;
+
+        btnOK.Text = "OK";
+        btnCancel.Text = "Cancel";
+
+        // These DialogResult values let ShowDialog close and return OK or Cancel without click
+        // handlers.
+        btnOK.DialogResult = DialogResult.OK;
+        btnCancel.DialogResult = DialogResult.Cancel;
+
+
+        //
+        // Set the rows to be a nice size
+        //
+
+        LabelRequestType.SetBounds(15, 50, 75, 20);
+        LabelStartTime.SetBounds(15, 80, 75, 20);
+        LabelRepeatTime.SetBounds(15, 110, 75, 20);
+        LabelCommonAddress.SetBounds(15, 140, 75, 20);
+        LabelObjectAddress.SetBounds(15, 170, 75, 20);
+        LabelValue.SetBounds(15, 200, 75, 20);
+
+        RequestTypeCombobox.SetBounds(150, 50, 200, 20);
+        TextBoxStartTime.SetBounds(150, 80, 200, 20);
+        TextBoxRepeatTime.SetBounds(150, 110, 200, 20);
+        TextBoxCommonAddress.SetBounds(150, 140, 200, 20);
+        TextBoxObjectAddress.SetBounds(150, 170, 200, 20);
+        TextBoxValue.SetBounds(150, 200, 200, 20);
+        btnOK.SetBounds(25, 250, 75, 23);
+        btnCancel.SetBounds(125, 250, 75, 23);
+
+
+        //
+        // Anchor buttons
+        //
+
+        btnOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+        btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+
+
+        //
+        // Finish off with some form formalities
+        //
+        frm.ClientSize = new Size(400, 300);
+        // Fixed screen position. StartPosition is left at its default.
+        frm.Location = new Point(400, 400);
+
+        //
+        // Place all controls on the form
+        //
+
+        frm.Controls.AddRange(new Control[] {
+                                            LabelRequestType, LabelStartTime, LabelRepeatTime, LabelCommonAddress, LabelObjectAddress, LabelValue,
+                                            RequestTypeCombobox, TextBoxStartTime,
+                                            TextBoxRepeatTime, TextBoxCommonAddress, TextBoxObjectAddress, TextBoxValue,
+                                            btnOK, btnCancel });
+
+        //
+        // Show the form
+        //
+        return frm.ShowDialog();
+    }
+
+
+    //
+    // Add an entry
+    //
+
+    public void ControllingAdd_Click(object sender, EventArgs e)
+    {
+
+        // Dummy values
+        int RequestType = 0;
+        // Starting values shown in the dialog. RequestType 0 is the first entry of
+        // ControllingRequests.
+        string FirstTime = "0";
+        string RepeatTime = "0";
+        string CommonAddress = "1";
+        string ObjectAddress = "1";
+        string Value = "0";
+
+        // Get data from dialog box to create controlling message
+        if (GetControlllingRowInformation(
+            ref RequestType,
+            ref FirstTime,
+            ref RepeatTime,
+            ref CommonAddress,
+            ref ObjectAddress,
+            ref Value) == DialogResult.OK)
+        {
+
+            // Rows.Add returns the index of the new row, and every cell below is addressed by that
+            // index.
+            int iii = ControllingStationDataGridView.Rows.Add();
+
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.EnabledColumnIndex, iii].Value = true;
+            // The request is stored by its name so the combo box column accepts it.
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.RequestTypeColumnIndex, iii].Value = ControllingRequests[RequestType].Name;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.StartTimeColumnIndex, iii].Value = FirstTime;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.RepeatTimeColumnIndex, iii].Value = RepeatTime;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.CommonAddressColumnIndex, iii].Value = CommonAddress;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.ObjectAddressColumnIndex, iii].Value = ObjectAddress;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.ValueColumnIndex, iii].Value = Value;
+            // Set to an empty string, not null, because ValidateRowEntries calls ToString on cell
+            // values.
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.QualifierColumnIndex, iii].Value = "";
+            // Written as the text "True" or "False" into a check box column, from the request
+            // table.
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.OKFor101ColumnIndex, iii].Value = ControllingRequests[RequestType].OKFor101.ToString();
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.OKFor104ColumnIndex, iii].Value = ControllingRequests[RequestType].OKFor104.ToString();
+        }
+    }
+
+
+    //
+    // Initialise controlling stations
+    //
+
+    public void InitControllingStations()
+    {
+    }
+
+
+
+
+
+    // Right click in datagrid
+    private void ControllingEditClick_handler(object sender, EventArgs e)
+    {
+        // Looks the Edit item up by the Name copied in ControllingMouseUp, so a right-click runs
+        // the same Click handler as the menu bar.
+        ControllingEditToolStripMenuItem.DropDownItems[((ToolStripMenuItem)sender).Name].PerformClick();
+    }
+
+
+    /// <summary>
+    /// A new ContextMenuStrip is built on every mouse-up, including left clicks, but it is only
+    /// filled and shown for the right button.
+    /// </summary>
+    private void ControllingMouseUp(object sender, System.Windows.Forms.DataGridViewCellMouseEventArgs e)
+    {
+        // This is the context menu that pops up over the body of the window when you right click
+        var TempMenu = new ContextMenuStrip();
+
+        // Right clit
+        if (e.Button == System.Windows.Forms.MouseButtons.Right)
+        {
+
+            // Same as controlling menu
+            foreach (ToolStripItem tsi in ControllingEditToolStripMenuItem.DropDownItems)
+            {
+                // Create new menu item
+                var tsmi = new ToolStripMenuItem(tsi.Text);
+                // Copying the Name is what lets ControllingEditClick_handler find the matching
+                // Edit item.
+                tsmi.Name = tsi.Name;
+                tsmi.Click += new EventHandler(ControllingEditClick_handler);
+
+                // Display it
+                TempMenu.Items.Add(tsmi);
+            }
+
+            // Place the menu - we can't use the mouse location as we just accessed right mouse click
+            TempMenu.Show(ControllingStationDataGridView.Location.X +
+                          ControllingStationDataGridView.Width / 2,
+                          ControllingStationDataGridView.Location.Y +
+                          ControllingStationDataGridView.Height / 2);
+        }
+
+    }
+
+
+    // Dirty flags when changed
+    private void ControllingDirtyEvent(object sender, EventArgs e)
+    {
+    }
+
+    //
+    // Do test on row to fix any invalid numerical entries
+    //
+
+    private void ValidateRowEntries(int Row)
+    {
+        // Force all numerical entries to be valid
+        for (int j = 0; j < ControllingStationDataGridView.Columns.Count; j++)
+        {
+            // Columns are indexed by position, assuming grid columns and
+            // ControllingDataGridColumns share the same order and length.
+            if (ControllingDataGridColumns[j].Integer == true)
+            {
+                // Calls ToString on the cell value, so every Integer cell in the row must hold a
+                // value. A value that is not a whole number is replaced with "0".
+                if (int.TryParse(ControllingStationDataGridView[j, Row].Value.ToString(), out int ValueAsInt) == false)
+                {
+                    ControllingStationDataGridView[j, Row].Value = "0";
+                }
+            }
+        }
+    }
+
+
+    //
+    // This function validates cell entries
+    //
+
+    private void Controlling_CellEndEdit(object sender, DataGridViewCellEventArgs e)
+    {
+        // After user changes a cell, validate all numerical entries
+        ValidateRowEntries(e.RowIndex);
+    }
+}
