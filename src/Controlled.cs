@@ -299,7 +299,7 @@ public class Controlled
         ControlledStationDataGridView.Font = ControlledFont;
         ControlledStationDataGridView.LostFocus += new System.EventHandler(ControlledStationDataGridViewLostFocus);
 
-        ControlledStation.OKToSendAnIEC101Message = new int[(int)TransmitType_e.NumberOfTypes];
+        ControlledStation.OKToSendAnIEC101Message = new int[(int)TransmitType_e.Types];
         ControlledStation.CommonAddress = new CommonAddress_t[(int)ControlledStations_e.MaxCommonAddresses];
         for (int i = 0; i < (int)ControlledStations_e.MaxCommonAddresses; ++i)
         {
@@ -1446,7 +1446,7 @@ public class Controlled
 
         ControlledStationDataGridView.LostFocus += new System.EventHandler(ControlledStationDataGridViewLostFocus);
 
-        ControlledStation.OKToSendAnIEC101Message = new int[(int)TransmitType_e.NumberOfTypes];
+        ControlledStation.OKToSendAnIEC101Message = new int[(int)TransmitType_e.Types];
         ControlledStation.CommonAddress = new CommonAddress_t[(int)ControlledStations_e.MaxCommonAddresses];
         for (int i = 0; i < (int)ControlledStations_e.MaxCommonAddresses; ++i)
         {
@@ -2147,7 +2147,7 @@ public class Controlled
         ControlledStation.EOISent = ControlledStation.StartedBefore;
         ControlledStation.Started = true;
         ControlledStation.ExpectedFCB = true;
-        for (int i = 0; i < (int)TransmitType_e.NumberOfTypes; ++i)
+        for (int i = 0; i < (int)TransmitType_e.Types; ++i)
         {
             ControlledStation.OKToSendAnIEC101Message[i] = 0;
         }
@@ -2183,7 +2183,7 @@ public class Controlled
                 break;
         }
 
-        PointView?.UpdatePointListView(IECMessage.S.LinkAdrs, IECMessage.S.CommonAdrs, IECMessage.S.FirstObjectAdrs, IECMessage.S.ASDUType, CauseOfTransmission_e.ActivationConfirm, Text,
+        PointView.UpdatePointListView(IECMessage.S.LinkAdrs, IECMessage.S.CommonAdrs, IECMessage.S.FirstObjectAdrs, IECMessage.S.ASDUType, CauseOfTransmission_e.ActivationConfirm, Text,
                 IEC.FlagsToText(ref IECMessage.ASDUInformation[0], IECMessage.S.ASDUType), GetSyncedTime().ToString("dd-MMM-yyyy HH:mm:ss.fff"));
 
         ControlledStation.SelectedObject = -1;

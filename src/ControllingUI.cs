@@ -498,9 +498,16 @@ public class ControllingUI
                                             btnOK, btnCancel });
 
         //
-        // Show the form
+        // Show the form, then hand back what was entered
         //
-        return frm.ShowDialog();
+        DialogResult Result = frm.ShowDialog();
+        RequestIndex = Math.Max(RequestTypeCombobox.SelectedIndex, 0);
+        FirstTime = TextBoxStartTime.Text;
+        RepeatTime = TextBoxRepeatTime.Text;
+        CommonAddress = TextBoxCommonAddress.Text;
+        ObjectAddress = TextBoxObjectAddress.Text;
+        Value = TextBoxValue.Text;
+        return Result;
     }
 
 
@@ -559,6 +566,16 @@ public class ControllingUI
     //
 
     public void InitControllingStations()
+    {
+    }
+
+    // SKELETON: to be written by the controlling work (issue 5)
+    public bool ControllingOneSecondTimer()
+    {
+        return false;
+    }
+
+    public void ProcessControlledMessage(ref IECMessage_t IECMessage)
     {
     }
 

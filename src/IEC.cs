@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections;
 using System.Windows.Forms;
-using NoteLibrary;
 
 
 public static class IEC
@@ -107,7 +106,7 @@ public static class IEC
     //
     public static byte GetCalculatedFileChecksum(LSQ_e LSQ)
     {
-        if (LSQ == LSQ_e.EndFileWithoutClosing || LSQ == LSQ_e.EndFileClose)
+        if (LSQ == LSQ_e.FileTransferWithoutDeactivation || LSQ == LSQ_e.FileTransferWithDeactivation)
             return (LastSegment.FileCheckSum);
 
         return (LastSegment.SegmentCheckSum);
@@ -1672,7 +1671,7 @@ public static class IEC
                     IncomingIECMessage.S.HeaderLength = MsgLength;
                     IncomingIECMessage.S.LinkAdrs = IECByteToInt(ref IncomingIECMessage.IECHeader, 2, UserEntries.DataLinkAddressSize);
 
-                    if (IncomingIECMessage.IECHeader[MsgLength - 1] != (int)IEC101Message_e.EndCharacter)
+                    if (IncomingIECMessage.IECHeader[MsgLength - 1] != (int)IEC101Message_e.MessageTrailerCharacter)
                     {
                         IncomingIECMessage.S.IECMessageType = IECMessageType_e.IEC_Error;
 
@@ -1730,7 +1729,7 @@ public static class IEC
                         IncomingIECMessage.S.IECMessageType = IECMessageType_e.IEC_Error;
                         IncomingIECMessage.S.ErrorIndexData = IncomingIECMessage.S.DataLength - 2;
                     }
-                    else if (IncomingIECMessage.Data[IncomingIECMessage.S.DataLength - 1] != (int)IEC101Message_e.EndCharacter)
+                    else if (IncomingIECMessage.Data[IncomingIECMessage.S.DataLength - 1] != (int)IEC101Message_e.MessageTrailerCharacter)
                     {
                         IncomingIECMessage.S.IECMessageType = IECMessageType_e.IEC_Error;
                         IncomingIECMessage.S.ErrorIndexData = IncomingIECMessage.S.DataLength - 1;
@@ -2531,7 +2530,7 @@ public static class IEC
             IECMessage.IECHeader[1] = IECMessage.IECHeader[2] = (byte)(IECMessage.S.DataLength + 1 + UserEntries.DataLinkAddressSize);      // 1 is for ASDUType
             IECMessage.S.OffsetToChecksum = IECMessage.S.DataLength;
             IECMessage.Data[IECMessage.S.DataLength++] = IECMessage.S.RunningChecksum;
-            IECMessage.Data[IECMessage.S.DataLength++] = (int)IEC101Message_e.EndCharacter;
+            IECMessage.Data[IECMessage.S.DataLength++] = (int)IEC101Message_e.MessageTrailerCharacter;
         }
 
         QueueIECMessageToSend(ref IECMessage, Queue);
@@ -2916,7 +2915,7 @@ public static class IEC
 
         IECMessage.S.OffsetToChecksum = IECMessage.S.HeaderLength;
         IECMessage.IECHeader[IECMessage.S.HeaderLength++] = IECMessage.S.RunningChecksum;
-        IECMessage.IECHeader[IECMessage.S.HeaderLength++] = (int)IEC101Message_e.EndCharacter;
+        IECMessage.IECHeader[IECMessage.S.HeaderLength++] = (int)IEC101Message_e.MessageTrailerCharacter;
 
         Expand101ControlOctet(ref IECMessage);
     }

@@ -75,7 +75,7 @@ public static class PointView
         PointListView.Rows.Clear();
         // Column names are read from PointDataGridColumnsInfo by the same index, so PointClmCount
         // must not exceed that table's length.
-        for (int clmn = 0; clmn < (int)PointClm_e.PointClmCount; clmn++)   /* Point List View  */
+        for (int clmn = 0; clmn < (int)PointListDatagridComponents_e.NumberOfColumns; clmn++)   /* Point List View  */
         {
             PointListView.Columns.Add(new DataGridViewTextBoxColumn());
             PointListView.Columns[clmn].Name = PointListView.Columns[clmn].HeaderText = PointDataGridColumnsInfo[clmn].Name;
@@ -260,11 +260,11 @@ public static class PointView
             {
                 case 0:                 /* Found entry matching link/common/object adrs */
 
-                    PointListView[(int)PointClm_e.PointClmCause, LastMatch].Value = Cause.ToString();
-                    PointListView[(int)PointClm_e.PointClmType, LastMatch].Value = IEC.SimpleASDUDescription(ASDUType);
-                    PointListView[(int)PointClm_e.PointClmValue, LastMatch].Value = ValueString;
-                    PointListView[(int)PointClm_e.PointClmTime, LastMatch].Value = TimeString;
-                    PointListView[(int)PointClm_e.PointClmFlags, LastMatch].Value = FlagsString;
+                    PointListView[(int)PointListDatagridComponents_e.CauseColumnIndex, LastMatch].Value = Cause.ToString();
+                    PointListView[(int)PointListDatagridComponents_e.ASDUTypeColumnIndex, LastMatch].Value = IEC.SimpleASDUDescription(ASDUType);
+                    PointListView[(int)PointListDatagridComponents_e.ValueColumnIndex, LastMatch].Value = ValueString;
+                    PointListView[(int)PointListDatagridComponents_e.TimeColumnIndex, LastMatch].Value = TimeString;
+                    PointListView[(int)PointListDatagridComponents_e.FlagsColumnIndex, LastMatch].Value = FlagsString;
 
                     // Link the row only if it is not already in the chain; linking it twice would
                     // create a cycle.
@@ -311,14 +311,14 @@ public static class PointView
         }
 
 
-        PointListView[(int)PointClm_e.PointClmLinkAdrs, LastMatch].Value = LinkAdrs.ToString();
-        PointListView[(int)PointClm_e.PointClmCommonAdrs, LastMatch].Value = CommonAdrs.ToString();
-        PointListView[(int)PointClm_e.PointClmObjectAdrs, LastMatch].Value = ObjectAdrs.ToString();
-        PointListView[(int)PointClm_e.PointClmType, LastMatch].Value = IEC.SimpleASDUDescription(ASDUType);
-        PointListView[(int)PointClm_e.PointClmCause, LastMatch].Value = Cause.ToString();
-        PointListView[(int)PointClm_e.PointClmValue, LastMatch].Value = ValueString;
-        PointListView[(int)PointClm_e.PointClmTime, LastMatch].Value = TimeString;
-        PointListView[(int)PointClm_e.PointClmFlags, LastMatch].Value = FlagsString;
+        PointListView[(int)PointListDatagridComponents_e.DataLinkAddressColumnIndex, LastMatch].Value = LinkAdrs.ToString();
+        PointListView[(int)PointListDatagridComponents_e.CommonAddressColumnIndex, LastMatch].Value = CommonAdrs.ToString();
+        PointListView[(int)PointListDatagridComponents_e.ObjectAddressColumnIndex, LastMatch].Value = ObjectAdrs.ToString();
+        PointListView[(int)PointListDatagridComponents_e.ASDUTypeColumnIndex, LastMatch].Value = IEC.SimpleASDUDescription(ASDUType);
+        PointListView[(int)PointListDatagridComponents_e.CauseColumnIndex, LastMatch].Value = Cause.ToString();
+        PointListView[(int)PointListDatagridComponents_e.ValueColumnIndex, LastMatch].Value = ValueString;
+        PointListView[(int)PointListDatagridComponents_e.TimeColumnIndex, LastMatch].Value = TimeString;
+        PointListView[(int)PointListDatagridComponents_e.FlagsColumnIndex, LastMatch].Value = FlagsString;
 
         PointInfo[LastMatch].CommonAdrs = CommonAdrs;
         PointInfo[LastMatch].LinkAdrs = LinkAdrs;

@@ -303,6 +303,84 @@ namespace IEC60870
   }
 
   /*****************************************************************************/
+  /// <summary>
+  /// IEC 60870-5-101/104 type identifications; Undefined marks a type not yet known.
+  /// </summary>
+  public enum ASDUTypes_e
+  {
+    Undefined = 0,
+    M_SP_NA_1 = 1, M_SP_TA_1 = 2, M_DP_NA_1 = 3, M_DP_TA_1 = 4, M_ST_NA_1 = 5, M_ST_TA_1 = 6, M_BO_NA_1 = 7, M_BO_TA_1 = 8,
+    M_ME_NA_1 = 9, M_ME_TA_1 = 10, M_ME_NB_1 = 11, M_ME_TB_1 = 12, M_ME_NC_1 = 13, M_ME_TC_1 = 14, M_IT_NA_1 = 15, M_IT_TA_1 = 16,
+    M_EP_TA_1 = 17, M_EP_TB_1 = 18, M_EP_TC_1 = 19, M_PS_NA_1 = 20, M_ME_ND_1 = 21,
+    M_SP_TB_1 = 30, M_DP_TB_1 = 31, M_ST_TB_1 = 32, M_BO_TB_1 = 33, M_ME_TD_1 = 34, M_ME_TE_1 = 35, M_ME_TF_1 = 36, M_IT_TB_1 = 37,
+    M_EP_TD_1 = 38, M_EP_TE_1 = 39, M_EP_TF_1 = 40,
+    HighestInformationASDUInMonitorDirection = M_EP_TF_1,
+    C_SC_NA_1 = 45, C_DC_NA_1 = 46, C_RC_NA_1 = 47, C_SE_NA_1 = 48, C_SE_NB_1 = 49, C_SE_NC_1 = 50, C_BO_NA_1 = 51,
+    M_EI_NA_1 = 70,
+    C_IC_NA_1 = 100, C_CI_NA_1 = 101, C_RD_NA_1 = 102, C_CS_NA_1 = 103, C_TS_NA_1 = 104, C_RP_NA_1 = 105, C_CD_NA_1 = 106, C_TS_TA_1 = 107,
+    P_ME_NA_1 = 110, P_ME_NB_1 = 111, P_ME_NC_1 = 112, P_AC_NA_1 = 113,
+    F_FR_NA_1 = 120, F_SR_NA_1 = 121, F_SC_NA_1 = 122, F_LS_NA_1 = 123, F_AF_NA_1 = 124, F_SG_NA_1 = 125, F_DR_TA_1 = 126, F_SC_NB_1 = 127
+  }
+  /*****************************************************************************/
+  /// <summary>
+  /// Causes of transmission; 20 to 36 follow the qualifier of interrogation, and the negative
+  /// confirm bit (0x40) is ORed on by the callers.
+  /// </summary>
+  public enum CauseOfTransmission_e
+  {
+    Periodic = 1, BackgroundScan = 2, Spontaneous = 3, Initialized = 4, Requested = 5, Activation = 6, ActivationConfirm = 7,
+    Deactivation = 8, DeactivationConfirm = 9, ActivationTermination = 10, CausedByRemoteCommand = 11, CausedByLocalCommand = 12, FileTransfer = 13,
+    StationInterrogation = 20, Group1Interrogation, Group2Interrogation, Group3Interrogation, Group4Interrogation, Group5Interrogation,
+    Group6Interrogation, Group7Interrogation, Group8Interrogation, Group9Interrogation, Group10Interrogation, Group11Interrogation,
+    Group12Interrogation, Group13Interrogation, Group14Interrogation, Group15Interrogation, Group16Interrogation,
+    CounterInterrogation = 37, CounterGroup1Interrogation, CounterGroup2Interrogation, CounterGroup3Interrogation, CounterGroup4Interrogation,
+    UnknownType = 44, UnknownCause = 45, UnknownCommonAddress = 46, UnknownObjectAddress = 47
+  }
+  /// <summary>
+  /// Qualifier of command: QU in bits 2 to 6 (pulse), or the step direction in the low two bits.
+  /// </summary>
+  public enum Command_e { NextStepLower = 1, NextStepHigher = 2, ShortPulse = 4, LongPulse = 8, Persistent = 12 }
+  public enum COI_e { LocalPowerSwitchOn = 0, LocalManualReset = 1, RemoteReset = 2 }
+  /// <summary>
+  /// Acknowledge file or section qualifier: the low nibble says what is acknowledged, the high
+  /// nibble why a transfer failed.
+  /// </summary>
+  public enum AFQ_e
+  {
+    NotUsed = 0, PositiveFileTransfer = 1, NegativeFileTransfer = 2, PositiveSectionTransfer = 3, NegativeSectionTransfer = 4,
+    MemoryNotAvailable = 0x10, ChecksumFailed = 0x20, UnexpectedService = 0x30, UnexpectedFileName = 0x40, UnexpectedSectionName = 0x50
+  }
+  public enum CommState_e { Inactive, Listening, ConnectedFrom, ConnectedTo, SerialActive, Eavesdropping }
+  /// <summary>
+  /// Counter acquisition modes A to D of IEC 60870-5-101 section 7.4.12, in the order of the IEC view's choice.
+  /// </summary>
+  public enum CounterMode_e { ModeA, ModeB, ModeC, ModeD }
+  /*****************************************************************************/
+  public struct Flags_t
+  {
+    public bool BL, SB, NT, IV, EI, CY, T, Threshold, LowLimit, HighLimit, LPC, POP, MCD, GS, SL1, SL2, SL3, SIE, SRD, CL1, CL2, CL3, GC, CYForced, CA, OV;
+    public int TotalsSeqNo;
+  }
+  public struct FileInfo_t
+  {
+    public NameAndSize_t File;
+    public NameAndSize_t Section;
+    public byte Checksum;
+  }
+  /*****************************************************************************/
+  public struct ASDUInformation_t
+  {
+    public int ObjectAddress;
+    public int Value;
+    public float FloatValue;
+    public int Qualifier;
+    public int Length;
+    public Flags_t Flags;
+    public IECTime_t EventTime;
+    public IECTime_t QueryLogRangeStartTime;
+    public FileInfo_t FileInfo;
+  }
+  /*****************************************************************************/
   public enum OperationalMode_e { Controlling, Controlled, Inactive, Listen }
   internal enum SavedMessageType_e {Controlling, Controlled, Text}
   public enum ListeningState_e { Listening, Connected, Uninitialized };
@@ -495,7 +573,7 @@ namespace IEC60870
     ACCPT, FirstFile, LastFile,Subdirectory,FileTransferActive,
   }
   public enum SPI_e { Off = 0, On = 1, Mask = 0x01 }
-  public enum DPI_e { Indeterminate = 0, Off = 1, On = 2, Indeterminate2 = 3 }
+  public enum DPI_e { Indeterminate = 0, Off = 1, On = 2, Indeterminate2 = 3, Mask = 0x03 }
   public enum SPE_e { GS = 0x01, SL1 = 0x02, SL2 = 0x04, SL3 = 0x08, SIE = 0x10, SRD = 0x20 }
   public enum DCO_e { Off = 0x01, On = 0x2, Execute = 0x0, Cancel = 0x80 }
   public enum RCO_e { Lower = 0x01, Higher = 0x2, Execute = 0x0, Cancel = 0x80 }

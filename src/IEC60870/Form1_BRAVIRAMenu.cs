@@ -20,7 +20,7 @@ namespace IEC60870
         {
             this.Font = new System.Drawing.Font("Arial", 11.25F, FontStyle.Regular, GraphicsUnit.Point, 0);
 
-            Controlling     = new Controlling(Font);
+            Controlling     = new ControllingUI(Font);
             Controlled      = new Controlled(Font);
             ToolStripSeparator1 = new ToolStripSeparator();
 

@@ -10,7 +10,7 @@ using System.Numerics;
 namespace IEC60870
 {
     /*****************************************************************************/
-    public partial class IECHandler : Form
+    public partial class Form1 : Form
     {
     }
 }

@@ -23,7 +23,7 @@ public enum IECLongTime_t
 
 namespace IEC60870
 {
-    public partial class IECHandler : Form
+    public partial class Form1 : Form
     {
     }
 }

@@ -18,7 +18,7 @@ internal enum MessagesDisplay_e
 namespace IEC60870
 {
     /*****************************************************************/
-    public partial class IECHandler : Form
+    public partial class Form1 : Form
     {
     }
 }
