@@ -1272,7 +1272,7 @@ public class Controlled
         if ((UserEntries.UseSevenOctetTime == false) && UseTCP)
         {
             if (Utilities.LocalMessageBox("3-Octet event time selected for IEC 60870-5-104. Should this be changed to 7-Octet time?",
-                                "Unadmissible time format selected", "7-Octet", "3-Octet") == DialogResult.Yes)
+                                "Unadmissible time format selected", "7-Octet", "3-Octet") == DialogResult.OK)
             {
                 UserEntries.UseSevenOctetTime = true;
             }

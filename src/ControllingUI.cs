@@ -565,22 +565,303 @@ public class ControllingUI
     // Initialise controlling stations
     //
 
+    // Frame of each request, in ControllingRequests order: the ASDU of the first eight (Test is C_TS_TA_1 on 104),
+    // the 101 data link function of the rest (a Class Poll with Value 1 polls class 1)
+    private ASDUTypes_e[] RequestASDU = { ASDUTypes_e.C_TS_NA_1, ASDUTypes_e.C_IC_NA_1, ASDUTypes_e.C_CI_NA_1, ASDUTypes_e.C_RD_NA_1,
+                                          ASDUTypes_e.C_SC_NA_1, ASDUTypes_e.C_DC_NA_1, ASDUTypes_e.C_RC_NA_1, ASDUTypes_e.C_BO_NA_1 };
+    private IEC101DataLink_e[] RequestFunction = { IEC101DataLink_e.DL_PRM_Func_Class2, IEC101DataLink_e.DL_PRM_Func_Reset_Link_States, IEC101DataLink_e.DL_PRM_Func_Reset_User,
+                                                   IEC101DataLink_e.DL_PRM_Func_Request_Link_States, IEC101DataLink_e.DL_PRM_Func_Test };
+
+    // 104: Down until STARTDT con. 101: Down until the link status comes back, then the link is reset
+    private enum LinkState_e { Down, GotLinkStatus, Up }
+
+    private LinkState_e LinkState;
+    private int SecondsUp;                                          // Seconds since the link came up; rows are due from it
+    private Queue<DataGridViewRow> DueRows = new Queue<DataGridViewRow>();
+    private IECMessage_t Frame;                                     // Frame being built; on 101 kept until answered, to be repeated
+    private bool Waiting, NextFCB, PollClass1;                      // 101: a frame is outstanding, FCB of the next FCV frame, ACD seen
+    private int AnswerTimer, Timeouts, ClassPollCountdown;
+    private int AcknowledgedNR;                                     // 104: N(R) of the last S-frame sent
+
+    // Start the link; does nothing unless this station is starting as the controlling station
     public void InitControllingStations()
     {
+        if (IEC.OperationalMode != OperationalMode_e.Controlling)
+            return;
+
+        IEC.InitIECMessage(ref Frame);
+        LinkState = LinkState_e.Down;
+        Waiting = PollClass1 = false;
+        Timeouts = 0;
+
+        if (UserEntries.IEC60870_5_104)
+        {
+            IEC.IEC104_ns = IEC.IEC104_nr = IEC.IEC104_LastConfirmed_ns = AcknowledgedNR = 0;
+            IEC.BuildIEC104ControlMessage(ref Frame, IEC104Message_e.Control_StartDT_Ack, true);
+            IEC.QueueIECMessageToSend(ref Frame, TransmitType_e.Class1);
+        }
+        else
+            SendNext101();
     }
 
-    // SKELETON: to be written by the controlling work (issue 5)
+    // Queue the rows that are due, count down the 104 t2 and the 101 answer and poll timers, and send what can go.
+    // Returns true when a 101 frame went unanswered this second
     public bool ControllingOneSecondTimer()
     {
-        return false;
+        bool TimedOut = false;
+
+        if (LinkState == LinkState_e.Up)
+        {
+            foreach (DataGridViewRow Row in ControllingStationDataGridView.Rows)
+            {
+                if (RowIsDue(Row))
+                    DueRows.Enqueue(Row);
+            }
+            SecondsUp++;
+            ClassPollCountdown--;
+        }
+
+        if (UserEntries.IEC60870_5_104)
+        {
+            if (IEC.IEC104_t2 > 0 && --IEC.IEC104_t2 == 0)
+                Acknowledge(-1);
+            while (LinkState == LinkState_e.Up && DueRows.Count > 0 && SendRow(DueRows.Peek()))
+                DueRows.Dequeue();
+            return false;
+        }
+
+        // No answer in time: repeat the frame as it was (same FCB), or start the link again after too many
+        if (Waiting && --AnswerTimer < 0)
+        {
+            TimedOut = true;
+            Waiting = false;
+            if (++Timeouts >= UserEntries.ControlledStationFailureLimit)
+            {
+                Timeouts = 0;
+                LinkState = LinkState_e.Down;
+            }
+            else
+            {
+                IEC.QueueIECMessageToSend(ref Frame, TransmitType_e.Class1);
+                Wait();
+            }
+        }
+        SendNext101();
+        return TimedOut;
     }
 
+    // A frame from the controlled station (its points are listed by ShowIECMessage): on 104 STARTDT con starts the
+    // requests, I-frames are acknowledged, N(R) confirms what was sent and TESTFR act is answered; on 101 it answers
+    // the outstanding frame
     public void ProcessControlledMessage(ref IECMessage_t IECMessage)
     {
+        if (UserEntries.IEC60870_5_104)
+        {
+            if (IECMessage.S.IECMessageType == IECMessageType_e.IEC104_Control && Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC104Message_e.Control_StartDT_Con))
+            {
+                IEC.IEC104_DT_Started = true;
+                LinkIsUp();
+            }
+            else if (IECMessage.S.IECMessageType == IECMessageType_e.IEC104_Information)
+                Acknowledge(IECMessage.S.ns);
+
+            // RespondToControllingStation does the N(R), t1 and TESTFR bookkeeping of the controlled station; it only takes
+            // frames marked as coming from the controlling station, and the bookkeeping is the same in this direction
+            IECMessage_t Confirm = IECMessage;
+            Confirm.S.Controlling = true;
+            IEC.RespondToControllingStation(ref Confirm);
+
+            while (LinkState == LinkState_e.Up && DueRows.Count > 0 && SendRow(DueRows.Peek()))
+                DueRows.Dequeue();
+        }
+        else if (Waiting && IECMessage.S.IECMessageType != IECMessageType_e.IEC_Error)
+        {
+            Waiting = false;
+            Timeouts = 0;
+            PollClass1 = IECMessage.S.IEC101DataLinkACD;
+
+            if (LinkState == LinkState_e.Down && IECMessage.S.IEC101DataLinkFunctionCode == IEC101DataLink_e.DL_Secondary_Func_Link_Status)
+                LinkState = LinkState_e.GotLinkStatus;
+            else if (LinkState == LinkState_e.GotLinkStatus && IECMessage.S.IEC101DataLinkFunctionCode == IEC101DataLink_e.DL_Secondary_Func_ACK)
+            {
+                LinkIsUp();
+                ClassPollCountdown = UserEntries.Class12PollPeriod;
+            }
+            SendNext101();
+        }
     }
 
+    private void LinkIsUp()
+    {
+        LinkState = LinkState_e.Up;
+        SecondsUp = 0;
+        DueRows.Clear();
+    }
 
+    // A row is due when it is enabled and used on this medium, First Time seconds after the link came up, then every
+    // Repeat Time seconds (0: once)
+    private bool RowIsDue(DataGridViewRow Row)
+    {
+        int Elapsed = SecondsUp - CellValue(Row, ControllingStationDatagridComponents_e.StartTimeColumnIndex, 0);
+        int Repeat = CellValue(Row, ControllingStationDatagridComponents_e.RepeatTimeColumnIndex, 0);
 
+        return Row.Cells[(int)ControllingStationDatagridComponents_e.EnabledColumnIndex].Value.ToString() == "True"
+            && Row.Cells[(int)(UserEntries.IEC60870_5_104 ? ControllingStationDatagridComponents_e.OKFor104ColumnIndex : ControllingStationDatagridComponents_e.OKFor101ColumnIndex)].Value.ToString() == "True"
+            && (Elapsed == 0 || (Repeat > 0 && Elapsed > 0 && Elapsed % Repeat == 0));
+    }
+
+    private int CellValue(DataGridViewRow Row, ControllingStationDatagridComponents_e Column, int DefaultValue)
+    {
+        return Utilities.IntConvertWithDefault(Row.Cells[(int)Column].Value.ToString(), DefaultValue);
+    }
+
+    // Build and queue the request of a row; false when the 104 k window has no room for it
+    private bool SendRow(DataGridViewRow Row)
+    {
+        int Request = Array.FindIndex(ControllingRequests, r => r.Name == Row.Cells[(int)ControllingStationDatagridComponents_e.RequestTypeColumnIndex].Value.ToString());
+        int Value = CellValue(Row, ControllingStationDatagridComponents_e.ValueColumnIndex, 0);
+
+        if (Request >= RequestASDU.Length)
+        {
+            IEC101DataLink_e Function = RequestFunction[Request - RequestASDU.Length];
+            if (Function == IEC101DataLink_e.DL_PRM_Func_Class2 && Value == 1)
+                Function = IEC101DataLink_e.DL_PRM_Func_Class1;
+            Send101Fixed(Function);
+            return true;
+        }
+
+        ASDUTypes_e Type = (Request == 0 && UserEntries.IEC60870_5_104) ? ASDUTypes_e.C_TS_TA_1 : RequestASDU[Request];
+        int Qualifier = CellValue(Row, ControllingStationDatagridComponents_e.QualifierColumnIndex,
+                                  Type == ASDUTypes_e.C_IC_NA_1 ? (int)QOI_e.GeneralInterrogation : Type == ASDUTypes_e.C_CI_NA_1 ? (int)QCC_e.GeneralInterrogation : 0);
+
+        // A read is a request; the others are activations
+        if (!IEC.StartInformationResponse(ref Frame, UserEntries.LinkAdrs, Type, false, Type == ASDUTypes_e.C_RD_NA_1 ? CauseOfTransmission_e.Requested : CauseOfTransmission_e.Activation,
+                                          CellValue(Row, ControllingStationDatagridComponents_e.CommonAddressColumnIndex, 0)))
+            return false;
+
+        Frame.Data[1] = 1;                      // One information object
+        Frame.S.RunningChecksum++;
+        // The test and the interrogations are for the whole station: object address 0
+        IEC.AddToIECMessageData(ref Frame, Request <= 2 ? 0 : CellValue(Row, ControllingStationDatagridComponents_e.ObjectAddressColumnIndex, 0), UserEntries.ObjectAddressSize);
+
+        switch (Type)
+        {
+            case ASDUTypes_e.C_TS_NA_1:
+            case ASDUTypes_e.C_TS_TA_1:
+                IEC.AddToIECMessageData(ref Frame, 0x55AA, 2);             // Test pattern
+                if (Type == ASDUTypes_e.C_TS_TA_1)
+                    IEC.AddToIECMessageData(ref Frame, IEC.TimeOctets(DateTime.Now, 7), 7);
+                break;
+            case ASDUTypes_e.C_IC_NA_1:
+            case ASDUTypes_e.C_CI_NA_1:
+                IEC.AddToIECMessageData(ref Frame, Qualifier, 1);
+                break;
+            case ASDUTypes_e.C_BO_NA_1:
+                IEC.AddToIECMessageData(ref Frame, Value, 4);
+                break;
+            case ASDUTypes_e.C_RD_NA_1:
+                break;
+            default:                                                        // Command state with its qualifier
+                IEC.AddToIECMessageData(ref Frame, Value | Qualifier, 1);
+                break;
+        }
+        Frame.S.Controlling = true;
+
+        if (UserEntries.IEC60870_5_104)
+        {
+            if (IEC.IEC104_t1 <= 0)
+                IEC.IEC104_t1 = UserEntries.Baseline_T1;
+        }
+        else
+        {
+            // StartInformationResponse wrote a secondary's control octet: put this station's in its place
+            bool Confirmed = UserEntries.UseDataLinkConfirm;
+            byte Control = ControlOctet(Confirmed ? IEC101DataLink_e.DL_PRM_Func_Confirmed_User_Data : IEC101DataLink_e.DL_PRM_Func_Unconfirmed_User_Data, Confirmed);
+            int Offset = (int)IEC101Message_e.OffsetToVariableLengthControlOctet;
+
+            Frame.S.RunningChecksum = (byte)(Frame.S.RunningChecksum - Frame.IECHeader[Offset] + Control);
+            Frame.IECHeader[Offset] = Frame.S.ControlField = Control;
+            Frame.S.LinkAdrs = UserEntries.LinkAdrs;
+            IEC.Expand101ControlOctet(ref Frame);
+            if (Confirmed)
+                Wait();
+        }
+        IEC.SendInformationMessage(ref Frame, TransmitType_e.Class1);
+        return true;
+    }
+
+    // 104: count an I-frame received (ReceivedNS < 0: t2 ran out) and send an S-frame at w unacknowledged or at t2.
+    // IEC104_LastConfirmed_ns holds what the controlled station confirmed (k window, t1); while the receive side is
+    // counted, it holds the N(R) this station last acknowledged instead
+    private void Acknowledge(int ReceivedNS)
+    {
+        int Confirmed = IEC.IEC104_LastConfirmed_ns;
+
+        IEC.IEC104_LastConfirmed_ns = AcknowledgedNR;
+        if (ReceivedNS >= 0)
+            IEC.GotAControlledStationInformationMessage(ReceivedNS);
+        if (ReceivedNS < 0 || IEC.IEC104_Rcv >= UserEntries.BaseLine_W)
+        {
+            IEC.BuildIEC104SupervisoryMessage(ref Frame);
+            IEC.QueueIECMessageToSend(ref Frame, TransmitType_e.Class1);
+            IEC.IEC104_t2 = IEC.IEC104_Rcv = 0;
+        }
+        AcknowledgedNR = IEC.IEC104_LastConfirmed_ns;
+        IEC.IEC104_LastConfirmed_ns = Confirmed;
+    }
+
+    // 101: one frame outstanding at a time. Link status, then reset, then class 1 polls while ACD is set, the rows that
+    // are due, and a class 2 poll every class poll period
+    private void SendNext101()
+    {
+        if (Waiting)
+            return;
+
+        if (LinkState == LinkState_e.Down)
+            Send101Fixed(IEC101DataLink_e.DL_PRM_Func_Request_Link_States);
+        else if (LinkState == LinkState_e.GotLinkStatus)
+            Send101Fixed(IEC101DataLink_e.DL_PRM_Func_Reset_Link_States);
+        else if (PollClass1)
+            Send101Fixed(IEC101DataLink_e.DL_PRM_Func_Class1);
+        else if (DueRows.Count > 0)
+            SendRow(DueRows.Dequeue());
+        else if (ClassPollCountdown <= 0)
+        {
+            Send101Fixed(IEC101DataLink_e.DL_PRM_Func_Class2);
+            ClassPollCountdown = UserEntries.Class12PollPeriod;
+        }
+    }
+
+    // 101: a fixed length frame, answered by the controlled station; class polls and test link carry FCV
+    private void Send101Fixed(IEC101DataLink_e Function)
+    {
+        bool FCV = (Function == IEC101DataLink_e.DL_PRM_Func_Class1 || Function == IEC101DataLink_e.DL_PRM_Func_Class2 || Function == IEC101DataLink_e.DL_PRM_Func_Test);
+
+        IEC.BuildIEC101FixedLengthMessage(ref Frame, UserEntries.LinkAdrs, ControlOctet(Function, FCV));
+        IEC.QueueIECMessageToSend(ref Frame, TransmitType_e.Class1);
+        if (Function == IEC101DataLink_e.DL_PRM_Func_Reset_Link_States)
+            NextFCB = true;
+        Wait();
+    }
+
+    // 101 primary control octet; the FCB toggles on each new frame with FCV
+    private byte ControlOctet(IEC101DataLink_e Function, bool FCV)
+    {
+        int Control = (int)IEC101DataLink_e.PRM | (int)Function;
+
+        if (FCV)
+        {
+            Control |= (int)IEC101DataLink_e.FCV | (NextFCB ? (int)IEC101DataLink_e.FCB : 0);
+            NextFCB = !NextFCB;
+        }
+        return (byte)Control;
+    }
+
+    private void Wait()
+    {
+        Waiting = true;
+        AnswerTimer = UserEntries.ResponseTimeout;
+    }
 
 
     // Right click in datagrid

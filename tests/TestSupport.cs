@@ -15,7 +15,7 @@ internal static class Ui
 
     // The main window as Program.Main builds it, shown. The views share static parts (EventLog,
     // PointView, IEC), so there is one window for the whole run; each test gets it back idle,
-    // docked and with empty grids.
+    // docked, with start settings and empty grids.
     public static Form1 Start()
     {
         if (Main == null)
@@ -25,8 +25,9 @@ internal static class Ui
         }
         Main.StopCommunication();
         Main.DockAllToolStripMenuItem.PerformClick();
-        Main.Controlling.Reset();
-        Main.Controlled.Clear();
+        Main.OneSecondTimer.Start();
+        AnswerDialogs(DialogResult.OK);
+        Main.NewToolStripMenuItem.PerformClick();           // every setting back to its start value, both grids empty
         Pump(100);
         return Main;
     }

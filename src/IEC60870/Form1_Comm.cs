@@ -75,9 +75,12 @@ namespace IEC60870
             IEC.ReadyToStartCommunication(false);
             IEC.OperationalMode = OperationalMode_e.Controlled;
 
+            // The point list takes the grid's values only once the station is no longer inactive
+            SetCommState(UserEntries.IEC60870_5_104 ? CommState_e.Listening : CommState_e.SerialActive);
             if (!Controlled.PrepareControlledView(UserEntries.IEC60870_5_104, SinglePointsPacked, BackgroundClass1, RequireSelect, UseShortAck))
             {
                 IEC.OperationalMode = OperationalMode_e.Inactive;
+                SetCommState(CommState_e.Inactive);
                 return false;
             }
             Controlled.DisableControlledGrid(true);
@@ -275,7 +278,7 @@ namespace IEC60870
                     if (UserEntries.IEC60870_5_104)
                     {
                         bool FromControllingStation = false, FromControlledStation = false;
-                        byte[] Captured = new byte[(int)MiscParameters_e.InputBufferSize];
+                        byte[] Captured = new byte[512];
                         int Length;
 
                         while ((Length = TCP.ReadEavesdropInformation(ref Captured, ref FromControllingStation, ref FromControlledStation, ref ArrivalTime)) > 0)
