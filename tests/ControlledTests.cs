@@ -93,10 +93,9 @@ public class ControlledTests
     public void Controlled101AnswersLinkStatusResetAndClassPolls()
     {
         Form1 Main = Ui.Start();
-        Process Socat = Process.Start("socat", "pty,raw,echo=0,link=/tmp/iec101a pty,raw,echo=0,link=/tmp/iec101b");
+        Process Socat = Ui.Line("/tmp/iec101a", "/tmp/iec101b");
         try
         {
-            Assert.True(Ui.PumpUntil(() => File.Exists("/tmp/iec101a") && File.Exists("/tmp/iec101b"), 5000));
             Main.SerialRadioButton.Checked = true;
             Main.ControllingComPortTextBox.Text = "/tmp/iec101a";
             AddPoints(Main);

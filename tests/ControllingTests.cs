@@ -128,12 +128,11 @@ public class ControllingTests
     public void Over101TheLinkIsResetPolledAndAConfirmedRequestIsRepeatedUntilAnswered()
     {
         Form1 Main = Ui.Start();
-        Process Socat = Process.Start("socat", "pty,raw,echo=0,link=/tmp/c1 pty,raw,echo=0,link=/tmp/c2");
+        Process Socat = Ui.Line("/tmp/c1", "/tmp/c2");
         BRAVIRASerial Line = new BRAVIRASerial();                   // the controlled station's end
         Main.OneSecondTimer.Stop();
         try
         {
-            Assert.True(Ui.PumpUntil(() => File.Exists("/tmp/c1") && File.Exists("/tmp/c2")));
             Main.SerialRadioButton.Checked = true;
             Main.ControlledComPortTextBox.Text = "/tmp/c1";
             Main.LinkAddressTextBox.Text = "3";

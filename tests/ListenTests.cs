@@ -9,11 +9,10 @@ public class ListenTests
     public void Listen101ShowsTheFramesOfBothStationsWithTheirDirection()
     {
         Form1 Main = Ui.Start();
-        Process ToControlling = Process.Start("socat", "pty,raw,echo=0,link=/tmp/iecla pty,raw,echo=0,link=/tmp/ieclb");
-        Process ToControlled = Process.Start("socat", "pty,raw,echo=0,link=/tmp/iecca pty,raw,echo=0,link=/tmp/ieccb");
+        Process ToControlling = Ui.Line("/tmp/iecla", "/tmp/ieclb");
+        Process ToControlled = Ui.Line("/tmp/iecca", "/tmp/ieccb");
         try
         {
-            Assert.True(Ui.PumpUntil(() => File.Exists("/tmp/iecla") && File.Exists("/tmp/ieclb") && File.Exists("/tmp/iecca") && File.Exists("/tmp/ieccb")));
             Main.SerialRadioButton.Checked = true;
             Main.ControllingComPortTextBox.Text = "/tmp/iecla";
             Main.ControlledComPortTextBox.Text = "/tmp/iecca";

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -75,6 +77,16 @@ internal static class Ui
         };
         Timer.Start();
         return Titles;
+    }
+
+    // A pty pair from socat: the line between two serial ends, at the paths A and B
+    public static Process Line(string A, string B)
+    {
+        File.Delete(A);
+        File.Delete(B);
+        Process Socat = Process.Start("socat", "pty,raw,echo=0,link=" + A + " pty,raw,echo=0,link=" + B);
+        Assert.True(PumpUntil(() => File.Exists(A) && File.Exists(B)));
+        return Socat;
     }
 
     public static T Find<T>(Control Parent, Func<T, bool> Match = null) where T : Control
