@@ -129,7 +129,7 @@ public class MessagesTests : IDisposable
         Feed(false, SinglePoint);
         RichTextBox Rtb = Main.MessagesRTB;
         int First = Rtb.Text.IndexOf("Single Point"), Second = Rtb.Text.IndexOf("Single Point", First + 1);
-        Rtb.Select(0, 0);
+        Rtb.Select(Rtb.TextLength, 0);                                      // where new frames leave the caret
 
         Ui.AnswerDialogs(DialogResult.OK, Dialog => Dialog.Controls.OfType<TextBox>().First().Text = "single point");
         Main.MessagesFindToolStripMenuItem.PerformClick();

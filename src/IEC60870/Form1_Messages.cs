@@ -284,7 +284,9 @@ namespace IEC60870
 
             if (Dialog.ShowDialog() == DialogResult.OK)
             {
+                // A new search starts at the top: new frames leave the caret at the end
                 SearchText = SearchBox.Text;
+                MessagesRTB.Select(0, 0);
                 FindInMessages(SearchDirection.Down);
             }
             Dialog.Dispose();
