@@ -73,7 +73,7 @@ public static class PointView
         PointListView.AllowUserToAddRows = false;
         PointListView.ReadOnly = true;
         PointListView.Rows.Clear();
-        // Column names are read from PointDataGridColumnsInfo by the same index, so PointClmCount
+        // Column names are read from PointDataGridColumnsInfo by the same index, so NumberOfColumns
         // must not exceed that table's length.
         for (int clmn = 0; clmn < (int)PointListDatagridComponents_e.NumberOfColumns; clmn++)   /* Point List View  */
         {
