@@ -15,6 +15,8 @@ public class MessagesTests : IDisposable
     // 104 I-frames: a general interrogation to common address 7, and single point 100 = On in answer
     private static readonly byte[] Interrogation = { 0x68, 0x0E, 0x00, 0x00, 0x00, 0x00, 0x64, 0x01, 0x06, 0x00, 0x07, 0x00, 0x00, 0x00, 0x00, 0x14 };
     private static readonly byte[] SinglePoint = { 0x68, 0x0E, 0x00, 0x00, 0x02, 0x00, 0x01, 0x01, 0x14, 0x00, 0x07, 0x00, 0x64, 0x00, 0x00, 0x01 };
+    // and single command 500 = On after it
+    private static readonly byte[] SingleCommand = { 0x68, 0x0E, 0x02, 0x00, 0x02, 0x00, 0x2D, 0x01, 0x06, 0x00, 0x07, 0x00, 0xF4, 0x01, 0x00, 0x01 };
 
     public MessagesTests()
     {
@@ -61,15 +63,18 @@ public class MessagesTests : IDisposable
         Feed(true, StartDT.IECHeader, new DateTime(2024, 3, 5, 14, 2, 7, 123));
         Feed(true, Interrogation);
         Feed(false, SinglePoint);
+        Feed(true, SingleCommand);
 
         string Text = Main.MessagesRTB.Text;
         Assert.Contains("05-Mar-2024 14:02:07.123  From Controlling Station\n68 04 07 00 00 00 \nU-Format STARTDT act\n", Text);
         Assert.Contains("68 0E 00 00 00 00 64 01 06 00 07 00 00 00 00 14 \nI-Format N(S):0 N(R):0\nGeneral Interrogation  Cause:Activation  Common Address:7\n", Text);
         Assert.Contains("From Controlled Station\n", Text);
         Assert.Contains("I-Format N(S):0 N(R):1\nSingle Point  Cause:StationInterrogation  Common Address:7\n     Object Flags        Value     Time\n     100                 On\n", Text);
-        Assert.Equal("2", Main.ControllingGoodTextBox.Text);
+        // The command's line shows no value left from an earlier frame
+        Assert.Matches("Single Cmd  Cause:Activation  Common Address:7\n     Object Flags        Value     Time\n     500    Execute, On, No Pulse Information *\n", Text);
+        Assert.Equal("3", Main.ControllingGoodTextBox.Text);
         Assert.Equal("1", Main.ControlledGoodTextBox.Text);
-        Assert.Equal(3, Main.SavedMessageCount);
+        Assert.Equal(4, Main.SavedMessageCount);
 
         // Only the monitor-direction point goes to the Point List
         Assert.Equal(1, PointView.PointListView.Rows.Count);

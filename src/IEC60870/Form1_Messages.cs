@@ -250,6 +250,14 @@ namespace IEC60870
                 case ASDUTypes_e.M_BO_TB_1:
                 case ASDUTypes_e.C_BO_NA_1:
                     return "0x" + Information.Value.ToString("X");
+                case ASDUTypes_e.C_SC_NA_1:
+                case ASDUTypes_e.C_DC_NA_1:
+                case ASDUTypes_e.C_RC_NA_1:
+                case ASDUTypes_e.C_RP_NA_1:
+                case ASDUTypes_e.C_RD_NA_1:
+                case ASDUTypes_e.C_CS_NA_1:
+                case ASDUTypes_e.C_CD_NA_1:
+                    return "";  // the parser fills no value for these
             }
             return Information.Value.ToString();
         }
