@@ -122,7 +122,7 @@ public class BRAVIRASerial
                             {
                             Available = Length;
                             }
-                        ControlledSerialPort.Read(Block, Offset, Available);
+                        Available = ControlledSerialPort.Read(Block, Offset, Available);
                         return Available;
                         }
                     }
@@ -138,7 +138,7 @@ public class BRAVIRASerial
                             {
                             Available = Length;
                             }
-                        ControllingSerialPort.Read(Block, Offset, Available);
+                        Available = ControllingSerialPort.Read(Block, Offset, Available);
                         return Available;
                         }
                     }

@@ -111,7 +111,15 @@ public class CDOANTCP
                     ListenSocket = new Socket(AddrList[i].AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                     ListenSocket.Blocking = false;
                     IPEndPoint IPEP = new IPEndPoint(AddrList[i], UserEntries.IPPort);
-                    ListenSocket.Bind(IPEP);
+                    try
+                        {
+                        ListenSocket.Bind(IPEP);
+                        }
+                    catch
+                        {
+                        // port in use: the caller reports it, and Close releases the socket
+                        return false;
+                        }
                     // 1 means we can only accept 1 incoming connection
                     ListenSocket.Listen(1);
                     Result = true;
@@ -341,6 +349,10 @@ public class CDOANTCP
                 {
                 }
                 }
+            if (PromiscuousListenSocket != null)
+                {
+                PromiscuousListenSocket.Close();
+                }
             }
         //****************************************************************************************************
         public int ReadFromControlled(ref byte[] Block, int StartingIndex, int MaxOctetsToRead, ref bool Disconnected)
@@ -364,7 +376,7 @@ public class CDOANTCP
                     }
                 try
                     {
-                    stm.Read(Block, StartingIndex, Available);
+                    Available = stm.Read(Block, StartingIndex, Available);
                     }
                 catch(Exception)
                     {
@@ -410,6 +422,7 @@ public class CDOANTCP
                 {
                 if (ControllingStationDisconnected())
                     {
+                    IncomingConnectionSocket.Close();
                     Listening = ListeningState_e.Listening;
                     Disconnected = true;
                     return 0;
@@ -655,7 +668,7 @@ public static class Utilities
     private static void DrawBoxAround(ref GroupBox gb,Graphics g)
         {
         SolidBrush BrusToUse = new SolidBrush(Color.Black);
-        Pen PenToUse = new Pen(new SolidBrush(Color.Black));
+        Pen PenToUse = new Pen(BrusToUse);
         SizeF BoxSize = g.MeasureString(gb.Text, gb.Font);
         Rectangle OuterBox = new Rectangle(gb.ClientRectangle.X, gb.ClientRectangle.Y + (int)(BoxSize.Height / 2),
                             gb.ClientRectangle.Width - 1, gb.ClientRectangle.Height - (int)(BoxSize.Height / 2) - 1);
@@ -664,6 +677,8 @@ public static class Utilities
         g.DrawLine(PenToUse, new Point(OuterBox.X, OuterBox.Y + OuterBox.Height), new Point(OuterBox.X + OuterBox.Width, OuterBox.Y + OuterBox.Height));
         g.DrawLine(PenToUse, new Point(OuterBox.X, OuterBox.Y), new Point(OuterBox.X + gb.Padding.Left, OuterBox.Y));
         g.DrawLine(PenToUse, new Point((OuterBox.X + gb.Padding.Left) + (int)BoxSize.Width, OuterBox.Y), new Point(OuterBox.X + OuterBox.Width, OuterBox.Y));
+        PenToUse.Dispose();
+        BrusToUse.Dispose();
         }
     //****************************************************************************************************
     //**** Standard MessageBox that allow for OK or Cancel buttons with user-defined button text, with a fixed size.
@@ -727,7 +742,9 @@ public static class Utilities
         SecondaryDesktop.MinimizeBox = false;
         SecondaryDesktop.MaximizeBox = false;
         SecondaryDesktop.ControlBox = false;
-        return SecondaryDesktop.ShowDialog();
+        DialogResult Result = SecondaryDesktop.ShowDialog();
+        SecondaryDesktop.Dispose();
+        return Result;
         }
     //****************************************************************************************************
     public static IPAddress UInt32ToIPAddress(uint value)
@@ -854,7 +871,7 @@ public static class XMLSupport
     //****************************************************************************************************
     public static void WriteElement(StreamWriter sw, string Name,int Value)
         {
-        XMLSupport.WriteElement(sw, XMLSupport.ConvertStringToXMLString(Name), Value.ToString());
+        XMLSupport.WriteElement(sw, Name, Value.ToString());
         }
     public static void WriteElement(StreamWriter sw, string Name, string Value)
         {
@@ -897,7 +914,7 @@ public static class XMLSupport
         }
     public static void AddAttribute(StreamWriter sw, string Name, int Value)
         {
-        XMLSupport.AddAttribute(sw,XMLSupport.ConvertStringToXMLString(Name), Value.ToString());
+        XMLSupport.AddAttribute(sw,Name, Value.ToString());
         }
     public static void EndAttribute(StreamWriter sw)
         {
@@ -1040,7 +1057,6 @@ public static class XMLSupport
                         break;
                     case ('&'):
                         StringBuilder sbReplace = new StringBuilder();
-                        sb.Remove(sb.Length - 1, 1);
                         while (!sr.EndOfStream)
                             {
                             nextchar = sr.Read();
@@ -1051,22 +1067,23 @@ public static class XMLSupport
                                 }
                             sbReplace.Append((char)nextchar);
                             }
+                        // The decoded character takes the place of the ';' as the next one to add
                         switch (sbReplace.ToString())
                             {
                             case "lt":
-                                sb.Append('<');
+                                nextchar = '<';
                                 break;
                             case "gt":
-                                sb.Append('>');
+                                nextchar = '>';
                                 break;
                             case "amp":
-                                sb.Append('&');
+                                nextchar = '&';
                                 break;
                             case "apos":
-                                sb.Append('\'');
+                                nextchar = '\'';
                                 break;
                             case "quot":
-                                sb.Append('\"');
+                                nextchar = '\"';
                                 break;
                             default:
                                 break;

@@ -81,7 +81,7 @@ public class SettingsTests : IDisposable
         string[] Rows = ControlledRows();
         Assert.NotEmpty(Rows);
 
-        // Change every setting; of the event boxes only those of the monitor direction stay checked
+        // Change every setting, text ones to text the file escapes; of the event boxes only those of the monitor direction stay checked
         foreach (Control c in SettingControls())
         {
             if (c is CheckBox && !c.Text.StartsWith("M_"))
@@ -89,7 +89,7 @@ public class SettingsTests : IDisposable
             else if (c is ComboBox)
                 ((ComboBox)c).SelectedIndex = (((ComboBox)c).SelectedIndex + 1) % ((ComboBox)c).Items.Count;
             else if (c is TextBox)
-                c.Text = int.TryParse(c.Text, out int Number) ? (Number + 3).ToString() : "Name" + c.Location.Y;
+                c.Text = int.TryParse(c.Text, out int Number) ? (Number + 3).ToString() : "R&D's" + c.Location.Y;
         }
         foreach (RadioButton Button in SettingControls().OfType<RadioButton>().Where(b => !b.Checked).ToList())
             Button.Checked = true;

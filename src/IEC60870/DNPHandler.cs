@@ -419,7 +419,7 @@ namespace IEC60870
   internal enum NetworkEquates
   {
     /// <summary>
-    /// Byte offsets into a raw IPv4 header (source at 16, destination at 20, protocol at 9) and
+    /// Byte offsets into a raw IPv4 header (source at 12, destination at 16, protocol at 9) and
     /// into a TCP header (ports at 0 and 2); the protocol numbers are 6 for TCP and 17 for UDP.
     /// </summary>
     MinimumIPHeaderLength = 60,
@@ -428,9 +428,9 @@ namespace IEC60870
     IPHeaderLengthlength = 1,
     TotalLengthOffset = 2,
     TotalLengthSize = 2,
-    SourceIPOffset = 16,
+    SourceIPOffset = 12,
     SourceIPLength = 4,
-    DestIPOffset = 20,
+    DestIPOffset = 16,
     DestIPLength = 4,
     ProtocolOffset = 9,
     ProtocolLength = 1,
