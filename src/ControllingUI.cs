@@ -498,7 +498,7 @@ public class ControllingUI
                                             btnOK, btnCancel });
 
         //
-        // Show the form, then hand back what was entered
+        // Show the form, then hand back what was entered and release it
         //
         DialogResult Result = frm.ShowDialog();
         RequestIndex = Math.Max(RequestTypeCombobox.SelectedIndex, 0);
@@ -507,6 +507,7 @@ public class ControllingUI
         CommonAddress = TextBoxCommonAddress.Text;
         ObjectAddress = TextBoxObjectAddress.Text;
         Value = TextBoxValue.Text;
+        frm.Dispose();
         return Result;
     }
 
@@ -901,7 +902,8 @@ public class ControllingUI
             }
 
             // Place the menu - we can't use the mouse location as we just accessed right mouse click
-            TempMenu.Show(ControllingStationDataGridView.Location.X +
+            TempMenu.Show(ControllingStationDataGridView.Parent,
+                          ControllingStationDataGridView.Location.X +
                           ControllingStationDataGridView.Width / 2,
                           ControllingStationDataGridView.Location.Y +
                           ControllingStationDataGridView.Height / 2);

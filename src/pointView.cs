@@ -97,13 +97,14 @@ public static class PointView
     {
         int ptr;          /* Points to point info */
         int dlptr = -1;   /* Points to last link for deletion  */
-        int sanity = 250;
+        int sanity = PointListView.Rows.Count + 1;
 
         // ChangeTimerLink heads a singly linked chain of row indices with a positive Countdown,
         // ending at -1.
         for (ptr = ChangeTimerLink; ptr >= 0; ptr = PointInfo[ptr].CountDownLink)
         {
-            // A corrupted chain could loop forever; after 250 steps everything is reset instead.
+            // A corrupted chain could loop forever; after more steps than there are rows everything is
+            // reset instead.
             if (--sanity <= 0)
             {
                 CommunicationStopped();
@@ -145,11 +146,13 @@ public static class PointView
     /// </summary>
     public static void CommunicationStopped()
     {
-        // Empties the change chain and clears all highlighting so no stale row index is followed.
-        LastMatch = NumberOfPointsShown = 0;
+        // Empties the change chain and clears all highlighting and countdowns so no stale row index
+        // is followed. The rows stay shown, and searched by later updates.
+        LastMatch = 0;
         ChangeTimerLink = -1;
         for (int i = 0; i < PointListView.Rows.Count; i++)
         {
+            PointInfo[i].Countdown = 0;
             PointListView.Rows[i].Selected = false;
         }
     }

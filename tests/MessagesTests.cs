@@ -83,6 +83,39 @@ public class MessagesTests : IDisposable
 
     }
 
+    // 104 I-frame of 100 single points in sequence from object address First, all On
+    private static byte[] Points(int First)
+    {
+        byte[] Frame = Enumerable.Repeat((byte)1, 115).ToArray();
+        new byte[] { 0x68, 113, 0, 0, 2, 0, 1, 0xE4, 0x14, 0, 7, 0, (byte)First, (byte)(First >> 8), 0 }.CopyTo(Frame, 0);
+        return Frame;
+    }
+
+    [Fact]
+    public void PointListKeepsItsRowsThroughAGeneralInterrogationTickAndAStop()
+    {
+        UseMedium(true);
+        Feed(false, Points(1));
+        Feed(false, Points(101));
+        Feed(false, Points(201));
+        DataGridViewRowCollection Rows = PointView.PointListView.Rows;
+        Assert.Equal(300, Rows.Count);
+
+        // 300 points updated in the last seconds stay highlighted through a tick
+        PointView.PointListViewOneSecondTimer();
+        Assert.All(Rows.Cast<DataGridViewRow>(), r => Assert.True(r.Selected));
+
+        // After a stop the rows stay; the same points update them, with no row added, highlighted for 5 ticks
+        Main.StopCommunication();
+        Feed(false, Points(101));
+        Assert.Equal(300, Rows.Count);
+        Assert.Equal(Enumerable.Range(1, 300).Select(i => i.ToString()), Rows.Cast<DataGridViewRow>().Select(r => r.Cells[(int)PointListDatagridComponents_e.ObjectAddressColumnIndex].Value));
+        Assert.Equal(Enumerable.Range(0, 300).Select(i => i >= 100 && i < 200), Rows.Cast<DataGridViewRow>().Select(r => r.Selected));
+        for (int i = 0; i < 5; i++)
+            PointView.PointListViewOneSecondTimer();
+        Assert.DoesNotContain(Rows.Cast<DataGridViewRow>(), r => r.Selected);
+    }
+
     [Fact]
     public void EventsLogTheSelectedTypesWithTheirTime()
     {

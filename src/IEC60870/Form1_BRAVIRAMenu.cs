@@ -138,7 +138,7 @@ namespace IEC60870
                                                                                DockPointListToolStripMenuItem,
                                                                                DockAllToolStripMenuItem });
             DockToolStripMenuItem.Name = "DockToolStripMenuItem";
-            FileToolStripMenuItem.Size = new System.Drawing.Size(37, 20);
+            DockToolStripMenuItem.Size = new System.Drawing.Size(170, 22);
             DockToolStripMenuItem.Text = "Dock";
 
             UndockToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { UndockConfigToolStripMenuItem,
@@ -149,7 +149,7 @@ namespace IEC60870
                                                                                  UndockEventToolStripMenuItem,
                                                                                  UndockPointListToolStripMenuItem});
             UndockToolStripMenuItem.Name = "UndockToolStripMenuItem";
-            FileToolStripMenuItem.Size = new System.Drawing.Size(37, 20);
+            UndockToolStripMenuItem.Size = new System.Drawing.Size(170, 22);
             UndockToolStripMenuItem.Text = "Undock";
 
 
