@@ -374,7 +374,7 @@ public static class IEC
     public static void InitIECMessage( ref IECMessage_t IECMessage)
     {
         IECMessage.Data = new byte[256];
-        IECMessage.IECHeader = new byte[6];
+        IECMessage.IECHeader = new byte[7];
         IECMessage.ASDUInformation = new ASDUInformation_t[245];
 
         IECMessage.S.DataLength = IECMessage.S.HeaderLength = 0;
@@ -693,7 +693,7 @@ public static class IEC
         switch (size)
         {
             case 2:
-                IECMessage.ASDUInformation[ASDUEntry].EventTime.TimeSpan = new TimeSpan(Value);
+                IECMessage.ASDUInformation[ASDUEntry].EventTime.TimeSpan = TimeSpan.FromMilliseconds(Value);
                 break;
 
             case 3:
@@ -1326,7 +1326,7 @@ public static class IEC
             if( IECMessage.S.SQ)
                 ASDU++;
             else
-                ASDU = IECByteToInt(ref IECMessage.Data, ref DataIndex, UserEntries.ObjectAddressSize, true);
+                ASDU = IECByteToInt(ref IECMessage.Data, ref DataIndex, UserEntries.ObjectAddressSize);
         }
     }
 
@@ -1468,7 +1468,7 @@ public static class IEC
 
                     if (!IECMessage.S.InternallyGeneratedMessage)
                     {
-                        int OldValue = IEC104_nr + 1;
+                        int OldValue = (IEC104_nr + 1) & 0x7FFF;
                         IEC104_nr = (IECMessage.S.ns + 1) & 0x7FFF;
                         if (IEC104_nr != OldValue)
                             Ret = ParseStatus_e.BadNR;
@@ -1722,6 +1722,7 @@ public static class IEC
                     TossBytes(ref Bfr, ref Length, VariableOctetsUntilASDU);
 
                     IncomingIECMessage.S.DataLength = MsgLength + 4 - VariableOctetsUntilASDU;     // FYI IncomingIECMessage.S.ASDUType is in first DataByte
+                    MsgLength = IncomingIECMessage.S.DataLength;                                    // The header is tossed already; the rest of the frame is left
                     System.Buffer.BlockCopy(Bfr, 0, IncomingIECMessage.Data, 0, IncomingIECMessage.S.DataLength);
 
                     if (ChecksumMismatch)
@@ -2034,7 +2035,7 @@ public static class IEC
                 return (4);
 
             case ASDUTypes_e.M_ST_TA_1: case ASDUTypes_e.M_BO_NA_1: case ASDUTypes_e.M_ME_NC_1: case ASDUTypes_e.M_IT_NA_1:
-            case ASDUTypes_e.M_PS_NA_1: case ASDUTypes_e.P_ME_NC_1: case ASDUTypes_e.F_LS_NA_1:
+            case ASDUTypes_e.M_PS_NA_1: case ASDUTypes_e.P_ME_NC_1: case ASDUTypes_e.F_LS_NA_1: case ASDUTypes_e.C_SE_NC_1:
                 return (5);
 
             case ASDUTypes_e.M_ME_TA_1: case ASDUTypes_e.M_ME_TB_1: case ASDUTypes_e.M_EP_TA_1: case ASDUTypes_e.F_FR_NA_1:
@@ -2044,7 +2045,7 @@ public static class IEC
                 return (7);
 
             case ASDUTypes_e.M_BO_TA_1: case ASDUTypes_e.M_ME_TC_1: case ASDUTypes_e.M_IT_TA_1:          // 3 octets plus 5 for event time
-            case ASDUTypes_e.M_SP_TB_1: case ASDUTypes_e.M_DP_TB_1: case ASDUTypes_e.M_BO_TB_1: case ASDUTypes_e.M_IT_TB_1: 
+            case ASDUTypes_e.M_SP_TB_1: case ASDUTypes_e.M_DP_TB_1:
                 return (8);
 
             case ASDUTypes_e.C_TS_TA_1:
@@ -2056,7 +2057,7 @@ public static class IEC
             case ASDUTypes_e.M_EP_TE_1: case ASDUTypes_e.M_EP_TF_1:
                 return (11);
 
-            case ASDUTypes_e.M_ME_TF_1: case ASDUTypes_e.C_SE_NC_1:
+            case ASDUTypes_e.M_ME_TF_1: case ASDUTypes_e.M_BO_TB_1: case ASDUTypes_e.M_IT_TB_1:
                 return (12);
 
             case ASDUTypes_e.F_DR_TA_1:
@@ -2220,7 +2221,7 @@ public static class IEC
     {
         if( UserEntries.IEC60870_5_104)
         {
-            if (Difference(IEC104_LastConfirmed_ns, IEC104_ns, 32767) < UserEntries.BaseLine_K)
+            if (Difference(IEC104_LastConfirmed_ns, IEC104_ns, 32768) < UserEntries.BaseLine_K)
             {
                 InitProcessInformation(ref IECMessage);
                 IECMessage.S.DataLength = 0;
@@ -2586,7 +2587,7 @@ public static class IEC
 
         if (UserEntries.IEC60870_5_104)
         {
-            if (Difference(IEC104_LastConfirmed_ns, IEC104_ns, 32767) < UserEntries.BaseLine_K)
+            if (Difference(IEC104_LastConfirmed_ns, IEC104_ns, 32768) < UserEntries.BaseLine_K)
             {
                 IECMessageToSend.S.DataLength = IECMessage.S.DataLength;
                 IECMessageToSend.Data[2]  = (byte)Cause;
@@ -2783,9 +2784,10 @@ public static class IEC
     {
         if (StartInformationResponse(ref IECMessageToSend, LinkAdrs, ASDUTypes_e.M_EI_NA_1, false, CauseOfTransmission_e.Initialized, CommonAdrs))
         {
-            AddToIECMessageData(ref IECMessageToSend, 1);              // COI specifying local power on
+            IECMessageToSend.Data[1] = 1;               // One information object
+            IECMessageToSend.S.RunningChecksum++;       // "
             AddToIECMessageData(ref IECMessageToSend, 0, UserEntries.ObjectAddressSize);          // Must be 0 in this context according to IEC101
-            AddToIECMessageData(ref IECMessageToSend, 0);              // I don't know what this is
+            AddToIECMessageData(ref IECMessageToSend, 1);              // COI specifying local power on
             SendInformationMessage(ref IECMessageToSend, TransmitType_e.Class1);
         }
     }

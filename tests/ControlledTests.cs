@@ -119,7 +119,9 @@ public class ControlledTests
                 byte[] Class2 = Ask(Fixed(0x7B, Link), 5);                             // class 2 poll (FCB 1)
                 Assert.Contains(Class2[0], new byte[] { 0x10, 0x68 });
                 Assert.Equal(0x20, Class2[1] & 0x20);                                 // ACD: class 1 data waits
-                Assert.Equal(0x68, Ask(Fixed(0x5A, Link), 1)[0]);                     // class 1 poll (FCB 0): user data
+                byte[] Class1 = Ask(Fixed(0x5A, Link), 17);                           // class 1 poll (FCB 0): end of initialization
+                Assert.Equal(new byte[] { 0x68, 11, 11, 0x68 }, Class1.Take(4).ToArray());
+                Assert.Equal(new byte[] { 70, 1, 4, 0, 1, 0, 0, 0, 1 }, Class1.Skip(6).Take(9).ToArray());    // one object, address 0, its cause last
             }
         }
         finally

@@ -39,8 +39,8 @@ public class MessagesTests : IDisposable
         IEC.ReadyToStartCommunication(false);
     }
 
-    // As Form1_Comm does: parse the bytes, then show every frame queued
-    private void Feed(bool FromControlling, byte[] Bytes, DateTime ArrivalTime = default(DateTime))
+    // As Form1_Comm does: parse the bytes, then show every frame queued; returns the last one
+    private IECMessage_t Feed(bool FromControlling, byte[] Bytes, DateTime ArrivalTime = default(DateTime))
     {
         IECMessage_t Message = new IECMessage_t();
         int Length = Bytes.Length;
@@ -50,6 +50,7 @@ public class MessagesTests : IDisposable
         IEC.InitIECMessage(ref Message);
         while (IEC.GetNextIECRecMessage(ref Message))
             Main.ShowIECMessage(ref Message);
+        return Message;
     }
 
     [Fact]
@@ -123,6 +124,26 @@ public class MessagesTests : IDisposable
         Assert.Equal("1", Main.ControllingBadTextBox.Text);
         Assert.Equal("0", Main.ControllingGoodTextBox.Text);
         Assert.Contains("\n10 49 03 [4D] 16 \nBad frame: Request Link States, DIR:0, PRM:1, FCV:0, Data Link Address:3\n", Main.MessagesRTB.Text);
+    }
+
+    [Fact]
+    public void Two101FramesInOneBufferWithATwoOctetLinkAddressAreBothShown()
+    {
+        Main.SerialRadioButton.Checked = true;
+        Main.DataLinkAddressSizeComboBox.SelectedItem = "2";
+        Main.CauseOfTransmissionSizeComboBox.SelectedItem = Main.CommonAddressSizeComboBox.SelectedItem = "1";
+        UseMedium(false);
+
+        // From link 258: single points 40000 = On and 40001 = Off, then a protection event of object 5 that lasted 1234 ms
+        IECMessage_t Last = Feed(false, new byte[] { 0x68, 0x0D, 0x0D, 0x68, 0x08, 0x02, 0x01, 0x01, 0x02, 0x03, 0x07, 0x40, 0x9C, 0x01, 0x41, 0x9C, 0x00, 0xD2, 0x16,
+                                                     0x68, 0x0F, 0x0F, 0x68, 0x08, 0x02, 0x01, 0x11, 0x01, 0x03, 0x07, 0x05, 0x00, 0x02, 0xD2, 0x04, 0x39, 0x30, 0x22, 0x8F, 0x16 });
+
+        string Text = Main.MessagesRTB.Text;
+        Assert.Contains("Length:13, Data Link Address:258\nSingle Point  Cause:Spontaneous  Common Address:7\n", Text);
+        Assert.Contains("\n     40000               On\n     40001               Off\n", Text);
+        Assert.Contains("Length:15, Data Link Address:258\nProtection equipment event (3-Octet time)  Cause:Spontaneous  Common Address:7\n", Text);
+        Assert.Equal("2", Main.ControlledGoodTextBox.Text);
+        Assert.Equal(TimeSpan.FromMilliseconds(1234), Last.ASDUInformation[0].EventTime.TimeSpan);
     }
 
     [Fact]
