@@ -663,7 +663,9 @@ public class Controlled
                     }
                     catch
                     {
-                        Debugbreakpoint();
+                        // Text that is not an address goes to the catch below, which resets
+                        // the link to "0".
+                        throw;
                     }
                     string Description = IEC.SimpleASDUDescription(ASDUType);
                     int i;
@@ -706,61 +708,68 @@ public class Controlled
         bool    ValueChanged = false;
 
         // This only runs once the point list is built and communication is active. Before then
-        // NumberOfPoints does not describe the grid, so grid edits are ignored.
-        if (row < 0 || row >= NumberOfPoints || row >= ControlledStationDataGridView.Rows.Count ||
+        // NumberOfPoints does not describe the grid, so grid edits are ignored. Rows that do not
+        // parse have no point, so a row finds its point by its common and object address.
+        if (row < 0 || row >= ControlledStationDataGridView.Rows.Count ||
                 ControlledCurrentCommState == CommState_e.Inactive)
+        {
+            return;
+        }
+        int     Point = FindPointIndex(Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CommonAddressColumnIndex, row].Value.ToString(), -1),
+                                       Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ObjectAddressColumnIndex, row].Value.ToString(), -1));
+        if (Point < 0)
         {
             return;
         }
 
         bool    NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.BlockedColumnIndex, row].Value.ToString() == "True";
-        if (NewValue != ControlledPointList[row].Flags.BL)
+        if (NewValue != ControlledPointList[Point].Flags.BL)
         {
-            ControlledPointList[row].Flags.BL = NewValue;
+            ControlledPointList[Point].Flags.BL = NewValue;
             ValueChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.SubstitutedColumnIndex, row].Value.ToString() == "True";
-        if (NewValue != ControlledPointList[row].Flags.SB)
+        if (NewValue != ControlledPointList[Point].Flags.SB)
         {
-            ControlledPointList[row].Flags.SB = NewValue;
+            ControlledPointList[Point].Flags.SB = NewValue;
             ValueChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.NotTopicalColumnIndex, row].Value.ToString() == "True";
-        if (NewValue != ControlledPointList[row].Flags.NT)
+        if (NewValue != ControlledPointList[Point].Flags.NT)
         {
-            ControlledPointList[row].Flags.NT = NewValue;
+            ControlledPointList[Point].Flags.NT = NewValue;
             ValueChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.InvalidColumnIndex, row].Value.ToString() == "True";
-        if (NewValue != ControlledPointList[row].Flags.IV)
+        if (NewValue != ControlledPointList[Point].Flags.IV)
         {
-            ControlledPointList[row].Flags.IV = NewValue;
+            ControlledPointList[Point].Flags.IV = NewValue;
             ValueChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.OverflowColumnIndex, row].Value.ToString() == "True";
-        if (NewValue != ControlledPointList[row].Flags.OV)
+        if (NewValue != ControlledPointList[Point].Flags.OV)
         {
-            ControlledPointList[row].Flags.OV = NewValue;
+            ControlledPointList[Point].Flags.OV = NewValue;
             ValueChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CounterOverflowColumnIndex, row].Value.ToString() == "True";
         // The CY column sets CYForced, not CY. FreezeIntegratedTotal copies CYForced into CY
         // unless the total actually overflowed.
-        if (NewValue != ControlledPointList[row].Flags.CYForced)
+        if (NewValue != ControlledPointList[Point].Flags.CYForced)
         {
-            ControlledPointList[row].Flags.CYForced = NewValue;
+            ControlledPointList[Point].Flags.CYForced = NewValue;
             ValueChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CounterAdjustedColumnIndex, row].Value.ToString() == "True";
-        if (NewValue != ControlledPointList[row].Flags.CA)
+        if (NewValue != ControlledPointList[Point].Flags.CA)
         {
-            ControlledPointList[row].Flags.CA = NewValue;
+            ControlledPointList[Point].Flags.CA = NewValue;
             ValueChanged = true;
         }
 
@@ -768,27 +777,27 @@ public class Controlled
 
         // ValueChanged is OR-ed in, so a change stays recorded until the one-second timer
         // recomputes it.
-        ControlledPointList[row].ValueChanged |= NewInt != ControlledPointList[row].Value;
-        ControlledPointList[row].Value = NewInt;
-        ControlledPointList[row].AltValue = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.AlternateValueColumnIndex, row].Value.ToString(), 0);
+        ControlledPointList[Point].ValueChanged |= NewInt != ControlledPointList[Point].Value;
+        ControlledPointList[Point].Value = NewInt;
+        ControlledPointList[Point].AltValue = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.AlternateValueColumnIndex, row].Value.ToString(), 0);
 
         // The same text is parsed both as int and as float. An integer point keeps a float copy
         // and a float point keeps a truncated int, so either path has a value.
-        ControlledPointList[row].FloatValue = Utilities.FloatConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ValueColumnIndex, row].Value.ToString(), 0);
-        ControlledPointList[row].FloatAltValue = Utilities.FloatConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.AlternateValueColumnIndex, row].Value.ToString(), 0);
+        ControlledPointList[Point].FloatValue = Utilities.FloatConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ValueColumnIndex, row].Value.ToString(), 0);
+        ControlledPointList[Point].FloatAltValue = Utilities.FloatConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.AlternateValueColumnIndex, row].Value.ToString(), 0);
 
         // Editing a row restarts its alternation timer from the Time column. 0 disables
         // alternation.
-        ControlledPointList[row].Timer = ControlledPointList[row].InitialTimer = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.TimeColumnIndex, row].Value.ToString(), 0);
+        ControlledPointList[Point].Timer = ControlledPointList[Point].InitialTimer = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.TimeColumnIndex, row].Value.ToString(), 0);
        
         // A quality flag change during an active session forces an event on the next one-second
         // tick, because the timer is set to 1. Integrated totals are left out; they report only
         // through freeze or counter interrogation.
-        if (ControlledPointList[row].ASDUType != ASDUTypes_e.M_IT_NA_1 && ValueChanged && 
+        if (ControlledPointList[Point].ASDUType != ASDUTypes_e.M_IT_NA_1 && ValueChanged && 
                 (ControlledCurrentCommState == CommState_e.ConnectedFrom || ControlledCurrentCommState == CommState_e.SerialActive))
         {
-            ControlledPointList[row].Timer = 1;
-            ControlledPointList[row].ForceAnEvent = true;
+            ControlledPointList[Point].Timer = 1;
+            ControlledPointList[Point].ForceAnEvent = true;
         }
     }
 
@@ -963,6 +972,7 @@ public class Controlled
             Periodic[i] = PeriodicCheckBox[i].Checked;
         }
         CommonAdrs = Utilities.IntConvertWithDefault(CommonAdrsTextBox.Text, -1);
+        frmAddPoints.Dispose();
         return ReturnResult;
     }
 
@@ -1278,20 +1288,6 @@ public class Controlled
             }
         }
 
-        if (SinglePacked)
-        {
-            int     PackedIndex = FindASDUTypeIndexByASDUType(ASDUTypes_e.M_SP_NA_1);
-            for (i = 0; i < ControlledStation.CommonAddressCount; ++i)
-            {
-                if (ControlledStation.CommonAddress[i].ASDUs[PackedIndex].Count > 0 && !ControlledStation.CommonAddress[i].ASDUs[PackedIndex].Sequential)
-                {
-                    Utilities.LocalMessageBox("Cannot report single points as packed if the ASDU indices are not sequential");
-                    SinglePacked = false;
-                    break;
-                }
-            }
-        }
-        ControlledStation.SinglePacked = SinglePacked;
         ControlledStation.BackgroundClass1 = BackgroundClass1;
         ControlledStation.RequireSelect = RequireSelect;
         ControlledStation.UseShortAck = UseShortAck;
@@ -1328,8 +1324,8 @@ public class Controlled
                 continue;
             }
             ++NumberOfPoints;
-            // This is called with the grid row index while NumberOfPoints counts only valid rows.
-            // The two agree only when no earlier row was skipped.
+            // This is called with the grid row index while NumberOfPoints counts only valid rows;
+            // the row finds its point by its addresses.
             PopulateEnterablePointInfoFromTable(i);
         }
 
@@ -1354,7 +1350,7 @@ public class Controlled
         ControlledStation.LastThreeOctetHour = ControlledStation.LastThreeOctetDay = -1;
 
         //add manage of Counter Interrogation for automatic and local task at station start.
-        ControlledStation.LocalFreezeCountdown = (UserEntries.CounterMode == CounterMode_e.ModeB || UserEntries.CounterMode == CounterMode_e.ModeA) ? (int)ControlledStation.LocalFreezeCountdown : 0;
+        ControlledStation.LocalFreezeCountdown = (UserEntries.CounterMode == CounterMode_e.ModeB || UserEntries.CounterMode == CounterMode_e.ModeA) ? (int)UserEntries.LocalFreezePeriod : 0;
 
         for (i = 0; i < NumberOfPoints; ++i)
         {
@@ -1424,6 +1420,22 @@ public class Controlled
             // the value actually moves.
             ControlledPointList[i].LastTransmittedValue = ControlledPointList[i].Value;
         }
+
+        // Packing is checked once this run's common addresses and ASDU types are known
+        if (SinglePacked)
+        {
+            int     PackedIndex = FindASDUTypeIndexByASDUType(ASDUTypes_e.M_SP_NA_1);
+            for (i = 0; i < ControlledStation.CommonAddressCount; ++i)
+            {
+                if (ControlledStation.CommonAddress[i].ASDUs[PackedIndex].Exists && !ControlledStation.CommonAddress[i].ASDUs[PackedIndex].Sequential)
+                {
+                    Utilities.LocalMessageBox("Cannot report single points as packed if the ASDU indices are not sequential");
+                    SinglePacked = false;
+                    break;
+                }
+            }
+        }
+        ControlledStation.SinglePacked = SinglePacked;
 
         // UDP only does Class1, serial does random Class2
         if (UseTCP)
@@ -1632,9 +1644,7 @@ public class Controlled
             IEC.SendTime(UserEntries.LinkAdrs, ControlledStation.CommonAddress[0].Address, CauseOfTransmission_e.Spontaneous, EventTime);
             ControlledStation.LastThreeOctetDay = EventTime.Day;
             ControlledStation.LastThreeOctetHour = EventTime.Hour;
-            // Returns false after sending the hour, without queueing the point itself. Only the
-            // hour is recorded, so the point goes out on a later event.
-            return false;
+            // The hour goes out first, then the point is added to the message below.
         }
         if (IEC.ASDUContainsTime(ASDUType))
         {
@@ -1740,10 +1750,10 @@ public class Controlled
 
     public void FreezeIntegratedTotal(int PointIndex)
     {
-        // Adding AltValue as the increment is done in long so the sum cannot overflow. A result
-        // over 32 bits is masked and raises CY. For example, 0xFFFFFFF0 + 0x20 becomes 0x10 with
-        // CY set.
-        long        Total = (long)ControlledPointList[PointIndex].Value + (long)ControlledPointList[PointIndex].AltValue;
+        // The total is read as unsigned 32 bits and AltValue added as the increment in long, so
+        // the sum cannot overflow. A result over 32 bits is masked and raises CY. For example,
+        // 0xFFFFFFF0 + 0x20 becomes 0x10 with CY set.
+        long        Total = (long)(uint)ControlledPointList[PointIndex].Value + (long)ControlledPointList[PointIndex].AltValue;
 
         ControlledPointList[PointIndex].Flags.TotalsSeqNo =
                 (ControlledPointList[PointIndex].Flags.TotalsSeqNo + 1) & 0x1f;
@@ -1776,14 +1786,18 @@ public class Controlled
             }
             ControlledPointList[i].Timer = ControlledPointList[i].InitialTimer;
             // Value and AltValue are swapped on each expiry, so the point toggles between the two
-            // values every InitialTimer seconds.
-            ControlledPointList[i].ValueChanged = ControlledPointList[i].Value != ControlledPointList[i].AltValue;
-            int TempInt = ControlledPointList[i].Value;
-            float TempFloat = ControlledPointList[i].FloatValue;
-            ControlledPointList[i].Value = ControlledPointList[i].AltValue;
-            ControlledPointList[i].FloatValue = ControlledPointList[i].FloatAltValue;
-            ControlledPointList[i].AltValue = TempInt;
-            ControlledPointList[i].FloatAltValue = TempFloat;
+            // values every InitialTimer seconds. With alternation off (InitialTimer 0) the expiry
+            // only reports a forced event, and the value stays.
+            if (ControlledPointList[i].InitialTimer > 0)
+            {
+                ControlledPointList[i].ValueChanged = ControlledPointList[i].Value != ControlledPointList[i].AltValue;
+                int TempInt = ControlledPointList[i].Value;
+                float TempFloat = ControlledPointList[i].FloatValue;
+                ControlledPointList[i].Value = ControlledPointList[i].AltValue;
+                ControlledPointList[i].FloatValue = ControlledPointList[i].FloatAltValue;
+                ControlledPointList[i].AltValue = TempInt;
+                ControlledPointList[i].FloatAltValue = TempFloat;
+            }
             GenerateEvent(i, ControlledPointList[i].ForceAnEvent);
             ControlledPointList[i].ForceAnEvent = false;
         }
@@ -2157,6 +2171,7 @@ public class Controlled
         for (int i = 0; i < NumberOfPoints; ++i)
         {
             ControlledPointList[i].BackgroundCountdown = 0;
+            ControlledPointList[i].Class2Link = -1;
         }
         ControlledStation.StartedBefore = true;
     }
@@ -2330,12 +2345,10 @@ public class Controlled
                                 IEC.EchoRequestWithCause(ref IECMessage, CauseOfTransmission_e.ActivationConfirm);
                                 break;
                             default:
-                                int QualifierIndex = IECMessage.ASDUInformation[0].Qualifier;
                                 // Bit 0x80 of the qualifier octet marks a select. The select is
                                 // remembered for ResponseTimeout seconds and counted down in
                                 // ControlledOneSecondTimer.
-                                if (QualifierIndex >= 0 && QualifierIndex < IECMessage.Data.Length &&
-                                        Utilities.BitIsSet(IECMessage.Data[QualifierIndex], 0x80))
+                                if (Utilities.BitIsSet(IECMessage.ASDUInformation[0].Qualifier, 0x80))
                                 {
                                     // select
                                     ControlledStation.SelectedObject = IECMessage.S.FirstObjectAdrs;
@@ -2472,7 +2485,7 @@ public class Controlled
                                 }
                                 else
                                 {
-                                    IEC.BuildIEC101FixedLengthMessage(ref ControlledStation.LastSentMessage, UserEntries.LinkAdrs, 9);
+                                    IEC.QueueIECMessageToSend(ref ControlledStation.LastSentMessage, TransmitType_e.FixedLength);
                                 }
                                 ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                             }
@@ -2514,8 +2527,10 @@ public class Controlled
                                     }
                                     else if (IEC.SomethingToSend(TransmitType_e.Class1))
                                     {
+                                        // No class 2 data: the answer is the fixed one, whose ACD
+                                        // asks for a class 1 poll
                                         FixedLengthReponse(ref IECMessage, 9);
-                                        ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.Class1];
+                                        ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                                     }
                                     else
                                     {
