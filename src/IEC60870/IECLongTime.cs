@@ -1,10 +1,12 @@
 using System.Windows.Forms;
 using System.IO.Ports;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Resources;
 using NetFwTypeLib;
 using Microsoft.Win32;
 using System.Management;
+using System.Numerics;
 
 
 /// <summary>
@@ -23,6 +25,7 @@ public enum IECLongTime_t
 
 namespace IEC60870
 {
+    /*****************************************************************************/
     public partial class Form1 : Form
     {
     }
