@@ -198,7 +198,7 @@ public class Controlled
 
     public ControlledPointList_t[] ControlledPointList;
 
-    private ControledStation_t    ControlledStation;
+    private ControlledStation_t    ControlledStation;
     private int               NumberOfPoints;
 
     private TransmitType_e    QueueForClass2;
@@ -240,7 +240,7 @@ public class Controlled
 
     // =================== High Level Controlled Stations processing ===============================================
 
-    public struct ControledStation_t
+    public struct ControlledStation_t
     {
         public int                CommonAddressCount;
         public int                SelectedObject, SelectedObjectCommonAddress, SelectedObjectTimeout;
@@ -312,7 +312,7 @@ public class Controlled
         IEC.InitIECMessage(ref ControlledStation.ControlledIECMessage);
         IEC.InitIECMessage(ref ControlledStation.LastSentMessage);
 
-        IEC.BuildIEC101FixedLengthMessage(ref ControlledStation.LastSentMessage, UserEntries.LinkAdrs, 9);
+        IEC.BuildIEC101FixedLengthMessage(ref ControlledStation.LastSentMessage, UserEntries.LinkAdrs, (byte)IEC101DataLink_e.DL_Secondary_Func_NACK);
 
         ControlledStationDataGridView.ScrollBars = System.Windows.Forms.ScrollBars.Both;
         for (int i = 0; i < (int)ControlledStationDatagridComponents_e.NumberOfColumns; ++i)
@@ -435,7 +435,7 @@ public class Controlled
 
         // Type codes above 40 are treated as command types here: periodic and quality flag cells
         // are locked for them. The Add dialog uses the same 40 boundary to pick its column.
-        ReadOnly = (int)ASDUType > 40;
+        ReadOnly = ASDUType > ASDUTypes_e.HighestInformationASDUInMonitorDirection;
 
         ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.PeriodicColumnIndex, RowIndex].ReadOnly = ReadOnly;
         ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.BlockedColumnIndex, RowIndex].ReadOnly = ReadOnly;
@@ -585,11 +585,11 @@ public class Controlled
         ContextMenuStrip menu = new System.Windows.Forms.ContextMenuStrip();
         if (e.Button == MouseButtons.Right)
         {
-            foreach (ToolStripItem Menu in ControlledEditToolStripMenuItem.DropDownItems)
+            foreach (ToolStripItem EditItem in ControlledEditToolStripMenuItem.DropDownItems)
             {
-                ToolStripMenuItem item = new ToolStripMenuItem(Menu.Text);
+                ToolStripMenuItem item = new ToolStripMenuItem(EditItem.Text);
                 
-                item.Name   = Menu.Name;
+                item.Name   = EditItem.Name;
                 item.Click += new EventHandler(ControlledEditClick_handler);
                 menu.Items.Add(item);
             }
@@ -657,16 +657,9 @@ public class Controlled
                 int     ObjectAddress = 0;
                 try
                 {
-                    try
-                    {
-                        ObjectAddress = int.Parse(ControlledStationDataGridView[e.ColumnIndex, RowIndex].Value.ToString());
-                    }
-                    catch
-                    {
-                        // Text that is not an address goes to the catch below, which resets
-                        // the link to "0".
-                        throw;
-                    }
+                    // Text that is not an address goes to the catch below, which resets
+                    // the link to "0".
+                    ObjectAddress = int.Parse(ControlledStationDataGridView[e.ColumnIndex, RowIndex].Value.ToString());
                     string Description = IEC.SimpleASDUDescription(ASDUType);
                     int i;
                     for (i = 0; i < ControlledStationDataGridView.Rows.Count; ++i)
@@ -705,7 +698,7 @@ public class Controlled
     private void PopulateEnterablePointInfoFromTable(int row)
     {
         //if a key field didn't change then only need to update commands
-        bool    ValueChanged = false;
+        bool    FlagChanged = false;
 
         // This only runs once the point list is built and communication is active. Before then
         // NumberOfPoints does not describe the grid, so grid edits are ignored. Rows that do not
@@ -726,35 +719,35 @@ public class Controlled
         if (NewValue != ControlledPointList[Point].Flags.BL)
         {
             ControlledPointList[Point].Flags.BL = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.SubstitutedColumnIndex, row].Value.ToString() == "True";
         if (NewValue != ControlledPointList[Point].Flags.SB)
         {
             ControlledPointList[Point].Flags.SB = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.NotTopicalColumnIndex, row].Value.ToString() == "True";
         if (NewValue != ControlledPointList[Point].Flags.NT)
         {
             ControlledPointList[Point].Flags.NT = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.InvalidColumnIndex, row].Value.ToString() == "True";
         if (NewValue != ControlledPointList[Point].Flags.IV)
         {
             ControlledPointList[Point].Flags.IV = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.OverflowColumnIndex, row].Value.ToString() == "True";
         if (NewValue != ControlledPointList[Point].Flags.OV)
         {
             ControlledPointList[Point].Flags.OV = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CounterOverflowColumnIndex, row].Value.ToString() == "True";
@@ -763,14 +756,14 @@ public class Controlled
         if (NewValue != ControlledPointList[Point].Flags.CYForced)
         {
             ControlledPointList[Point].Flags.CYForced = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         NewValue = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CounterAdjustedColumnIndex, row].Value.ToString() == "True";
         if (NewValue != ControlledPointList[Point].Flags.CA)
         {
             ControlledPointList[Point].Flags.CA = NewValue;
-            ValueChanged = true;
+            FlagChanged = true;
         }
 
         int     NewInt = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ValueColumnIndex, row].Value.ToString(), 0);
@@ -793,7 +786,7 @@ public class Controlled
         // A quality flag change during an active session forces an event on the next one-second
         // tick, because the timer is set to 1. Integrated totals are left out; they report only
         // through freeze or counter interrogation.
-        if (ControlledPointList[Point].ASDUType != ASDUTypes_e.M_IT_NA_1 && ValueChanged && 
+        if (ControlledPointList[Point].ASDUType != ASDUTypes_e.M_IT_NA_1 && FlagChanged && 
                 (ControlledCurrentCommState == CommState_e.ConnectedFrom || ControlledCurrentCommState == CommState_e.SerialActive))
         {
             ControlledPointList[Point].Timer = 1;
@@ -833,7 +826,7 @@ public class Controlled
 
     public DialogResult GetAddressAndPointCounts(ref int CommonAdrs, ref int[] Count, ref int[] StartAddress, ref bool[] Periodic)
     {
-        int     x, y, xOffset, Result;
+        int     LeftColumnY, RightColumnY, RowY, ColumnX;
         Form    frmAddPoints = new System.Windows.Forms.Form();
 
         Label   CommonAdrsLabel = new System.Windows.Forms.Label(),
@@ -891,46 +884,46 @@ public class Controlled
         CommonAdrsTextBox.Location = new System.Drawing.Point((int)ControlledStationDialog_e.CommonAdrsText_X, (int)ControlledStationDialog_e.CommonAdrs_Y);
         frmAddPoints.Controls.Add(CommonAdrsTextBox);
 
-        x = y = (int)ControlledStationDialog_e.Object_Y;
+        LeftColumnY = RightColumnY = (int)ControlledStationDialog_e.Object_Y;
         for (int i = 0; i < ControlledASDUPullDownTypes.Length; i++)
         {
-            Result = 0;
+            ColumnX = 0;
             // ASDU codes up to 40 go in the left column of the dialog and the command types go in
-            // the right one, which is offset by EntryColumnDelta. x and y are separate row cursors
-            // for the two columns.
-            if ((int)ControlledASDUPullDownTypes[i] <= 40)
+            // the right one, which is offset by EntryColumnDelta. LeftColumnY and RightColumnY are
+            // separate row cursors for the two columns.
+            if (ControlledASDUPullDownTypes[i] <= ASDUTypes_e.HighestInformationASDUInMonitorDirection)
             {
-                xOffset = x;
-                x += (int)ControlledStationDialog_e.ObjectRowDelta;
+                RowY = LeftColumnY;
+                LeftColumnY += (int)ControlledStationDialog_e.ObjectRowDelta;
             }
             else
             {
-                xOffset = y;
-                y += (int)ControlledStationDialog_e.ObjectRowDelta;
-                Result += (int)ControlledStationDialog_e.EntryColumnDelta;
+                RowY = RightColumnY;
+                RightColumnY += (int)ControlledStationDialog_e.ObjectRowDelta;
+                ColumnX += (int)ControlledStationDialog_e.EntryColumnDelta;
             }
 
             TypeLabel[i] = new Label();
             TypeLabel[i].Text = IEC.SimpleASDUDescription(ControlledASDUPullDownTypes[i]);
             TypeLabel[i].AutoSize = true;
-            TypeLabel[i].Location = new Point(Result + (int)ControlledStationDialog_e.ObjectName_X, xOffset);
+            TypeLabel[i].Location = new Point(ColumnX + (int)ControlledStationDialog_e.ObjectName_X, RowY);
             frmAddPoints.Controls.Add(TypeLabel[i]);
 
             TextBoxList[i] = new System.Windows.Forms.TextBox();
             TextBoxList[i].Text = "";
-            TextBoxList[i].Location = new System.Drawing.Point(Result + (int)ControlledStationDialog_e.ObjectAdrsTextBox_X, xOffset);
+            TextBoxList[i].Location = new System.Drawing.Point(ColumnX + (int)ControlledStationDialog_e.ObjectAdrsTextBox_X, RowY);
             frmAddPoints.Controls.Add(TextBoxList[i]);
 
             CountTextBoxList[i] = new System.Windows.Forms.TextBox();
-            CountTextBoxList[i].Location = new System.Drawing.Point(Result + (int)ControlledStationDialog_e.ObjectCountTextBox_X, xOffset);
+            CountTextBoxList[i].Location = new System.Drawing.Point(ColumnX + (int)ControlledStationDialog_e.ObjectCountTextBox_X, RowY);
             CountTextBoxList[i].Text = "0";
             frmAddPoints.Controls.Add(CountTextBoxList[i]);
 
             PeriodicCheckBox[i] = new CheckBox();
-            PeriodicCheckBox[i].Location = new System.Drawing.Point(Result + (int)ControlledStationDialog_e.ObjectPeriodicCheckBox_X, xOffset);
+            PeriodicCheckBox[i].Location = new System.Drawing.Point(ColumnX + (int)ControlledStationDialog_e.ObjectPeriodicCheckBox_X, RowY);
             // Periodic reporting applies only to monitored types, so command rows get no checkbox
             // and their Periodic stays false.
-            if ((int)ControlledASDUPullDownTypes[i] <= 40)
+            if (ControlledASDUPullDownTypes[i] <= ASDUTypes_e.HighestInformationASDUInMonitorDirection)
             {
                 frmAddPoints.Controls.Add(PeriodicCheckBox[i]);
             }
@@ -1267,11 +1260,11 @@ public class Controlled
 
     public bool PrepareControlledView(bool UseTCP, bool SinglePacked, bool BackgroundClass1, bool RequireSelect, bool UseShortAck)
     {
-        int     Address;
+        int     PreviousIndexOfType;
         int     LastCommonAddress = -1;
         int     LastCommonAddressIndex = -1;
         int     i;
-        int     ASDUInex;
+        int     ASDUIndex;
         bool    LastAddressIsPeriodic = false;
 
         ControlledViewCommit();
@@ -1307,9 +1300,9 @@ public class Controlled
             //done this way so that it gets compiled as a bool
             ControlledPointList[NumberOfPoints].Periodic = ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.PeriodicColumnIndex, i].Value.ToString() == "True";
             ControlledPointList[NumberOfPoints].CommonAdrs =
-                    Address = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CommonAddressColumnIndex, i].Value.ToString(), -1);
+                    Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.CommonAddressColumnIndex, i].Value.ToString(), -1);
             ControlledPointList[NumberOfPoints].ObjectAddress = Utilities.IntConvertWithDefault(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ObjectAddressColumnIndex, i].Value.ToString(), -1);
-            ControlledPointList[NumberOfPoints].ASDUTypeIndex = ASDUInex = FindDataGridASDUIndexTypeByName(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ASDUTypeColumnIndex, i].Value.ToString());
+            ControlledPointList[NumberOfPoints].ASDUTypeIndex = FindDataGridASDUIndexTypeByName(ControlledStationDataGridView[(int)ControlledStationDatagridComponents_e.ASDUTypeColumnIndex, i].Value.ToString());
             if (ControlledPointList[NumberOfPoints].ASDUTypeIndex >= 0)
             {
                 ControlledPointList[NumberOfPoints].ASDUType = ControlledASDUPullDownTypes[ControlledPointList[NumberOfPoints].ASDUTypeIndex];
@@ -1350,7 +1343,7 @@ public class Controlled
         ControlledStation.LastThreeOctetHour = ControlledStation.LastThreeOctetDay = -1;
 
         //add manage of Counter Interrogation for automatic and local task at station start.
-        ControlledStation.LocalFreezeCountdown = (UserEntries.CounterMode == CounterMode_e.ModeB || UserEntries.CounterMode == CounterMode_e.ModeA) ? (int)UserEntries.LocalFreezePeriod : 0;
+        ControlledStation.LocalFreezeCountdown = (UserEntries.CounterMode == CounterMode_e.ModeB || UserEntries.CounterMode == CounterMode_e.ModeA) ? UserEntries.LocalFreezePeriod : 0;
 
         for (i = 0; i < NumberOfPoints; ++i)
         {
@@ -1374,23 +1367,23 @@ public class Controlled
                 ControlledStation.CommonAddress[LastCommonAddressIndex].Address = LastCommonAddress = ControlledPointList[i].CommonAdrs;
                 ControlledStation.CommonAddress[LastCommonAddressIndex].QCC = QCC_e.Inactive;
                 ControlledStation.CommonAddress[LastCommonAddressIndex].QOI = QOI_e.Inactive;
-                for (ASDUInex = 0; ASDUInex < ControlledASDUPullDownTypes.Length; ++ASDUInex)
+                for (ASDUIndex = 0; ASDUIndex < ControlledASDUPullDownTypes.Length; ++ASDUIndex)
                 {
-                    ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].Exists = false;
+                    ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Exists = false;
                 }
             }
 
             // first time for this object type
-            ASDUInex = ControlledPointList[i].ASDUTypeIndex;
-            if (ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].Exists == false)
+            ASDUIndex = ControlledPointList[i].ASDUTypeIndex;
+            if (ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Exists == false)
             {
                 // always the start
-                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].Exists = true;
+                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Exists = true;
                 // will be falsified below if not true
-                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].Sequential = true;
-                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].Count = 1;
-                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].IndexToFirst =
-                    ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].IndexToLast = i;
+                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Sequential = true;
+                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Count = 1;
+                ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].IndexToFirst =
+                    ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].IndexToLast = i;
                 // This compares against the Periodic flag of the type's first point only, so the
                 // whole run must share that flag.
                 LastAddressIsPeriodic = ControlledPointList[i].Periodic;
@@ -1398,17 +1391,17 @@ public class Controlled
             else
             {
                 // just an additional index for this ASDU type
-                Address = ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].IndexToLast;
+                PreviousIndexOfType = ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].IndexToLast;
                 ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ControlledPointList[i].ASDUTypeIndex].Count++;
                 ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ControlledPointList[i].ASDUTypeIndex].IndexToLast = i;
                 // A type's points stay Sequential only if each object address is one more than the
                 // last and the Periodic flag is the same throughout. For example, 100,101,102 is
                 // sequential and 100,102 is not. Non-sequential lists stop SinglePacked and change
                 // how SendClass2 builds messages.
-                if (ControlledPointList[Address].ObjectAddress + 1 != ControlledPointList[i].ObjectAddress || 
+                if (ControlledPointList[PreviousIndexOfType].ObjectAddress + 1 != ControlledPointList[i].ObjectAddress || 
                         LastAddressIsPeriodic != ControlledPointList[i].Periodic)
                 {
-                    ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUInex].Sequential = false;
+                    ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Sequential = false;
                 }
             }
             ControlledPointList[i].Deadband = UserEntries.AnalogDeabbandValue;
@@ -1682,7 +1675,7 @@ public class Controlled
     private void SendClass2()
     {
         // for serial connection (queue specified in StartControlledStation) - send one frame Class1, then one Class2 alternating
-        int                 PointIndex, TempPointIndex, TempCommonAddressIndex, TempPointListStart, 
+        int                 PointIndex, TempPointIndex, TempCommonAddress, TempPointListStart, 
                             TempNumberEntries;
         CauseOfTransmission_e   CauseOfTransmission;
 
@@ -1701,8 +1694,8 @@ public class Controlled
 
             //See if, the common address still exists
             //If common address don't exists any more, then ignore all object addrs.
-            TempCommonAddressIndex = ControlledPointList[PointIndex].CommonAdrs;
-            int iCommonIndex = FindCommonAddressIndex(TempCommonAddressIndex);
+            TempCommonAddress = ControlledPointList[PointIndex].CommonAdrs;
+            int iCommonIndex = FindCommonAddressIndex(TempCommonAddress);
             if (iCommonIndex < 0)
             {
                 break;
@@ -1723,12 +1716,12 @@ public class Controlled
                 CauseOfTransmission = Periodic ? CauseOfTransmission_e.Periodic : CauseOfTransmission_e.BackgroundScan;
 
                 if (!IEC.StartInformationResponse(ref ControlledStation.ControlledIECMessage, UserEntries.LinkAdrs, TempASDUType,
-                        Sequential, CauseOfTransmission, TempCommonAddressIndex))
+                        Sequential, CauseOfTransmission, TempCommonAddress))
                 {
                     return;
                 }
                 while (TempNumberEntries-- > 0 && ControlledPointList[PointIndex].ASDUTypeIndex == iASDUIndex
-                        && ControlledPointList[PointIndex].Periodic == Periodic && ControlledPointList[PointIndex].CommonAdrs == TempCommonAddressIndex)
+                        && ControlledPointList[PointIndex].Periodic == Periodic && ControlledPointList[PointIndex].CommonAdrs == TempCommonAddress)
                 {
                     IEC.AddProcessPoint(ref ControlledStation.ControlledIECMessage, ref ControlledPointList[PointIndex], Sequential, 
                             TempPointListStart++, TempASDUType);
@@ -1753,7 +1746,7 @@ public class Controlled
         // The total is read as unsigned 32 bits and AltValue added as the increment in long, so
         // the sum cannot overflow. A result over 32 bits is masked and raises CY. For example,
         // 0xFFFFFFF0 + 0x20 becomes 0x10 with CY set.
-        long        Total = (long)(uint)ControlledPointList[PointIndex].Value + (long)ControlledPointList[PointIndex].AltValue;
+        long        Total = (long)(uint)ControlledPointList[PointIndex].Value + ControlledPointList[PointIndex].AltValue;
 
         ControlledPointList[PointIndex].Flags.TotalsSeqNo =
                 (ControlledPointList[PointIndex].Flags.TotalsSeqNo + 1) & 0x1f;
@@ -1822,14 +1815,14 @@ public class Controlled
             //add manage of Counter Interrogation for automatic and local task at station start.
             if (ControlledStation.LocalFreezeCountdown > 0)
             {
-                ControlledStation.LocalFreezeCountdown -= (int)UserEntries.PeriodicPeriod;
+                ControlledStation.LocalFreezeCountdown -= UserEntries.PeriodicPeriod;
                 if (ControlledStation.LocalFreezeCountdown <= 0)
                 {
-                    ControlledStation.LocalFreezeCountdown = (int)UserEntries.LocalFreezePeriod;
+                    ControlledStation.LocalFreezeCountdown = UserEntries.LocalFreezePeriod;
                     GeneratePulse = true;
                 }
             }
-            ControlledStation.PeriodicCountdown = (int)UserEntries.PeriodicPeriod;
+            ControlledStation.PeriodicCountdown = UserEntries.PeriodicPeriod;
 
             for (int i = 0; i < NumberOfPoints; ++i)
             {
@@ -2166,7 +2159,7 @@ public class Controlled
             ControlledStation.OKToSendAnIEC101Message[i] = 0;
         }
         ControlledStation.Class2Header = ControlledStation.Class2Tail = -1;
-        ControlledStation.PeriodicCountdown = (int)UserEntries.PeriodicPeriod;
+        ControlledStation.PeriodicCountdown = UserEntries.PeriodicPeriod;
         ControlledStation.LastRequestType = TransmitType_e.FixedLength;
         for (int i = 0; i < NumberOfPoints; ++i)
         {
@@ -2215,14 +2208,14 @@ public class Controlled
                     case ASDUTypes_e.C_RC_NA_1:
                         // For a regulating step, qualifier bits 2 step up and 1 step down. The
                         // feedback value stays within 0 to 127.
-                        if ((Qualifier & 3) == 2)
+                        if ((Qualifier & 3) == (int)RCO_e.Higher)
                         {
                             if (ControlledPointList[Temp].Value != 127)
                             {
                                 ++ControlledPointList[Temp].Value;
                             }
                         }
-                        else if ((Qualifier & 3) == 1)
+                        else if ((Qualifier & 3) == (int)RCO_e.Lower)
                         {
                             if (ControlledPointList[Temp].Value != 0)
                             {
@@ -2353,7 +2346,7 @@ public class Controlled
                                     // select
                                     ControlledStation.SelectedObject = IECMessage.S.FirstObjectAdrs;
                                     ControlledStation.SelectedObjectCommonAddress = IECMessage.S.CommonAdrs;
-                                    ControlledStation.SelectedObjectTimeout = (int)UserEntries.ResponseTimeout;
+                                    ControlledStation.SelectedObjectTimeout = UserEntries.ResponseTimeout;
                                     IEC.EchoRequestWithCause(ref IECMessage, CauseOfTransmission_e.ActivationConfirm);
                                     return;
                                 }
@@ -2429,7 +2422,7 @@ public class Controlled
         }
     }
 
-    private void FixedLengthReponse(ref IECMessage_t IECMessage, byte Function)
+    private void FixedLengthResponse(ref IECMessage_t IECMessage, byte Function)
     {
         IEC.SendIEC101FixedLengthMessage(IECMessage.S.LinkAdrs, Function);
     }
@@ -2461,14 +2454,14 @@ public class Controlled
                             if (!IECMessage.S.IEC101DataLinkFCV)
                             {
                                 ControlledStation.ExpectedFCB = true;
-                                FixedLengthReponse(ref IECMessage, 0);
+                                FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_ACK);
                                 ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                             }
                             break;
                         case IEC101DataLink_e.DL_PRM_Func_Reset_User:
                             if (!IECMessage.S.IEC101DataLinkFCV)
                             {
-                                FixedLengthReponse(ref IECMessage, 0);
+                                FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_ACK);
                                 ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                             }
                             break;
@@ -2481,7 +2474,7 @@ public class Controlled
                                 if (IECMessage.S.IEC101DataLinkFCB == ControlledStation.ExpectedFCB)
                                 {
                                     ControlledStation.ExpectedFCB = !ControlledStation.ExpectedFCB;
-                                    FixedLengthReponse(ref IECMessage, 0);
+                                    FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_ACK);
                                 }
                                 else
                                 {
@@ -2504,7 +2497,7 @@ public class Controlled
                                     {
                                         // Function code 9 is the answer when no Class 1 data is
                                         // waiting.
-                                        FixedLengthReponse(ref IECMessage, 9);
+                                        FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_NACK);
                                         ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                                     }
                                 }
@@ -2529,12 +2522,12 @@ public class Controlled
                                     {
                                         // No class 2 data: the answer is the fixed one, whose ACD
                                         // asks for a class 1 poll
-                                        FixedLengthReponse(ref IECMessage, 9);
+                                        FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_NACK);
                                         ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                                     }
                                     else
                                     {
-                                        FixedLengthReponse(ref IECMessage, 9);
+                                        FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_NACK);
                                         ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                                     }
                                 }
@@ -2548,7 +2541,7 @@ public class Controlled
                         case IEC101DataLink_e.DL_PRM_Func_Request_Link_States:
                             if (!IECMessage.S.IEC101DataLinkFCV)
                             {
-                                FixedLengthReponse(ref IECMessage, 11);
+                                FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_Link_Status);
                                 ++ControlledStation.OKToSendAnIEC101Message[(int)TransmitType_e.FixedLength];
                             }
                             break;
@@ -2559,7 +2552,7 @@ public class Controlled
                 // Bit 0x04 of the control field starts data transfer and restarts the station. End
                 // of initialisation is sent only once per session, because StartedBefore carries
                 // over into EOISent.
-                if (Utilities.BitIsSet(IECMessage.S.ControlField, 0x04))
+                if (Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC104Message_e.Control_StartDT_Ack))
                 {
                     IEC.RespondToControllingStation(ref IECMessage);
                     StartControlledStation();
@@ -2575,7 +2568,7 @@ public class Controlled
                 }
                 // Bit 0x10 stops data transfer. Started is false from then on, so the one-second
                 // timer stays idle until a start is received.
-                if (Utilities.BitIsSet(IECMessage.S.ControlField, 0x10))
+                if (Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC104Message_e.Control_StopDT_Ack))
                 {
                     ControlledStation.Started = false;
                 }
@@ -2593,7 +2586,7 @@ public class Controlled
                             else if (IECMessage.S.IEC101DataLinkFCB != ControlledStation.ExpectedFCB)
                             {
                                 // don't ack the retry - otherwise fill through to ProcessControlRequest
-                                FixedLengthReponse(ref IECMessage, 9);
+                                FixedLengthResponse(ref IECMessage, (byte)IEC101DataLink_e.DL_Secondary_Func_NACK);
                                 return;
                             }
                             ControlledStation.ExpectedFCB = !ControlledStation.ExpectedFCB;
