@@ -17,20 +17,20 @@ public static class IEC
 
     private static int BaseCentury = 0;                 // Two most significant digits of the century
 
-    private static int[] XmtQueueSize        = new int[3];  // There are three queues; these are # of slots in each
-    private static int[] XmtQueueHead = new int[3];
-    private static int[] XmtQueueTail = new int[3];
-    private static int[] XmtQueueUsed = new int[3];
-    private static bool[] XmtQueueFull = new bool[3];
+    private static int[] XmtQueueSize        = new int[(int)TransmitType_e.Types];  // There are three queues; these are # of slots in each
+    private static int[] XmtQueueHead = new int[(int)TransmitType_e.Types];
+    private static int[] XmtQueueTail = new int[(int)TransmitType_e.Types];
+    private static int[] XmtQueueUsed = new int[(int)TransmitType_e.Types];
+    private static bool[] XmtQueueFull = new bool[(int)TransmitType_e.Types];
 
     private static int ReceiveQueueHead = 0;
     private static int ReceiveQueueTail = 0;
     private static bool ReceiveQueueFull = false;
 
-    private static IECMessage_t[] XmtClass1Messages = new IECMessage_t[50];
-    private static IECMessage_t[] XmtClass2Messages = new IECMessage_t[10];
-    private static IECMessage_t[] XmtFixedLengthMessages = new IECMessage_t[5];
-    private static IECMessage_t[] RecMessages = new IECMessage_t[500];
+    private static IECMessage_t[] XmtClass1Messages = new IECMessage_t[(int)IECData_e.MaxXmtClass1Messages];
+    private static IECMessage_t[] XmtClass2Messages = new IECMessage_t[(int)IECData_e.MaxXmtClass2Messages];
+    private static IECMessage_t[] XmtFixedLengthMessages = new IECMessage_t[(int)IECData_e.MaxXmtFixedLengthMessages];
+    private static IECMessage_t[] RecMessages = new IECMessage_t[(int)IECData_e.MaxRecMessages];
     private static IECMessage_t[][] XmtMessages = new IECMessage_t[][] { XmtFixedLengthMessages ,XmtClass1Messages ,XmtClass2Messages };
 
     private static int MaximumMessageLength = 0;        // Maximum length MessageBytes allowed to grow. This is adjusted to accommodate
@@ -274,15 +274,15 @@ public static class IEC
             MaximumMessageLength = 127;
         }
 
-        for( int i=0; i<3; i++)
+        for( int i=0; i<(int)TransmitType_e.Types; i++)
         {
             XmtQueueUsed[i] = XmtQueueHead[i] = XmtQueueTail[i] = XmtQueueSize[i] = 0;
             XmtQueueFull[i] = false;
         }
 
-        XmtQueueSize[(int)TransmitType_e.Class1] = 50;
-        XmtQueueSize[(int)TransmitType_e.Class2] = 10;
-        XmtQueueSize[ (int) TransmitType_e.FixedLength] = 5;
+        XmtQueueSize[(int)TransmitType_e.Class1] = (int)IECData_e.MaxXmtClass1Messages;
+        XmtQueueSize[(int)TransmitType_e.Class2] = (int)IECData_e.MaxXmtClass2Messages;
+        XmtQueueSize[ (int) TransmitType_e.FixedLength] = (int)IECData_e.MaxXmtFixedLengthMessages;
 
         ReceiveQueueHead = ReceiveQueueTail = 0;
         ReceiveQueueFull = false;
@@ -373,9 +373,9 @@ public static class IEC
     //
     public static void InitIECMessage( ref IECMessage_t IECMessage)
     {
-        IECMessage.Data = new byte[256];
+        IECMessage.Data = new byte[(int)IECData_e.IECMaxMessageLength];
         IECMessage.IECHeader = new byte[7];
-        IECMessage.ASDUInformation = new ASDUInformation_t[245];
+        IECMessage.ASDUInformation = new ASDUInformation_t[(int)InformationBody_e.MaxASDUs];
 
         IECMessage.S.DataLength = IECMessage.S.HeaderLength = 0;
     }
@@ -384,7 +384,7 @@ public static class IEC
     //
     public static void ExtractBinaryFlagAndStateInformation(ref ASDUInformation_t ASDUInformation, int Value)
     {
-        ASDUInformation.Value = Value & 3;
+        ASDUInformation.Value = Value & (int)InformationBody_e.BinaryMask;
         ASDUInformation.Flags.IV = Utilities.BitIsSet(Value, 128);
         ASDUInformation.Flags.NT = Utilities.BitIsSet(Value, 64);
         ASDUInformation.Flags.SB = Utilities.BitIsSet(Value, 32);
@@ -463,14 +463,14 @@ public static class IEC
                 break;
 
             case ASDUTypes_e.C_CI_NA_1:
-                Text = ASDUInformation.Qualifier.ToString() + ":" + ((QCC_e)(ASDUInformation.Qualifier & (byte)QCC_e.CauseMask)).ToString();
-                switch ((QCC_e)((byte)ASDUInformation.Qualifier & (byte)QCC_e.FreezeMask))
+                Text = ASDUInformation.Qualifier.ToString() + ":" + ((QCC_e)(ASDUInformation.Qualifier & (int)QCC_e.CauseMask)).ToString();
+                switch ((QCC_e)(ASDUInformation.Qualifier & (int)QCC_e.FreezeMask))
                 {
                     case QCC_e.Freeze:
                         Text += ", freeze";
                         break;
 
-                    case QCC_e.FreezeMask:
+                    case QCC_e.Reset:
                         Text += ", reset";
                         break;
 
@@ -478,7 +478,7 @@ public static class IEC
                         Text += ", freeze and reset";
                         break;
 
-                    case QCC_e.Inactive:
+                    case QCC_e.ReadOnly:
                         Text += ", read only";
                         break;
                 }
@@ -571,19 +571,19 @@ public static class IEC
                 break;
 
             case ASDUTypes_e.F_DR_TA_1:
-                if( Utilities.BitIsSet(ASDUInformation.Qualifier, 32 ))
+                if( Utilities.BitIsSet(ASDUInformation.Qualifier, (int)SOF_e.LastFile ))
                     Text += "LastFile  ";
                 else
                     Text += "MoreFiles ";
 
-                Text += "[Is a " + (Utilities.BitIsSet(ASDUInformation.Qualifier, 64) ? "SubDirectory] " : "File] ");
+                Text += "[Is a " + (Utilities.BitIsSet(ASDUInformation.Qualifier, (int)SOF_e.NameDefinesSubdirectory) ? "SubDirectory] " : "File] ");
 
-                if (Utilities.BitIsSet(ASDUInformation.Qualifier, 128))
+                if (Utilities.BitIsSet(ASDUInformation.Qualifier, (int)SOF_e.FileTransferActive))
                     Text += "TransferActive";
                 break;
 
             case ASDUTypes_e.F_SR_NA_1:
-                Text = Utilities.BitIsSet(ASDUInformation.Qualifier, 128) ? "Not " : "";
+                Text = Utilities.BitIsSet(ASDUInformation.Qualifier, (int)SRQ_e.SectionNotReady) ? "Not " : "";
                 Text += "Ready To Load";
                 break;
 
@@ -773,12 +773,12 @@ public static class IEC
     {
         int Val = Data[DataIndex++];
 
-        ASDUInformation.Value = Val & 0x03;
-        ASDUInformation.Flags.EI =  Utilities.BitIsSet(Val, 0x08);
-        ASDUInformation.Flags.IV = Utilities.BitIsSet(Val, 0x80);
-        ASDUInformation.Flags.NT = Utilities.BitIsSet(Val, 0x40);
-        ASDUInformation.Flags.SB = Utilities.BitIsSet(Val, 0x20);
-        ASDUInformation.Flags.BL = Utilities.BitIsSet(Val, 0x10);
+        ASDUInformation.Value = Val & (int)SEP_e.ES;
+        ASDUInformation.Flags.EI =  Utilities.BitIsSet(Val, (int)SEP_e.EI);
+        ASDUInformation.Flags.IV = Utilities.BitIsSet(Val, (int)SEP_e.IV);
+        ASDUInformation.Flags.NT = Utilities.BitIsSet(Val, (int)SEP_e.NT);
+        ASDUInformation.Flags.SB = Utilities.BitIsSet(Val, (int)SEP_e.SB);
+        ASDUInformation.Flags.BL = Utilities.BitIsSet(Val, (int)SEP_e.BL);
     }
 
     // Given an IEC 101 or 104 message with a protection output circuit message starting at Data[DataIndex]
@@ -788,10 +788,10 @@ public static class IEC
     {
         int Val = Data[DataIndex++];
 
-        ASDUInformation.Flags.GC = Utilities.BitIsSet(Val, 0x01);
-        ASDUInformation.Flags.CL1 = Utilities.BitIsSet(Val, 0x02);
-        ASDUInformation.Flags.CL2 = Utilities.BitIsSet(Val, 0x04);
-        ASDUInformation.Flags.CL3 = Utilities.BitIsSet(Val, 0x08);
+        ASDUInformation.Flags.GC = Utilities.BitIsSet(Val, (int)OCI_e.GC);
+        ASDUInformation.Flags.CL1 = Utilities.BitIsSet(Val, (int)OCI_e.CL1);
+        ASDUInformation.Flags.CL2 = Utilities.BitIsSet(Val, (int)OCI_e.CL2);
+        ASDUInformation.Flags.CL3 = Utilities.BitIsSet(Val, (int)OCI_e.CL3);
 
         ExtractProtectionEventFlagAndValueInformation(ref ASDUInformation, ref Data, ref DataIndex);
         ASDUInformation.Value = 0;
@@ -804,12 +804,12 @@ public static class IEC
     {
         int Val = Data[DataIndex++];
 
-        ASDUInformation.Flags.GS = Utilities.BitIsSet(Val, 0x01);
-        ASDUInformation.Flags.SL1 = Utilities.BitIsSet(Val, 0x02);
-        ASDUInformation.Flags.SL2 = Utilities.BitIsSet(Val, 0x04);
-        ASDUInformation.Flags.SL3 = Utilities.BitIsSet(Val, 0x08);
-        ASDUInformation.Flags.SIE = Utilities.BitIsSet(Val, 0x10);
-        ASDUInformation.Flags.SRD = Utilities.BitIsSet(Val, 0x20);
+        ASDUInformation.Flags.GS = Utilities.BitIsSet(Val, (int)SPE_e.GS);
+        ASDUInformation.Flags.SL1 = Utilities.BitIsSet(Val, (int)SPE_e.SL1);
+        ASDUInformation.Flags.SL2 = Utilities.BitIsSet(Val, (int)SPE_e.SL2);
+        ASDUInformation.Flags.SL3 = Utilities.BitIsSet(Val, (int)SPE_e.SL3);
+        ASDUInformation.Flags.SIE = Utilities.BitIsSet(Val, (int)SPE_e.SIE);
+        ASDUInformation.Flags.SRD = Utilities.BitIsSet(Val, (int)SPE_e.SRD);
 
         ExtractProtectionEventFlagAndValueInformation(ref ASDUInformation, ref Data, ref DataIndex);
         ASDUInformation.Value = 0;
@@ -823,8 +823,8 @@ public static class IEC
         int Val = Data[DataIndex++];
 
         ASDUInformation.Flags.T = Utilities.BitIsSet(Val, 0x80);
-        Val &= 0x7F;
-        if( Utilities.BitIsSet(Val, 0x40))
+        Val &= (int)InformationBody_e.StepPositionMask;
+        if( Utilities.BitIsSet(Val, (int)InformationBody_e.StepPositionSign))
             Val |= -64;
         ASDUInformation.Value = Val;
 
@@ -923,9 +923,9 @@ public static class IEC
     //
     private static void ParseASDUs(ref IECMessage_t IECMessage)
     {
-        int ASDU = IECMessage.S.FirstObjectAdrs;
+        int ObjectAddress = IECMessage.S.FirstObjectAdrs;
 
-        IECMessage.ASDUInformation[0].ObjectAddress = ASDU;
+        IECMessage.ASDUInformation[0].ObjectAddress = ObjectAddress;
 
         IECMessage.S.BasicASDUSize = SpaceRequiredForOneASDUData(IECMessage.S.ASDUType);
         IECMessage.S.SizeOfFirstASDU = UserEntries.ObjectAddressSize + IECMessage.S.BasicASDUSize;
@@ -939,37 +939,37 @@ public static class IEC
         {
             int Status = 0;
             int Changed = 0;
-            int Byte = 0;
-            int TI = 0;
+            int QualityOctet = 0;
+            int PointIndex = 0;
 
             for( int i=0; i<IECMessage.S.CountInMessage; i++)
             {
-                if (DataIndex + 5 > IECMessage.S.DataLength || TI + 16 > IECMessage.ASDUInformation.Length)
+                if (DataIndex + 5 > IECMessage.S.DataLength || PointIndex + 16 > IECMessage.ASDUInformation.Length)
                     break;
 
                 Status = IECByteToInt(ref IECMessage.Data, ref DataIndex, 2);
                 Changed = IECByteToInt(ref IECMessage.Data, ref DataIndex, 2);
-                Byte = IECMessage.Data[DataIndex++];
+                QualityOctet = IECMessage.Data[DataIndex++];
 
                 for (int j = 0; j < 16; j++)
                 {
-                    InitializeNewASDU(ref IECMessage.ASDUInformation[TI]);
-                    IECMessage.ASDUInformation[TI].ObjectAddress = ASDU++;
-                    IECMessage.ASDUInformation[TI].Flags.MCD = ((Changed & 0x01) == 0x01);
+                    InitializeNewASDU(ref IECMessage.ASDUInformation[PointIndex]);
+                    IECMessage.ASDUInformation[PointIndex].ObjectAddress = ObjectAddress++;
+                    IECMessage.ASDUInformation[PointIndex].Flags.MCD = ((Changed & 0x01) == 0x01);
 
                     if ((Status & 0x01) == 0x01)
-                        Byte |= 0x01;
+                        QualityOctet |= 0x01;
                     else
-                        Byte &= 0xFE;
+                        QualityOctet &= 0xFE;
 
-                    ExtractBinaryFlagAndStateInformation( ref IECMessage.ASDUInformation[TI], Byte);
+                    ExtractBinaryFlagAndStateInformation( ref IECMessage.ASDUInformation[PointIndex], QualityOctet);
                     Status >>= 1;
                     Changed >>= 1;
-                    TI++;
+                    PointIndex++;
                 }
             }
 
-            IECMessage.S.ASDUCount = TI;
+            IECMessage.S.ASDUCount = PointIndex;
             return;
         }
         else
@@ -984,7 +984,7 @@ public static class IEC
             if( IECMessage.S.SizeOfSubsequentASDUs <= 0 || DataIndex > IECMessage.S.DataLength)
                 break;
 
-            IECMessage.ASDUInformation[i].ObjectAddress = ASDU;
+            IECMessage.ASDUInformation[i].ObjectAddress = ObjectAddress;
 
             switch (IECMessage.S.ASDUType)
             {
@@ -1324,9 +1324,9 @@ public static class IEC
             }
 
             if( IECMessage.S.SQ)
-                ASDU++;
+                ObjectAddress++;
             else
-                ASDU = IECByteToInt(ref IECMessage.Data, ref DataIndex, UserEntries.ObjectAddressSize);
+                ObjectAddress = IECByteToInt(ref IECMessage.Data, ref DataIndex, UserEntries.ObjectAddressSize);
         }
     }
 
@@ -1413,10 +1413,10 @@ public static class IEC
     //
     private static void ParseInformationMessage(ref IECMessage_t IECMessage)
     {
-        IECMessage.S.ASDUType = (ASDUTypes_e)IECMessage.Data[0];
-        IECMessage.S.CountInMessage = IECMessage.Data[1];
+        IECMessage.S.ASDUType = (ASDUTypes_e)IECMessage.Data[(int)InformationBody_e.Offset_Type];
+        IECMessage.S.CountInMessage = IECMessage.Data[(int)InformationBody_e.Offset_count];
 
-        if (Utilities.BitIsSet(IECMessage.S.CountInMessage, 0x80))
+        if (Utilities.BitIsSet(IECMessage.S.CountInMessage, (int)InformationBody_e.SQ))
         {
             IECMessage.S.CountInMessage &= 0x7F;
             IECMessage.S.SQ = true;
@@ -1424,7 +1424,7 @@ public static class IEC
         else
             IECMessage.S.SQ = false;
 
-        int Index = 2;
+        int Index = (int)InformationBody_e.Offset_Cause;
         IECMessage.S.CauseOfTransmission = (CauseOfTransmission_e)IECMessage.Data[Index++];
 
         if (UserEntries.CauseOfTransmissionSize >= 2)
@@ -1453,9 +1453,9 @@ public static class IEC
         {
             IECMessage.S.nr = IncomingIECMessage.S.ns = 0;
 
-            int f = IECMessage.IECHeader[2] & 0x03;
+            int FrameFormat = IECMessage.IECHeader[2] & (int)IEC104Message_e.MessageType_Mask;
 
-            switch (f)
+            switch (FrameFormat)
             {
                 case 0x00:
                 case 0x02:
@@ -1463,8 +1463,8 @@ public static class IEC
                     IECMessage.S.LinkAdrs = 0;
                     ParseInformationMessage(ref IECMessage);
 
-                    IECMessage.S.ns = IECByteToInt(ref IECMessage.IECHeader, 2, 2) >> 1;
-                    IECMessage.S.nr = IECByteToInt(ref IECMessage.IECHeader, 4, 2) >> 1;
+                    IECMessage.S.ns = IECByteToInt(ref IECMessage.IECHeader, (int)IEC104Message_e.Offset_SendSequence, 2) >> 1;
+                    IECMessage.S.nr = IECByteToInt(ref IECMessage.IECHeader, (int)IEC104Message_e.Offset_ReceiveSequence, 2) >> 1;
 
                     if (!IECMessage.S.InternallyGeneratedMessage)
                     {
@@ -1475,12 +1475,12 @@ public static class IEC
                     }
                     break;
 
-                case 0x01:
+                case (int)IEC104Message_e.MessageType_Supervisory:
                     IECMessage.S.IECMessageType = IECMessageType_e.IEC104_Supervisory;
-                    IECMessage.S.nr = IECByteToInt(ref IECMessage.IECHeader, 4, 2) >> 1;
+                    IECMessage.S.nr = IECByteToInt(ref IECMessage.IECHeader, (int)IEC104Message_e.Offset_ReceiveSequence, 2) >> 1;
                     break;
 
-                case 0x03:
+                case (int)IEC104Message_e.MessageType_Control:
                     IECMessage.S.IECMessageType = IECMessageType_e.IEC104_Control;
                     IECMessage.S.ControlField = IECMessage.IECHeader[2];
                     break;
@@ -1535,20 +1535,20 @@ public static class IEC
     //
     public static void Expand101ControlOctet(ref IECMessage_t IECMessage)
     {
-        IECMessage.S.IEC101DataLinkFunctionCode = (IEC101DataLink_e)(IECMessage.S.ControlField & 0x0F);
-        IECMessage.S.IEC101DataLinkDIR = Utilities.BitIsSet(IECMessage.S.ControlField, 0x80);
-        IECMessage.S.IEC101DataLinkPRM = Utilities.BitIsSet(IECMessage.S.ControlField, 0x40);
+        IECMessage.S.IEC101DataLinkFunctionCode = (IEC101DataLink_e)IECMessage.S.ControlField & IEC101DataLink_e.FuncCodeMask;
+        IECMessage.S.IEC101DataLinkDIR = Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC101DataLink_e.DIR);
+        IECMessage.S.IEC101DataLinkPRM = Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC101DataLink_e.PRM);
 
         if (IECMessage.S.IEC101DataLinkPRM)
         {
-            IECMessage.S.IEC101DataLinkFCV = Utilities.BitIsSet(IECMessage.S.ControlField, 0x10);
-            IECMessage.S.IEC101DataLinkFCB = Utilities.BitIsSet(IECMessage.S.ControlField, 0x20);
+            IECMessage.S.IEC101DataLinkFCV = Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC101DataLink_e.FCV);
+            IECMessage.S.IEC101DataLinkFCB = Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC101DataLink_e.FCB);
             IECMessage.S.IEC101DataLinkACD = false;
         }
         else
         {
             IECMessage.S.IEC101DataLinkFCV = IECMessage.S.IEC101DataLinkFCB = false;
-            IECMessage.S.IEC101DataLinkACD = Utilities.BitIsSet(IECMessage.S.ControlField, 0x20);
+            IECMessage.S.IEC101DataLinkACD = Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC101DataLink_e.ACD);
         }
     }
 
@@ -1567,7 +1567,7 @@ public static class IEC
         if (UserEntries.IEC60870_5_104)
         {
             for (i = 0; i < Length; i++)
-                if (Bfr[i] == 0x68)
+                if (Bfr[i] == (byte)IEC104Message_e.Header_Value)
                     break;                                            // Synchronization Point
 
             TossBytes(ref Bfr, ref Length, i);                           // Throw away invalid bytes that occur before SoM
@@ -1578,7 +1578,7 @@ public static class IEC
                 if (Length >= MsgLength)
                 {
                     IncomingIECMessage.S.ErrorIndexData = IncomingIECMessage.S.ErrorIndexHeader = -1;
-                    IncomingIECMessage.S.HeaderLength = 6;
+                    IncomingIECMessage.S.HeaderLength = (int)IECData_e.IECMessageHeaderLength;
                     IncomingIECMessage.S.DataLength = MsgLength - IncomingIECMessage.S.HeaderLength;
 
                     IncomingIECMessage.S.Controlling = Controling;
@@ -1648,7 +1648,7 @@ public static class IEC
 
                     IncomingIECMessage.IECHeader[0] = Bfr[0];
                     IncomingIECMessage.S.RunningChecksum = 0;
-                    IncomingIECMessage.S.ControlField = Bfr[1];
+                    IncomingIECMessage.S.ControlField = Bfr[(int)IEC101Message_e.OffsetToFixedLengthControlOctet];
 
                     for (MsgLength = 1; MsgLength < FixedChecksumFinalIndex; MsgLength++)
                     {
@@ -1669,7 +1669,7 @@ public static class IEC
                     MsgLength++;
 
                     IncomingIECMessage.S.HeaderLength = MsgLength;
-                    IncomingIECMessage.S.LinkAdrs = IECByteToInt(ref IncomingIECMessage.IECHeader, 2, UserEntries.DataLinkAddressSize);
+                    IncomingIECMessage.S.LinkAdrs = IECByteToInt(ref IncomingIECMessage.IECHeader, (int)IEC101Message_e.OffsetToFixedMessageLinkAddress, UserEntries.DataLinkAddressSize);
 
                     if (IncomingIECMessage.IECHeader[MsgLength - 1] != (int)IEC101Message_e.MessageTrailerCharacter)
                     {
@@ -1716,7 +1716,7 @@ public static class IEC
                         IncomingIECMessage.S.ErrorIndexHeader = 2;
                     }
 
-                    IncomingIECMessage.S.ControlField = Bfr[4];
+                    IncomingIECMessage.S.ControlField = Bfr[(int)IEC101Message_e.OffsetToVariableLengthControlOctet];
                     IncomingIECMessage.S.LinkAdrs = IECByteToInt(ref IncomingIECMessage.IECHeader, 5, UserEntries.DataLinkAddressSize);
 
                     TossBytes(ref Bfr, ref Length, VariableOctetsUntilASDU);
@@ -1799,22 +1799,22 @@ public static class IEC
             switch (IECXmtMessage.S.IECMessageType)
             {
                 case IECMessageType_e.IEC101_FixedLength:
-                    if (!Utilities.BitIsSet(IECXmtMessage.IECHeader[1], 0x20))
+                    if (!Utilities.BitIsSet(IECXmtMessage.IECHeader[(int)IEC101Message_e.OffsetToFixedLengthControlOctet], (int)IEC101DataLink_e.ACD))
                     {
-                        IECXmtMessage.IECHeader[1] += 0x20;
-                        IECXmtMessage.S.RunningChecksum += 0x20;
+                        IECXmtMessage.IECHeader[(int)IEC101Message_e.OffsetToFixedLengthControlOctet] += (byte)IEC101DataLink_e.ACD;
+                        IECXmtMessage.S.RunningChecksum += (byte)IEC101DataLink_e.ACD;
                         IECXmtMessage.IECHeader[IECXmtMessage.S.OffsetToChecksum] = IECXmtMessage.S.RunningChecksum;
-                        IECXmtMessage.S.ControlField |= 0x20;
+                        IECXmtMessage.S.ControlField |= (byte)IEC101DataLink_e.ACD;
                     }
                     break;
 
                 case IECMessageType_e.IEC101_VariableLength:
-                    if (!Utilities.BitIsSet(IECXmtMessage.IECHeader[4], 0x20))
+                    if (!Utilities.BitIsSet(IECXmtMessage.IECHeader[(int)IEC101Message_e.OffsetToVariableLengthControlOctet], (int)IEC101DataLink_e.ACD))
                     {
-                        IECXmtMessage.IECHeader[4] += 0x20;
-                        IECXmtMessage.S.RunningChecksum += 0x20;
+                        IECXmtMessage.IECHeader[(int)IEC101Message_e.OffsetToVariableLengthControlOctet] += (byte)IEC101DataLink_e.ACD;
+                        IECXmtMessage.S.RunningChecksum += (byte)IEC101DataLink_e.ACD;
                         IECXmtMessage.Data[IECXmtMessage.S.OffsetToChecksum] = IECXmtMessage.S.RunningChecksum;
-                        IECXmtMessage.S.ControlField |= 0x20;
+                        IECXmtMessage.S.ControlField |= (byte)IEC101DataLink_e.ACD;
                     }
                     break;
             }
@@ -1876,12 +1876,12 @@ public static class IEC
     //
     public static void BuildIEC104ControlMessage(ref IECMessage_t IECMessage, IEC104Message_e ControlType, bool Controlling)
     {
-        IECMessage.IECHeader[0] = 0x68;
+        IECMessage.IECHeader[0] = (byte)IEC104Message_e.Header_Value;
         IECMessage.IECHeader[1] = 4;
-        IECMessage.IECHeader[2] = (byte)((byte)ControlType | 0x03);
+        IECMessage.IECHeader[2] = (byte)(ControlType | IEC104Message_e.MessageType_Control);
         IECMessage.IECHeader[3] = IECMessage.IECHeader[4] = IECMessage.IECHeader[5] = 0;
 
-        IECMessage.S.HeaderLength = 6;
+        IECMessage.S.HeaderLength = (int)IECData_e.IECMessageHeaderLength;
         IECMessage.S.Controlling = Controlling;
 
         IECMessage.S.ControlField = IECMessage.IECHeader[2];
@@ -1895,13 +1895,13 @@ public static class IEC
     //
     public static void BuildIEC104SupervisoryMessage(ref IECMessage_t IECMessage)
     {
-        IECMessage.IECHeader[0] = 0x68;
+        IECMessage.IECHeader[0] = (byte)IEC104Message_e.Header_Value;
         IECMessage.IECHeader[1] = 4;
         IECMessage.IECHeader[2] = 0x01;
         IECMessage.IECHeader[3] = 0x00;
         IECMessage.S.nr = IEC104_LastConfirmed_ns = IEC104_nr;
-        InsertOctets(ref IECMessage.IECHeader, 4, IEC104_nr << 1, 2);
-        IECMessage.S.HeaderLength = 6;
+        InsertOctets(ref IECMessage.IECHeader, (int)IEC104Message_e.Offset_ReceiveSequence, IEC104_nr << 1, 2);
+        IECMessage.S.HeaderLength = (int)IECData_e.IECMessageHeaderLength;
 
         IECMessage.S.Controlling = true;
         IECMessage.S.ControlField = 0;
@@ -1927,22 +1927,22 @@ public static class IEC
             switch (IECMessage.S.IECMessageType)
             {
                 case IECMessageType_e.IEC104_Control:
-                    if (Utilities.BitIsSet(IECMessage.S.ControlField, 0x04))
+                    if (Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC104Message_e.Control_StartDT_Ack))
                     {
                         IEC104_DT_Started = true;
                         IEC104_LastConfirmed_ns = IEC104_ns = IEC104_nr = IEC104_LastConfirmed_ns = IEC104_t2 = IEC104_t1 = 0;
                         ReadyToStartCommunication(true);
                         SendIEC104ControlMessage(IEC104Message_e.Control_StartDT_Con);
                     }
-                    else if (Utilities.BitIsSet(IECMessage.S.ControlField, 0x10))
+                    else if (Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC104Message_e.Control_StopDT_Ack))
                     {
                         IEC104_DT_Started = false;
                         SendIEC104ControlMessage(IEC104Message_e.Control_StopDT_Con);
                         IEC104_t3 = 0;
                     }
-                    else if( Utilities.BitIsSet( IECMessage.S.ControlField, 0x40))
+                    else if( Utilities.BitIsSet( IECMessage.S.ControlField, (int)IEC104Message_e.Control_TestFR_Ack))
                         SendIEC104ControlMessage(IEC104Message_e.Control_TestFR_Con);
-                    else if (Utilities.BitIsSet(IECMessage.S.ControlField, 0x80) && T1Response == T1Response_e.TestFR_Con)
+                    else if (Utilities.BitIsSet(IECMessage.S.ControlField, (int)IEC104Message_e.Control_TestFR_Con) && T1Response == T1Response_e.TestFR_Con)
                     {
                         T1Response = T1Response_e.Nothing;
                         if (IEC104_LastConfirmed_ns != IEC104_ns)
@@ -1980,8 +1980,8 @@ public static class IEC
     // All IEC-101 messages are variable length information messages
     private static void InsertNrNsInInformationMessage(ref IECMessage_t IECMessage)
     {
-        InsertOctets(ref IECMessage.IECHeader, 4, IEC104_nr << 1, 2);
-        InsertOctets(ref IECMessage.IECHeader, 2, IEC104_ns << 1, 2);
+        InsertOctets(ref IECMessage.IECHeader, (int)IEC104Message_e.Offset_ReceiveSequence, IEC104_nr << 1, 2);
+        InsertOctets(ref IECMessage.IECHeader, (int)IEC104Message_e.Offset_SendSequence, IEC104_ns << 1, 2);
         IEC104_ns = (IEC104_ns + 1) & 0x7fff;
     }
    // Initialize the IEC message for the next round of process information entries
@@ -1991,10 +1991,10 @@ public static class IEC
         if (UserEntries.IEC60870_5_104)
         {
             IECMessage.S.IECMessageType = IECMessageType_e.IEC104_Information;
-            IECMessage.S.HeaderLength = 6;
+            IECMessage.S.HeaderLength = (int)IECData_e.IECMessageHeaderLength;
             IECMessage.S.DataLength = 0;
 
-            IECMessage.IECHeader[0] = 0x68;
+            IECMessage.IECHeader[0] = (byte)IEC104Message_e.Header_Value;
             IECMessage.IECHeader[1] = 4;
 
             InsertNrNsInInformationMessage(ref IECMessage);
@@ -2002,9 +2002,9 @@ public static class IEC
         else
         {
             IECMessage.S.IECMessageType = IECMessageType_e.IEC101_VariableLength;
-            IECMessage.S.HeaderLength = 4;
-            IECMessage.IECHeader[0] = 0x68;      // Error if this byte doesn't remain unchanged
-            IECMessage.IECHeader[3] = 0x68;      // Ditto
+            IECMessage.S.HeaderLength = (int)IEC101Message_e.VariableHeaderLength;
+            IECMessage.IECHeader[0] = (byte)IEC101Message_e.VariableLengthMessageStartCharacter;      // Error if this byte doesn't remain unchanged
+            IECMessage.IECHeader[3] = (byte)IEC101Message_e.VariableLengthMessageStartCharacter;      // Ditto
             IECMessage.IECHeader[1] = IECMessage.IECHeader[2] = 0;  // Length is filled in when message is built   
 
             IECMessage.S.DataLength = 0;
@@ -2209,12 +2209,12 @@ public static class IEC
     //
     private static int Difference( int low, int high, int wrap)
     {
-        int Difference = high - low;
+        int Delta = high - low;
 
-        if( Difference < 0)
-            Difference += wrap;
+        if( Delta < 0)
+            Delta += wrap;
 
-        return (Difference);
+        return (Delta);
     }
     // Check to see if we have room in the xmt message to begin an information response. 
     public static bool StartInformationResponse(ref IECMessage_t IECMessage, int LinkAddress, ASDUTypes_e ASDUType, bool SQ, CauseOfTransmission_e Cause, int CommonAddress)
@@ -2227,7 +2227,7 @@ public static class IEC
                 IECMessage.S.DataLength = 0;
 
                 AddToIECMessageData(ref IECMessage, (int)ASDUType, 1);
-                AddToIECMessageData(ref IECMessage, SQ ? 0x80 : 0, 1);
+                AddToIECMessageData(ref IECMessage, SQ ? (int)InformationBody_e.SQ : 0, 1);
                 AddToIECMessageData(ref IECMessage, (int)Cause, UserEntries.CauseOfTransmissionSize);
                 AddToIECMessageData(ref IECMessage, CommonAddress, UserEntries.CommonAddressSize);
                 IECMessage.S.InternallyGeneratedMessage = true;
@@ -2243,7 +2243,7 @@ public static class IEC
             AddToIECMessageHeader(ref IECMessage, LinkAddress, UserEntries.DataLinkAddressSize);
 
             AddToIECMessageData(ref IECMessage, (byte)ASDUType);
-            AddToIECMessageData(ref IECMessage, (SQ ? 0x80 : 0), 1);
+            AddToIECMessageData(ref IECMessage, (SQ ? (int)InformationBody_e.SQ : 0), 1);
             AddToIECMessageData(ref IECMessage, (int)Cause, UserEntries.CauseOfTransmissionSize);
             AddToIECMessageData(ref IECMessage, CommonAddress, UserEntries.CommonAddressSize);
 
@@ -2280,7 +2280,7 @@ public static class IEC
     //
     public static bool AddEvent(ref IECMessage_t IECMessage, ASDUTypes_e ASDUType, ref Controlled.ControlledPointList_t Point)
     {
-        int TimeLength = ((int)ASDUType >= (int)ASDUTypes_e.M_SP_TB_1) ? 7 : 3;
+        int TimeLength = (ASDUType >= ASDUTypes_e.M_SP_TB_1) ? 7 : 3;
         if (!TransmitSpaceLeft(TransmitType_e.Class1))
             return (false);
 
@@ -2295,7 +2295,7 @@ public static class IEC
             case ASDUTypes_e.M_DP_TA_1:
             case ASDUTypes_e.M_SP_TB_1:
             case ASDUTypes_e.M_DP_TB_1:
-                AddToIECMessageData(ref IECMessage, ASDUQuality(ASDUType, Point.Flags, (byte)(Point.Value & 0x03)));
+                AddToIECMessageData(ref IECMessage, ASDUQuality(ASDUType, Point.Flags, (byte)(Point.Value & (int)InformationBody_e.BinaryMask)));
                 break;
 
             case ASDUTypes_e.M_ME_TA_1:
@@ -2468,7 +2468,7 @@ public static class IEC
 
             case ASDUTypes_e.M_SP_NA_1:
             case ASDUTypes_e.M_DP_NA_1:
-                AddToIECMessageData(ref IECMessage, ASDUQuality(Point.ASDUType, Point.Flags, (byte)(Point.Value & 0x03)));
+                AddToIECMessageData(ref IECMessage, ASDUQuality(Point.ASDUType, Point.Flags, (byte)(Point.Value & (int)InformationBody_e.BinaryMask)));
                 break;
 
             case ASDUTypes_e.M_ST_NA_1:
@@ -2802,14 +2802,14 @@ public static class IEC
             IECMessageToSend.S.RunningChecksum++;       // "
             AddToIECMessageData(ref IECMessageToSend, 0, UserEntries.ObjectAddressSize);      // IO of zero
 
-            int Temp = SendThisTime.Millisecond + SendThisTime.Second * 1000;
-            AddToIECMessageData(ref IECMessageToSend, Temp, 2);
+            int Milliseconds = SendThisTime.Millisecond + SendThisTime.Second * 1000;
+            AddToIECMessageData(ref IECMessageToSend, Milliseconds, 2);
             AddToIECMessageData(ref IECMessageToSend, (byte)SendThisTime.Minute);
             AddToIECMessageData(ref IECMessageToSend, (byte)SendThisTime.Hour);
             AddToIECMessageData(ref IECMessageToSend, (byte)SendThisTime.Day);
             AddToIECMessageData(ref IECMessageToSend, (byte)SendThisTime.Month);
             byte Value = (byte)(SendThisTime.Year - ((SendThisTime.Year / 100) * 100));     // This only works for 21st century
-            AddToIECMessageData(ref IECMessageToSend, (byte)Value);
+            AddToIECMessageData(ref IECMessageToSend, Value);
             SendInformationMessage(ref IECMessageToSend, TransmitType_e.Class1);            // Put NACK or response in the secondary queue
         }
     }
@@ -2911,7 +2911,7 @@ public static class IEC
 
         AddToIECMessageHeader(ref IECMessage, ControlField, 1);
         IECMessage.S.ControlField = ControlField;
-        IECMessage.S.Controlling = ((ControlField & 0x40) != 0);    // If the PRM bit is set
+        IECMessage.S.Controlling = ((ControlField & (int)IEC101DataLink_e.PRM) != 0);    // If the PRM bit is set
         AddToIECMessageHeader(ref IECMessage, LinkAddress, UserEntries.DataLinkAddressSize);
         IECMessage.S.LinkAdrs = LinkAddress;
 
