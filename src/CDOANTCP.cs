@@ -30,14 +30,14 @@ public class CDOANTCP
         private byte[] byOut = new byte[4];
         private ListeningState_e Listening = ListeningState_e.Uninitialized;
         private byte[] ListenBuffer = new byte[512];
-        private SavedEavesdropMessage_t[] SavedEavesdropMessage = new SavedEavesdropMessage_t[1000];
+        private SavedEavesdropMessage_t[] SavedEavesdropMessage = new SavedEavesdropMessage_t[(int)TCPParameters_e.MaxEavesdropEntries];
 
         //****************************************************************************************************
         //**** Constructor
         public CDOANTCP()
             {
             EavesdropHead = EavesdropTail = EavesdropPendingEntries = 0;
-            for (int i = 0; i < 1000; i++)
+            for (int i = 0; i < (int)TCPParameters_e.MaxEavesdropEntries; i++)
                 {
                 // Each slot gets its own 512-byte buffer, the same size as ListenBuffer, so a
                 // payload taken from one packet read can fit a slot.
@@ -73,27 +73,27 @@ public class CDOANTCP
             }
         //****************************************************************************************************
         //**** Convert strings of bytes into ints (currently needs exactly 4 bytes)
-        private int IPAddressFromString(string PortText)
+        private int IPAddressFromString(string AddressText)
             {
-            int i = 0;
+            int Address = 0;
             int Adrs = 0;
 
-            for (int b = 0; b < PortText.Length; b++)
+            for (int b = 0; b < AddressText.Length; b++)
                 {
-                if ((PortText[b] >= '0') && (PortText[b] <= '9'))
+                if ((AddressText[b] >= '0') && (AddressText[b] <= '9'))
                     {
-                    Adrs = (Adrs * 10) + PortText[b] - '0';
+                    Adrs = (Adrs * 10) + AddressText[b] - '0';
                     }
-                else if (PortText[b] == '.')
+                else if (AddressText[b] == '.')
                     {
-                    i <<= 8;
-                    i += Adrs;
+                    Address <<= 8;
+                    Address += Adrs;
                     Adrs = 0;
                     }
                 }
-            i <<= 8;
-            i += Adrs;
-            return i;
+            Address <<= 8;
+            Address += Adrs;
+            return Address;
             }
         //****************************************************************************************************
         //**** TCP commands are simple if we are the controlled station, but there are several special cases
@@ -145,13 +145,13 @@ public class CDOANTCP
         //****************************************************************************************************
         public int ReadEavesdropInformation(ref byte[] Message, ref bool FromControllingStation, ref bool FromControlledStation, ref DateTime ArrivalTime)
             {
-            int SourceIP, DestinationIP, HeaderLength, i, TotalLength, MessageLength, TcpHeaderLength;
+            int SourceIP, DestinationIP, HeaderLength, TotalLength, MessageLength, TcpHeaderLength;
             int SourcePort, DestinationPort, Received;
             byte Protocol;
 
             // Filling stops when the ring is full. Packets still in the socket wait for a later
             // call.
-            while (EavesdropPendingEntries < 1000) // try to find a TCP/IP message to process
+            while (EavesdropPendingEntries < (int)TCPParameters_e.MaxEavesdropEntries) // try to find a TCP/IP message to process
                 {
                 try
                     {
@@ -166,8 +166,8 @@ public class CDOANTCP
 
                 // Raw socket data starts at the IPv4 header, with the source address at offset 12
                 // and the destination at offset 16.
-                SourceIP = GetPacketValue(ref ListenBuffer, 12, 4);
-                DestinationIP = GetPacketValue(ref ListenBuffer, 16, 4);
+                SourceIP = GetPacketValue(ref ListenBuffer, (int)NetworkEquates.SourceIPOffset, (int)NetworkEquates.SourceIPLength);
+                DestinationIP = GetPacketValue(ref ListenBuffer, (int)NetworkEquates.DestIPOffset, (int)NetworkEquates.DestIPLength);
                 // A zero address on either side turns address filtering off, so every packet is
                 // examined.
                 if ((SourceIP == ControllingIPForEavesdrop) || (SourceIP == ControlledIPForEavesdrop) ||
@@ -176,16 +176,16 @@ public class CDOANTCP
                     { // found IP of source or destination relevant, then
                     // Byte 9 of the IPv4 header is the protocol. The low nibble of byte 0 is the
                     // header length in 32-bit words; example: 0x45 gives 20 bytes.
-                    Protocol = (byte)GetPacketValue(ref ListenBuffer, 8 + 1, 1);
-                    HeaderLength = 4 * (GetPacketValue(ref ListenBuffer, 0, 1) & 0x0f);
-                    if (Protocol == 6) // TCP/IP, then
+                    Protocol = (byte)GetPacketValue(ref ListenBuffer, (int)NetworkEquates.ProtocolOffset, (int)NetworkEquates.ProtocolLength);
+                    HeaderLength = 4 * (GetPacketValue(ref ListenBuffer, (int)NetworkEquates.IPHeaderLengthOffset, (int)NetworkEquates.IPHeaderLengthlength) & 0x0f);
+                    if (Protocol == (int)NetworkEquates.ProtocolTCP) // TCP/IP, then
                         {
-                        DestinationPort = GetPacketValue(ref ListenBuffer, 2 + HeaderLength, 2);
-                        SourcePort = GetPacketValue(ref ListenBuffer, HeaderLength, 2);
+                        DestinationPort = GetPacketValue(ref ListenBuffer, (int)NetworkEquates.DestPortTCPOffset + HeaderLength, (int)NetworkEquates.DestPortTCPLength);
+                        SourcePort = GetPacketValue(ref ListenBuffer, (int)NetworkEquates.SourcePortTCPOffset + HeaderLength, (int)NetworkEquates.SourcePortTCPLength);
                         // The TCP data offset is the top nibble of byte 12 of the TCP header,
                         // counted in 32-bit words. Example: 0x50 gives 20 bytes.
                         TcpHeaderLength = 4 * ((GetPacketValue(ref ListenBuffer, 12 + HeaderLength, 2) >> 12) & 0x0f);
-                        TotalLength = GetPacketValue(ref ListenBuffer, 2, 2);
+                        TotalLength = GetPacketValue(ref ListenBuffer, (int)NetworkEquates.TotalLengthOffset, (int)NetworkEquates.TotalLengthSize);
                         // The payload is what remains of the IP total length after both headers.
                         // Example: total 60, IP header 20 and TCP header 20 leave 20 payload
                         // bytes. Packets with no payload give 0 and are not stored.
@@ -203,7 +203,7 @@ public class CDOANTCP
                                 SavedEavesdropMessage[EavesdropHead].SourceIP = SourceIP;
                                 SavedEavesdropMessage[EavesdropHead].SourcePort = SourcePort;
                                 SavedEavesdropMessage[EavesdropHead++].ArrivalTime = DateTime.Now;
-                                if (EavesdropHead >= 1000)
+                                if (EavesdropHead >= (int)TCPParameters_e.MaxEavesdropEntries)
                                     {
                                     EavesdropHead = 0;
                                     }
@@ -233,7 +233,7 @@ public class CDOANTCP
                     FromControllingStation = !FromControlledStation;
                     }
                 ArrivalTime = SavedEavesdropMessage[EavesdropTail].ArrivalTime;
-                if (++EavesdropTail >= 1000)
+                if (++EavesdropTail >= (int)TCPParameters_e.MaxEavesdropEntries)
                     {
                     EavesdropTail = 0;
                     }
@@ -598,7 +598,7 @@ public static class Utilities
     //**** Like 'IntConvertHexWithDefault' but text is decimal unless it starts with '0x'
     public static int IntConvertWithDefault(string Text, int DefaultValue)
         {
-        int Decimal = DefaultValue;
+        int Result = DefaultValue;
         // The prefix check needs more than two characters, so "0x" alone falls through to decimal
         // parsing and returns DefaultValue.
         if (Text.Length > 2)
@@ -607,30 +607,30 @@ public static class Utilities
                 {
                 try
                     {
-                    if (!Int32.TryParse(Text.Substring(2, Text.Length - 2), System.Globalization.NumberStyles.HexNumber, null, out Decimal))
+                    if (!Int32.TryParse(Text.Substring(2, Text.Length - 2), System.Globalization.NumberStyles.HexNumber, null, out Result))
                         {
-                        Decimal = DefaultValue;
+                        Result = DefaultValue;
                         }
                     }
                 catch
                     {
-                    Decimal = DefaultValue;
+                    Result = DefaultValue;
                     }
-                return Decimal;
+                return Result;
                 }
             }
         try
             {
-            if (!Int32.TryParse(Text, out Decimal))
+            if (!Int32.TryParse(Text, out Result))
                 {
-                Decimal = DefaultValue;
+                Result = DefaultValue;
                 }
             }
         catch
             {
-            Decimal = DefaultValue;
+            Result = DefaultValue;
             }
-        return Decimal;
+        return Result;
         }
     //****************************************************************************************************
     //**** Parses text and returns a float.  If text doesn't parse correctly (for instance isn't numeric) then
@@ -652,9 +652,9 @@ public static class Utilities
         return Temp;
         }
     //****************************************************************************************************
-    //**** Draws box around Control.  the receiving GroupBox object owns an event handler, OCPEH, that gets control whenever
+    //**** Draws box around Control.  the receiving GroupBox object owns an event handler, GroupBox_Paint, that gets control whenever
     //**** the control is painted.
-    public static void OCPEH(object sender, PaintEventArgs e)
+    public static void GroupBox_Paint(object sender, PaintEventArgs e)
         {
       // Type the sender object to a GroupBox object and give object name directly.
         GroupBox gb = sender as GroupBox;
@@ -667,8 +667,8 @@ public static class Utilities
     /// </summary>
     private static void DrawBoxAround(ref GroupBox gb,Graphics g)
         {
-        SolidBrush BrusToUse = new SolidBrush(Color.Black);
-        Pen PenToUse = new Pen(BrusToUse);
+        SolidBrush BrushToUse = new SolidBrush(Color.Black);
+        Pen PenToUse = new Pen(BrushToUse);
         SizeF BoxSize = g.MeasureString(gb.Text, gb.Font);
         Rectangle OuterBox = new Rectangle(gb.ClientRectangle.X, gb.ClientRectangle.Y + (int)(BoxSize.Height / 2),
                             gb.ClientRectangle.Width - 1, gb.ClientRectangle.Height - (int)(BoxSize.Height / 2) - 1);
@@ -678,7 +678,7 @@ public static class Utilities
         g.DrawLine(PenToUse, new Point(OuterBox.X, OuterBox.Y), new Point(OuterBox.X + gb.Padding.Left, OuterBox.Y));
         g.DrawLine(PenToUse, new Point((OuterBox.X + gb.Padding.Left) + (int)BoxSize.Width, OuterBox.Y), new Point(OuterBox.X + OuterBox.Width, OuterBox.Y));
         PenToUse.Dispose();
-        BrusToUse.Dispose();
+        BrushToUse.Dispose();
         }
     //****************************************************************************************************
     //**** Standard MessageBox that allow for OK or Cancel buttons with user-defined button text, with a fixed size.
@@ -687,23 +687,23 @@ public static class Utilities
         {
         LocalMessageBox(notice, title, null, null);
         }
-    private enum LMB
+    private enum LocalMessageBox_e
         {
         width = 600, height = 200, OnlyOKx = 290, Buttony = 130, OKx = 100, Cancelx = 380
         }
     /// <summary>
     /// Returns OK or Cancel depending on which button was pressed. The window opens at the mouse
-    /// position with the fixed layout taken from LMB.
+    /// position with the fixed layout taken from LocalMessageBox_e.
     /// </summary>
     public static DialogResult LocalMessageBox(string notice, string title, String TextForOK, String TextForCancel)
         {
-        Form SecondaryDesktop = new Form();
+        Form MessageForm = new Form();
         RichTextBox MessageText = new RichTextBox();
 
         Button CancelButton = new Button();
         Button OKButton = new Button();
 
-        SecondaryDesktop.Text = title;
+        MessageForm.Text = title;
         MessageText.Clear();
         MessageText.AppendText("\n" + notice);
 
@@ -717,33 +717,33 @@ public static class Utilities
             OKButton.Text = "OK";
             }
 
-        OKButton.Location = new Point((int)LMB.OKx, (int)LMB.Buttony);
+        OKButton.Location = new Point((int)LocalMessageBox_e.OKx, (int)LocalMessageBox_e.Buttony);
         OKButton.DialogResult = DialogResult.OK;
 
         if (TextForCancel != null)
             {
             CancelButton.Text = TextForCancel;
-            CancelButton.Location = new Point((int)LMB.Cancelx, (int)LMB.Buttony);
+            CancelButton.Location = new Point((int)LocalMessageBox_e.Cancelx, (int)LocalMessageBox_e.Buttony);
             CancelButton.DialogResult = DialogResult.Cancel;
-            SecondaryDesktop.Controls.Add(CancelButton);
+            MessageForm.Controls.Add(CancelButton);
             }
 
-        MessageText.SetBounds(10, 10, (int)LMB.width - 40, OKButton.Location.Y - 40);
+        MessageText.SetBounds(10, 10, (int)LocalMessageBox_e.width - 40, OKButton.Location.Y - 40);
         MessageText.ReadOnly = true;
         MessageText.SelectionIndent = 10;
         MessageText.SelectionRightIndent = 10;
 
-        SecondaryDesktop.Size = new Size((int)LMB.width, (int)LMB.height);
-        SecondaryDesktop.Location = Control.MousePosition;
-        SecondaryDesktop.Font = PreferredFont;
+        MessageForm.Size = new Size((int)LocalMessageBox_e.width, (int)LocalMessageBox_e.height);
+        MessageForm.Location = Control.MousePosition;
+        MessageForm.Font = PreferredFont;
 
-        SecondaryDesktop.Controls.AddRange(new Control[] { MessageText, OKButton });
-        SecondaryDesktop.FormBorderStyle = FormBorderStyle.FixedDialog;
-        SecondaryDesktop.MinimizeBox = false;
-        SecondaryDesktop.MaximizeBox = false;
-        SecondaryDesktop.ControlBox = false;
-        DialogResult Result = SecondaryDesktop.ShowDialog();
-        SecondaryDesktop.Dispose();
+        MessageForm.Controls.AddRange(new Control[] { MessageText, OKButton });
+        MessageForm.FormBorderStyle = FormBorderStyle.FixedDialog;
+        MessageForm.MinimizeBox = false;
+        MessageForm.MaximizeBox = false;
+        MessageForm.ControlBox = false;
+        DialogResult Result = MessageForm.ShowDialog();
+        MessageForm.Dispose();
         return Result;
         }
     //****************************************************************************************************
@@ -1046,10 +1046,9 @@ public static class XMLSupport
                     case ('?'):
                         if (!inQuotedString)
                             {
-                            String Test = sb.ToString();
                             // A token of "<" followed by ! or ? marks a comment or declaration,
                             // which is read and then discarded.
-                            inComment |= Test == "<";
+                            inComment |= sb.ToString() == "<";
                             }
                         break;
                     case ('>'):

@@ -8,14 +8,14 @@ using System.Drawing;
 public class ControllingUI
 {
 
-    // Text displayed in Controling menu
+    // Text displayed in Controlling menu
     public ToolStripMenuItem ControllingEditToolStripMenuItem { get; } = new ToolStripMenuItem();
     private ToolStripMenuItem ControllingNewToolStripMenuItem = new ToolStripMenuItem();
     private ToolStripMenuItem ControllingAddToolStripMenuItem = new ToolStripMenuItem();
     private ToolStripMenuItem ControllingDeleteToolStripMenuItem = new ToolStripMenuItem();
 
 
-    // Controlling DataGriewView
+    // Controlling DataGridView
     private DataGridView ControllingStationDataGridView = new DataGridView();
 
     // Number of requests a controlling station can send
@@ -225,11 +225,11 @@ public class ControllingUI
         }
 
         // Add row selects
-        foreach (DataGridViewCell S in ControllingStationDataGridView.SelectedCells)
+        foreach (DataGridViewCell Cell in ControllingStationDataGridView.SelectedCells)
         {
             // Selecting a whole row for every selected cell means a row with any one selected cell
             // is deleted in full.
-            ControllingStationDataGridView.Rows[S.RowIndex].Selected = true;
+            ControllingStationDataGridView.Rows[Cell.RowIndex].Selected = true;
         }
 
         // Confirm delete
@@ -377,7 +377,7 @@ public class ControllingUI
     }
 
     // Create a form to capture the controlling station request information
-    public DialogResult GetControlllingRowInformation
+    public DialogResult GetControllingRowInformation
         (
         ref int RequestIndex,
           ref string FirstTime,
@@ -530,7 +530,7 @@ public class ControllingUI
         string Value = "0";
 
         // Get data from dialog box to create controlling message
-        if (GetControlllingRowInformation(
+        if (GetControllingRowInformation(
             ref RequestType,
             ref FirstTime,
             ref RepeatTime,
@@ -541,23 +541,23 @@ public class ControllingUI
 
             // Rows.Add returns the index of the new row, and every cell below is addressed by that
             // index.
-            int iii = ControllingStationDataGridView.Rows.Add();
+            int NewRow = ControllingStationDataGridView.Rows.Add();
 
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.EnabledColumnIndex, iii].Value = true;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.EnabledColumnIndex, NewRow].Value = true;
             // The request is stored by its name so the combo box column accepts it.
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.RequestTypeColumnIndex, iii].Value = ControllingRequests[RequestType].Name;
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.StartTimeColumnIndex, iii].Value = FirstTime;
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.RepeatTimeColumnIndex, iii].Value = RepeatTime;
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.CommonAddressColumnIndex, iii].Value = CommonAddress;
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.ObjectAddressColumnIndex, iii].Value = ObjectAddress;
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.ValueColumnIndex, iii].Value = Value;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.RequestTypeColumnIndex, NewRow].Value = ControllingRequests[RequestType].Name;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.StartTimeColumnIndex, NewRow].Value = FirstTime;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.RepeatTimeColumnIndex, NewRow].Value = RepeatTime;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.CommonAddressColumnIndex, NewRow].Value = CommonAddress;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.ObjectAddressColumnIndex, NewRow].Value = ObjectAddress;
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.ValueColumnIndex, NewRow].Value = Value;
             // Set to an empty string, not null, because ValidateRowEntries calls ToString on cell
             // values.
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.QualifierColumnIndex, iii].Value = "";
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.QualifierColumnIndex, NewRow].Value = "";
             // Written as the text "True" or "False" into a check box column, from the request
             // table.
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.OKFor101ColumnIndex, iii].Value = ControllingRequests[RequestType].OKFor101.ToString();
-            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.OKFor104ColumnIndex, iii].Value = ControllingRequests[RequestType].OKFor104.ToString();
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.OKFor101ColumnIndex, NewRow].Value = ControllingRequests[RequestType].OKFor101.ToString();
+            ControllingStationDataGridView[(int)ControllingStationDatagridComponents_e.OKFor104ColumnIndex, NewRow].Value = ControllingRequests[RequestType].OKFor104.ToString();
         }
     }
 
@@ -883,7 +883,7 @@ public class ControllingUI
         // This is the context menu that pops up over the body of the window when you right click
         var TempMenu = new ContextMenuStrip();
 
-        // Right clit
+        // Right click
         if (e.Button == System.Windows.Forms.MouseButtons.Right)
         {
 
@@ -932,7 +932,7 @@ public class ControllingUI
             {
                 // Calls ToString on the cell value, so every Integer cell in the row must hold a
                 // value. A value that is not a whole number is replaced with "0".
-                if (int.TryParse(ControllingStationDataGridView[j, Row].Value.ToString(), out int ValueAsInt) == false)
+                if (int.TryParse(ControllingStationDataGridView[j, Row].Value.ToString(), out _) == false)
                 {
                     ControllingStationDataGridView[j, Row].Value = "0";
                 }
