@@ -122,8 +122,7 @@ public class BRAVIRASerial
                             {
                             Available = Length;
                             }
-                        Available = ControlledSerialPort.Read(Block, Offset, Available);
-                        return Available;
+                        return ControlledSerialPort.Read(Block, Offset, Available);
                         }
                     }
                 }
@@ -138,8 +137,7 @@ public class BRAVIRASerial
                             {
                             Available = Length;
                             }
-                        Available = ControllingSerialPort.Read(Block, Offset, Available);
-                        return Available;
+                        return ControllingSerialPort.Read(Block, Offset, Available);
                         }
                     }
                 // controlling station not yet connected

@@ -534,7 +534,7 @@ public static class UserEntries
     public static bool UseDataLinkConfirm { get; set; } = false;
     public static bool InStartupState { get; set; } = false;
     public static bool InStartupStateChanged { get; set; } = true;
-    public static int AnalogDeabbandValue { get; set; } // in 0.01 percent
+    public static int AnalogDeadbandValue { get; set; } // in 0.01 percent
     public static int PeriodicPeriod { get; set; } // seconds
     public static int BackgroundPeriod { get; set; } // seconds
     public static int LocalFreezePeriod { get; set; } // seconds

@@ -1404,8 +1404,8 @@ public class Controlled
                     ControlledStation.CommonAddress[LastCommonAddressIndex].ASDUs[ASDUIndex].Sequential = false;
                 }
             }
-            ControlledPointList[i].Deadband = UserEntries.AnalogDeabbandValue;
-            ControlledPointList[i].FloatDeadband = UserEntries.AnalogDeabbandValue;
+            ControlledPointList[i].Deadband = UserEntries.AnalogDeadbandValue;
+            ControlledPointList[i].FloatDeadband = UserEntries.AnalogDeadbandValue;
 
             ControlledPointList[i].LowLimitEnabled = ControlledPointList[i].HighLimitEnabled = ControlledPointList[i].ValueChanged = ControlledPointList[i].ForceAnEvent = false;
 

@@ -23,7 +23,7 @@ public static class EventLog
     {
         EventLogRTB.Clear();
         // Fixed-width font so log columns line up.
-        EventLogRTB.Font = new Font("Courier New", 10f, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+        EventLogRTB.Font = new Font("Courier New", 10f, FontStyle.Regular, GraphicsUnit.Point, 0);
         EventLogRTB.Location = new Point(X, Y);
 
         frm.Controls.Add(EventLogRTB);

@@ -249,8 +249,8 @@ namespace IEC60870
         private void EventStatusLabel_Click(object sender, EventArgs e) { ShowView(EventForm); }
         private void PointListStatusLabel_Click(object sender, EventArgs e) { ShowView(PointListForm); }
 
-        private void cascadeToolStripMenuItem1_Click(object sender, EventArgs e) { LayoutMdi(MdiLayout.Cascade); }
-        private void tileToolStripMenuItem1_Click(object sender, EventArgs e) { LayoutMdi(MdiLayout.TileVertical); }
+        private void CascadeToolStripMenuItem_Click(object sender, EventArgs e) { LayoutMdi(MdiLayout.Cascade); }
+        private void TileToolStripMenuItem_Click(object sender, EventArgs e) { LayoutMdi(MdiLayout.TileVertical); }
 
         private void UndockConfigForm_Click(object sender, EventArgs e) { UndockView(ConfigForm); }
         private void UndockIECForm_Click(object sender, EventArgs e) { UndockView(IECForm); }
@@ -268,7 +268,7 @@ namespace IEC60870
         private void DockEventForm_Click(object sender, EventArgs e) { DockView(EventForm); }
         private void DockPointListForm_Click(object sender, EventArgs e) { DockView(PointListForm); }
 
-        private void DockAllListForm_Click(object sender, EventArgs e)
+        private void DockAllViews_Click(object sender, EventArgs e)
         {
             foreach (Form View in Views)
                 DockView(View);

@@ -24,9 +24,9 @@ namespace IEC60870
             Controlled      = new Controlled(Font);
             ToolStripSeparator1 = new ToolStripSeparator();
 
-            RememberedNamesToolStripMenuItem = new ToolStripMenuItem[3];
+            RememberedNamesToolStripMenuItem = new ToolStripMenuItem[(int)MiscParameters_e.RememberedFiles];
 
-            for (int i = 0; i < 3; i++) RememberedNamesToolStripMenuItem[i] = new ToolStripMenuItem();
+            for (int i = 0; i < (int)MiscParameters_e.RememberedFiles; i++) RememberedNamesToolStripMenuItem[i] = new ToolStripMenuItem();
   
             components                            = new System.ComponentModel.Container();
             OneSecondTimer                        = new System.Windows.Forms.Timer(this.components);
@@ -191,7 +191,7 @@ namespace IEC60870
             DockAllToolStripMenuItem.Name = "DockAllToolStripMenuItem";
             DockAllToolStripMenuItem.Size = new System.Drawing.Size(103, 22);
             DockAllToolStripMenuItem.Text = "* ALL *";
-            DockAllToolStripMenuItem.Click += new System.EventHandler(DockAllListForm_Click);
+            DockAllToolStripMenuItem.Click += new System.EventHandler(DockAllViews_Click);
 
             UndockConfigToolStripMenuItem.Name = "UndockConfigToolStripMenuItem";
             UndockConfigToolStripMenuItem.Size = new System.Drawing.Size(103, 22);
@@ -283,7 +283,7 @@ namespace IEC60870
             ToolStripSeparator1.Size = new System.Drawing.Size(143, 6);
             FileToolStripMenuItem.DropDownItems.Add(ToolStripSeparator1); 
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < (int)MiscParameters_e.RememberedFiles; i++)
             {
                 RememberedNamesToolStripMenuItem[i].Size = new System.Drawing.Size(37, 20);
                 RememberedNamesToolStripMenuItem[i].Text = "";
@@ -367,12 +367,12 @@ namespace IEC60870
             CascadeToolStripMenuItem.Name = "CascadeToolStripMenuItem";
             CascadeToolStripMenuItem.Size = new System.Drawing.Size(170, 22);
             CascadeToolStripMenuItem.Text = "Cascade";
-            CascadeToolStripMenuItem.Click += new EventHandler(cascadeToolStripMenuItem1_Click);
+            CascadeToolStripMenuItem.Click += new EventHandler(CascadeToolStripMenuItem_Click);
 
             TileToolStripMenuItem.Name = "TileToolStripMenuItem";
             TileToolStripMenuItem.Size = new System.Drawing.Size(170, 22);
             TileToolStripMenuItem.Text = "Tile";
-            TileToolStripMenuItem.Click += new EventHandler(tileToolStripMenuItem1_Click);
+            TileToolStripMenuItem.Click += new EventHandler(TileToolStripMenuItem_Click);
 
             ControlledStationViewToolStripMenuItem.Name = "ControlledStationViewToolStripMenuItem";
             ControlledStationViewToolStripMenuItem.Size = new Size(170, 22);

@@ -89,13 +89,13 @@ namespace IEC60870
             {
                 TCP = new CDOANTCP();
                 if (!TCP.SetUpListenAsControlledStation())
-                    return FailedToStart("Cannot listen on port " + UserEntries.IPPort.ToString());
+                    return StopAndReport("Cannot listen on port " + UserEntries.IPPort.ToString());
                 SetCommState(CommState_e.Listening);
             }
             else
             {
                 if (!Serial.OpenPort(ComPortToControlling, BaudRate, true))
-                    return FailedToStart("Cannot open " + ComPortToControlling);
+                    return StopAndReport("Cannot open " + ComPortToControlling);
                 SetCommState(CommState_e.SerialActive);
             }
             StartWorker();
@@ -117,13 +117,13 @@ namespace IEC60870
             {
                 TCP = new CDOANTCP();
                 if (!TCP.ConnectTo(ControlledStationIPAddress, UserEntries.IPPort.ToString()))
-                    return FailedToStart("Cannot connect to " + ControlledStationIPAddress + ":" + UserEntries.IPPort.ToString());
+                    return StopAndReport("Cannot connect to " + ControlledStationIPAddress + ":" + UserEntries.IPPort.ToString());
                 SetCommState(CommState_e.ConnectedTo);
             }
             else
             {
                 if (!Serial.OpenPort(ComPortToControlled, BaudRate, false))
-                    return FailedToStart("Cannot open " + ComPortToControlled);
+                    return StopAndReport("Cannot open " + ComPortToControlled);
                 SetCommState(CommState_e.SerialActive);
             }
             Controlling.InitControllingStations();
@@ -146,20 +146,20 @@ namespace IEC60870
             {
                 TCP = new CDOANTCP();
                 if (!TCP.SetUpListenAsEavesdropping(ControllingStationIPAddress, ControlledStationIPAddress))
-                    return FailedToStart("Cannot listen to " + ControllingStationIPAddress + " and " + ControlledStationIPAddress);
+                    return StopAndReport("Cannot listen to " + ControllingStationIPAddress + " and " + ControlledStationIPAddress);
                 SetCommState(CommState_e.Eavesdropping);
             }
             else
             {
                 if (!Serial.OpenPort(ComPortToControlling, BaudRate, true) || !Serial.OpenPort(ComPortToControlled, BaudRate, false))
-                    return FailedToStart("Cannot open " + ComPortToControlling + " and " + ComPortToControlled);
+                    return StopAndReport("Cannot open " + ComPortToControlling + " and " + ComPortToControlled);
                 SetCommState(CommState_e.SerialActive);
             }
             StartWorker();
             return true;
         }
 
-        private bool FailedToStart(string Why)
+        private bool StopAndReport(string Why)
         {
             StopCommunication();
             Utilities.LocalMessageBox(Why, "Communication");
@@ -367,7 +367,7 @@ namespace IEC60870
             }
             catch (Exception ex)
             {
-                FailedToStart("Link closed: " + ex.Message);
+                StopAndReport("Link closed: " + ex.Message);
             }
         }
 

@@ -178,7 +178,7 @@ namespace IEC60870
             BackgroundTextBox = AddNumber(Station, (int)IECFormComponents_e.IECBackgroundLabel_X, (int)IECFormComponents_e.IECBackgroundTextBox_X, (int)IECFormComponents_e.IECBackground_Y, Width,
                                           "Background period (s)", "BackgroundPeriod", (int)IECData_e.DefaultBackgroundScanValue, () => UserEntries.BackgroundPeriod, Value => UserEntries.BackgroundPeriod = Value);
             DeadbandTextBox = AddNumber(Station, (int)IECFormComponents_e.IECDeadbandLabel_X, (int)IECFormComponents_e.IECDeadbandTextBox_X, (int)IECFormComponents_e.IECDeadbandTextBox_Y, Width,
-                                        "Deadband (0.01 %)", "AnalogDeadband", (int)IECData_e.DefaultAnalogDeadbandValue, () => UserEntries.AnalogDeabbandValue, Value => UserEntries.AnalogDeabbandValue = Value);
+                                        "Deadband (0.01 %)", "AnalogDeadband", (int)IECData_e.DefaultAnalogDeadbandValue, () => UserEntries.AnalogDeadbandValue, Value => UserEntries.AnalogDeadbandValue = Value);
             EventTimeFormatComboBox = AddChoice(Station, (int)IECFormComponents_e.IECEventTimeFormatLabel_X, (int)IECFormComponents_e.IECEventTimeComboBox_X, (int)IECFormComponents_e.IECEventTimeComboBox_Y,
                                                 120, "Event time", "EventTimeFormat", new[] { "3-octet", "7-octet" }, UserEntries.UseSevenOctetTime ? "7-octet" : "3-octet",
                                                 Value => UserEntries.UseSevenOctetTime = (Value == "7-octet"));

@@ -52,14 +52,14 @@ public static class PointView
 
     private static PointDataGridColumnsInfo_t[] PointDataGridColumnsInfo =
     {
-        new PointDataGridColumnsInfo_t() {Name="Link Adrs",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=75},
-        new PointDataGridColumnsInfo_t() {Name="Common Adrs",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=75},
-        new PointDataGridColumnsInfo_t() {Name="Object Adrs",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=75},
-        new PointDataGridColumnsInfo_t() {Name="ASDUType",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=150},
-        new PointDataGridColumnsInfo_t() {Name="Cause",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=150},
-        new PointDataGridColumnsInfo_t() {Name="Value",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=75},
-        new PointDataGridColumnsInfo_t() {Name="Flags",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=150},
-        new PointDataGridColumnsInfo_t() {Name="Time",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=200},
+        new PointDataGridColumnsInfo_t() {Name="Link Adrs",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.ColumnMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="Common Adrs",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.ColumnMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="Object Adrs",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.ColumnMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="ASDUType",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.ASDUTypeMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="Cause",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.CauseMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="Value",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.ColumnMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="Flags",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.FlagsMinimumWidth},
+        new PointDataGridColumnsInfo_t() {Name="Time",ColumnType=PointDataGridColumnTypes_e.ColumnTypeTextBox, MinimumWidth=(int)PointListDatagridComponents_e.TimeColumnMinimumWidth},
    };
 
 
@@ -85,7 +85,7 @@ public static class PointView
 
         // Fixed capacity that matches the row cap in UpdatePointListView; element i always
         // describes grid row i.
-        PointInfo = new PointInfo_t[1000];
+        PointInfo = new PointInfo_t[(int)PointListDatagridComponents_e.MaxPoints];
 
         ReInitPointView();
     }
@@ -161,7 +161,7 @@ public static class PointView
     /// <summary>
     /// Fixes reference links for PointListView timers / row selection.
     /// </summary>
-    public static void FixPointListVeiwTimers()
+    public static void FixPointListViewTimers()
     {
         // Inserting a row shifts PointInfo entries down by one, which invalidates every stored
         // index, so the chain is rebuilt from the current countdowns.
@@ -279,7 +279,7 @@ public static class PointView
                     PointListView.Rows[LastMatch].Selected = true;
                     // Keeps the row highlighted for about 5 one-second ticks after its last
                     // update.
-                    PointInfo[LastMatch].Countdown = 5;
+                    PointInfo[LastMatch].Countdown = (int)PointListDatagridComponents_e.SelectRowTimer;
                     return;
 
                 case 1:
@@ -299,7 +299,7 @@ public static class PointView
             LastMatch = 0;
 
         // At 1000 rows new points are dropped silently; existing points still update.
-        if (PointListView.Rows.Count >= 1000)
+        if (PointListView.Rows.Count >= (int)PointListDatagridComponents_e.MaxPoints)
             return;
 
         PointListView.Rows.Add();
@@ -326,10 +326,10 @@ public static class PointView
         PointInfo[LastMatch].CommonAdrs = CommonAdrs;
         PointInfo[LastMatch].LinkAdrs = LinkAdrs;
         PointInfo[LastMatch].ObjectAdrs = ObjectAdrs;
-        PointInfo[LastMatch].Countdown = 5;
+        PointInfo[LastMatch].Countdown = (int)PointListDatagridComponents_e.SelectRowTimer;
 
         // Relinks the chain, because the shift above moved indices the chain may hold.
-        FixPointListVeiwTimers();
+        FixPointListViewTimers();
         return;
     }
 }
